@@ -155,7 +155,7 @@ public class GUIStartScreen : CheckedMonoBehaviour
 	}
 
 	public Image btnImgNumPlayers;
-	public Sprite[] sprNumPlayers;
+	public Sprite[] sprNumPlayers = new Sprite[6];
 
 	private void UpdateNumPlayersBtn()
 	{

@@ -511,7 +511,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
         // castle.
         for (int player = 0; player < 12; player++)
         {
-            if (PlayerType.NO_PLAYER != typeOfPlayer[player])
+            if (PlayerType.DISABLED != typeOfPlayer[player])
             {
                 int castleIndex = Random.Range(0, availableCastles.Count);
                 Castle castle = availableCastles[castleIndex];
@@ -1002,8 +1002,8 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
                 PlayerType playerType = typeOfPlayer [ targetCastle.owner];
                 if (playerType == PlayerType.HUMAN)
                 {
-                    // The index is the attacking AI's own difficulty counted from COMPUTER_EASY.
-                    int humanDifficulty = typeOfPlayer [ castle.owner ] - PlayerType.COMPUTER_EASY;
+                    // The index is the attacking AI's own difficulty counted from AI_EASY.
+                    int humanDifficulty = typeOfPlayer [ castle.owner ] - PlayerType.AI_EASY;
                     probDistribution[i] = aiTargetHumanCastlesPriority[humanDifficulty];
                 }
                 else

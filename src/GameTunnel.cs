@@ -434,4 +434,26 @@ public partial class GameTunnel : GameSameScreenMultiplayerScored {
 	void GraduallySpeedUpGame() {
 		runnerSpeed += accelerateRunnerPerSec * Time.deltaTime;
 	}
+
+	/// <summary>
+	/// One try at a spawn point: spawnCoinsAtYAboveCamera above the camera, at a random x between
+	/// the walls of the section at that height and at least minCoinDistFromWalls from each. False
+	/// when no section is at that height or the point is too near a wall.
+	/// </summary>
+	bool TryGenerateSpawnPointForACoin(ref Vector2 pos) {
+		float y = transform.position.y + spawnCoinsAtYAboveCamera;
+		for (int i = 0; i < MAX_TUNNEL_SECTIONS; i++) {
+			TunnelSection section = tunnelSections[i];
+			if(y >= section.baseYPos && y < section.baseYPos + sectionAvgHeight) {
+				float halfRange = sectionAvgWidth * 0.5f + maxWallXShift;
+				float x = Random.Range(-halfRange, halfRange);
+				if(x - minCoinDistFromWalls < section.leftWall.bounds.max.x || x + minCoinDistFromWalls > section.rightWall.bounds.min.x) {
+					return false;
+				}
+				pos = new Vector2(x, y);
+				return true;
+			}
+		}
+		return false;
+	}
 }

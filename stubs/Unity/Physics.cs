@@ -1,0 +1,134 @@
+// Stand-in for the Unity engine (UnityEngine): 2D physics without a solver. After Update each
+// frame, bodies move by their velocity (and gravity times gravityScale), and every pair of
+// colliders on different objects whose bounds start to overlap is told so (OnTriggerEnter2D and
+// OnCollisionEnter2D on both). No bouncing.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace UnityEngine
+{
+	public enum RigidbodyType2D { Dynamic, Kinematic, Static }
+
+	public class Rigidbody2D : Component
+	{
+		public Vector2 velocity;
+		public float angularVelocity;
+		/// <summary>0 by default here: the scripts set it where they want gravity.</summary>
+		public float gravityScale;
+		public bool isKinematic;
+		public float mass = 1;
+		public bool simulated = true;
+		[NonSerialized] internal Vector2? moveTo;
+
+		public RigidbodyType2D bodyType
+		{
+			get { return isKinematic ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
+			set { isKinematic = value != RigidbodyType2D.Dynamic; }
+		}
+		public Vector2 position { get { return transform.position; } set { transform.position = new Vector3(value.x, value.y, transform.position.z); } }
+		public void MovePosition(Vector2 p) => moveTo = p;
+		public void AddForce(Vector2 force) => velocity += force / mass;
+	}
+
+	public class Collider2D : Behaviour
+	{
+		public bool isTrigger;
+		public Vector2 offset;
+
+		public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
+		public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+		public bool IsTouching(Collider2D other) => Physics2D.IsTouching(this, other);
+		public bool OverlapPoint(Vector2 p) => Physics2D.Contains(bounds, p);
+	}
+
+	/// <summary>Its size when one is set, else the sprite's on the same object.</summary>
+	public class BoxCollider2D : Collider2D
+	{
+		[NonSerialized] Vector2? explicitSize;
+		public Vector2 size
+		{
+			get
+			{
+				if (explicitSize.HasValue) return explicitSize.Value;
+				SpriteRenderer sr = gameObject.components.OfType<SpriteRenderer>().FirstOrDefault();
+				return sr != null && sr.sprite != null ? (Vector2)sr.sprite.bounds.size : Vector2.one;
+			}
+			set { explicitSize = value; }
+		}
+		public override Bounds bounds => Renderer.WorldBox(transform, offset, size);
+	}
+
+	public class Collision2D
+	{
+		public Collider2D collider { get; internal set; }
+		public Collider2D otherCollider { get; internal set; }
+		public GameObject gameObject => collider.gameObject;
+		public Transform transform => collider.transform;
+		public Rigidbody2D rigidbody => collider.attachedRigidbody;
+		public Vector2 relativeVelocity { get; internal set; }
+	}
+
+	public static class Physics2D
+	{
+		public static Vector2 gravity = new Vector2(0, -9.81f);
+		static HashSet<(Collider2D, Collider2D)> touching = new HashSet<(Collider2D, Collider2D)>();
+
+		internal static bool Contains(Bounds b, Vector2 p) => p.x >= b.min.x && p.x <= b.max.x && p.y >= b.min.y && p.y <= b.max.y;
+		static bool Overlap(Bounds a, Bounds b) => a.min.x <= b.max.x && a.max.x >= b.min.x && a.min.y <= b.max.y && a.max.y >= b.min.y;
+		static bool Live(Collider2D c) => c != null && c.enabled && c.gameObject.activeInHierarchy;
+
+		public static bool IsTouching(Collider2D a, Collider2D b) => Live(a) && Live(b) && Overlap(a.bounds, b.bounds);
+
+		public static Collider2D[] OverlapPointAll(Vector2 point) =>
+			Engine.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled && Contains(c.bounds, point)).ToArray();
+
+		public static Collider2D OverlapPoint(Vector2 point) => OverlapPointAll(point).FirstOrDefault();
+
+		internal static void Step(float dt)
+		{
+			foreach (Rigidbody2D rb in Engine.FindObjects(typeof(Rigidbody2D), false).Cast<Rigidbody2D>().ToList())
+			{
+				if (rb.moveTo.HasValue) { rb.position = rb.moveTo.Value; rb.moveTo = null; }
+				if (rb.isKinematic || !rb.simulated) continue;
+				rb.velocity += gravity * rb.gravityScale * dt;
+				rb.transform.position += (Vector3)(rb.velocity * dt);
+				if (rb.angularVelocity != 0) rb.transform.Rotate(Vector3.forward, rb.angularVelocity * dt, Space.World);
+			}
+
+			List<Collider2D> all = Engine.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled).ToList();
+			List<(Collider2D c, Bounds b, bool listens)> items = all.Select(c => (c, c.bounds, Listens(c.gameObject))).ToList();
+			HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
+			List<(Collider2D, Collider2D)> entered = new List<(Collider2D, Collider2D)>();
+			for (int i = 0; i < items.Count; i++)
+				for (int j = i + 1; j < items.Count; j++)
+				{
+					if (!items[i].listens && !items[j].listens) continue;
+					if (items[i].c.gameObject == items[j].c.gameObject || !Overlap(items[i].b, items[j].b)) continue;
+					var pair = (items[i].c, items[j].c);
+					now.Add(pair);
+					if (!touching.Contains(pair)) entered.Add(pair);
+				}
+			touching = now;
+			foreach ((Collider2D a, Collider2D b) in entered)
+			{
+				Tell(a, b);
+				Tell(b, a);
+			}
+		}
+
+		static bool Listens(GameObject g) => g.components.Any(c => Engine.HasMethod(c, "OnTriggerEnter2D") || Engine.HasMethod(c, "OnCollisionEnter2D"));
+
+		static void Tell(Collider2D self, Collider2D other)
+		{
+			if (self.isDestroyed || other.isDestroyed || !self.gameObject.activeInHierarchy) return;
+			foreach (Component c in self.gameObject.components.ToList())
+			{
+				if (!(c is MonoBehaviour) || c.isDestroyed) continue;
+				if (Engine.HasMethod(c, "OnTriggerEnter2D")) Engine.Call(c, "OnTriggerEnter2D", other);
+				if (Engine.HasMethod(c, "OnCollisionEnter2D"))
+					Engine.Call(c, "OnCollisionEnter2D", new Collision2D { collider = other, otherCollider = self });
+			}
+		}
+	}
+}

@@ -1,0 +1,209 @@
+// Stand-in for the Unity engine (UnityEngine.SceneManagement): scenes come from the scene list
+// (Data/Scenes.json, Unity's build settings) and Resources prefabs from Resources/*.json. With no
+// scene file, each object is built as Unity's deserializer would leave it: its components, then
+// a blank placeholder for each serialized field left null.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.Json;
+
+namespace UnityEngine
+{
+	public class AsyncOperation : YieldInstruction
+	{
+		public float progress { get; internal set; }
+		public bool isDone { get; internal set; }
+		public bool allowSceneActivation { get; set; } = true;
+	}
+
+	internal static class SceneBuilder
+	{
+		static Dictionary<string, JsonElement> sceneList;
+
+		internal static Dictionary<string, JsonElement> SceneList
+		{
+			get
+			{
+				if (sceneList == null)
+				{
+					string file = Path.Combine(EngineLoop.DataPath, "Data", "Scenes.json");
+					sceneList = JsonDocument.Parse(File.ReadAllText(file)).RootElement.EnumerateObject().ToDictionary(p => p.Name, p => p.Value);
+				}
+				return sceneList;
+			}
+		}
+
+		internal static Type FindType(string name)
+		{
+			Type found = null;
+			foreach (Assembly a in AppDomain.CurrentDomain.GetAssemblies().Append(LoadScripts()))
+			{
+				if (a == null) continue;
+				found = a.GetType(name) ?? a.GetType("UnityEngine." + name) ?? a.GetType("UnityEngine.UI." + name);
+				if (found != null) break;
+			}
+			if (found == null) Engine.Log("Type " + name + " of the scene list is not in the build", Engine.LogKind.Error);
+			return found;
+		}
+
+		static Assembly LoadScripts()
+		{
+			try { return Assembly.Load("Assembly-CSharp"); }
+			catch (Exception) { return null; }
+		}
+
+		internal static void BuildScene(string name)
+		{
+			List<GameObject> built = new List<GameObject>();
+			Engine.building = new List<GameObject>();
+			foreach (JsonElement o in SceneList[name].EnumerateArray())
+			{
+				GameObject g = new GameObject(o.GetProperty("name").GetString(), false);
+				if (o.TryGetProperty("position", out JsonElement pos)) g.transform.position = (Vector3)Convert(pos, typeof(Vector3));
+				foreach (JsonElement c in o.GetProperty("components").EnumerateArray())
+				{
+					Type t = FindType(c.GetString());
+					if (t != null) g.AddComponent(t);
+				}
+				built.Add(g);
+			}
+			foreach (GameObject g in built)
+				foreach (Component c in g.components.ToList())
+					Engine.FillSerializedFields(c, 0);
+			List<GameObject> placeholders = Engine.building;
+			Engine.building = null;
+			foreach (GameObject g in placeholders.Concat(built)) g.SetActive(true);
+		}
+
+		internal static GameObject BuildPrefab(string name, string json)
+		{
+			List<GameObject> outer = Engine.building;
+			Engine.building = new List<GameObject>();
+			GameObject g = new GameObject(name, true) { isPrefab = true, keptOnLoad = true };
+			foreach (JsonProperty c in JsonDocument.Parse(json).RootElement.GetProperty("components").EnumerateObject())
+			{
+				Type t = FindType(c.Name);
+				if (t == null) continue;
+				Component comp = g.AddComponent(t);
+				Apply(comp, c.Value);
+				Engine.FillSerializedFields(comp, 0);
+			}
+			Engine.building = outer;
+			return g;
+		}
+
+		static void Apply(object target, JsonElement fields)
+		{
+			foreach (JsonProperty p in fields.EnumerateObject())
+			{
+				FieldInfo f = Engine.SerializedFields(target.GetType()).FirstOrDefault(x => x.Name == p.Name);
+				if (f == null) { Engine.Log("No serialized field " + p.Name + " in " + target.GetType().Name, Engine.LogKind.Error); continue; }
+				f.SetValue(target, Convert(p.Value, f.FieldType));
+			}
+		}
+
+		static object Convert(JsonElement v, Type t)
+		{
+			if (v.ValueKind == JsonValueKind.Null) return null;
+			if (t == typeof(Color))
+			{
+				float[] c = v.EnumerateArray().Select(e => e.GetSingle()).ToArray();
+				return new Color(c[0], c[1], c[2], c.Length > 3 ? c[3] : 1);
+			}
+			if (t == typeof(Vector3) || t == typeof(Vector2))
+			{
+				float[] c = v.EnumerateArray().Select(e => e.GetSingle()).ToArray();
+				Vector3 r = new Vector3(c[0], c[1], c.Length > 2 ? c[2] : 0);
+				return t == typeof(Vector3) ? (object)r : (Vector2)r;
+			}
+			if (t == typeof(string)) return v.GetString();
+			if (t == typeof(bool)) return v.GetBoolean();
+			if (t.IsEnum) return Enum.Parse(t, v.GetString());
+			if (t.IsPrimitive) return System.Convert.ChangeType(v.GetDouble(), t);
+			if (t.IsArray)
+			{
+				JsonElement[] items = v.EnumerateArray().ToArray();
+				Array a = Array.CreateInstance(t.GetElementType(), items.Length);
+				for (int i = 0; i < items.Length; i++) a.SetValue(Convert(items[i], t.GetElementType()), i);
+				return a;
+			}
+			if (typeof(Object).IsAssignableFrom(t))
+			{
+				Object asset = (Object)Activator.CreateInstance(t, true);
+				asset.name = v.GetString();
+				return asset;
+			}
+			object o = Activator.CreateInstance(t, true);
+			Apply(o, v);
+			return o;
+		}
+	}
+}
+
+namespace UnityEngine.SceneManagement
+{
+	public struct Scene
+	{
+		public string name { get; internal set; }
+		public int buildIndex { get; internal set; }
+	}
+
+	public static class SceneManager
+	{
+		static string activeScene = "";
+		static string loadingScene;
+		static AsyncOperation loading;
+		static int loadingFrames;
+
+		public static Scene GetActiveScene() => new Scene { name = activeScene, buildIndex = SceneBuilder.SceneList.Keys.ToList().IndexOf(activeScene) };
+
+		/// <summary>Reports progress over a few frames, then replaces the scene.</summary>
+		public static AsyncOperation LoadSceneAsync(string sceneName)
+		{
+			if (!SceneBuilder.SceneList.ContainsKey(sceneName))
+			{
+				Debug.LogError("Scene '" + sceneName + "' couldn't be loaded because it has not been added to the build settings");
+				return null;
+			}
+			loadingScene = sceneName;
+			loading = new AsyncOperation();
+			loadingFrames = 0;
+			return loading;
+		}
+
+		internal static void Step()
+		{
+			if (loading == null) return;
+			loadingFrames++;
+			if (loadingFrames <= 3)
+			{
+				loading.progress = Math.Min(0.9f, 0.3f * loadingFrames);
+				return;
+			}
+			AsyncOperation op = loading;
+			loading = null;
+			LoadNow(loadingScene);
+			op.progress = 1;
+			op.isDone = true;
+		}
+
+		internal static void LoadNow(string sceneName)
+		{
+			foreach (GameObject g in Engine.objects.ToList())
+				if (g.transform.parent == null && !g.keptOnLoad) Engine.DestroyNow(g);
+			Engine.ProcessDestroyQueue();
+			activeScene = sceneName;
+			Time.levelLoadedAt = Time.time;
+			Debug.Log("Scene loaded: " + sceneName);
+			SceneBuilder.BuildScene(sceneName);
+		}
+
+		internal static void Reset()
+		{
+			loading = null;
+			activeScene = "";
+		}
+	}
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+
+/// <summary>
+/// Starts a test as the player program starts: no saved preferences, a fresh engine, and a scene
+/// loaded through the scene list.
+/// </summary>
+static class Scene
+{
+	public static void Load(string name, Action<string> beforeLoad = null)
+	{
+		EngineLoop.Reset();
+		PlayerPrefs.DeleteAll();
+		FreshLaunch();
+		beforeLoad?.Invoke(name);
+		EngineLoop.LoadScene(name);
+	}
+
+	static Dictionary<FieldInfo, object> launchValues;
+
+	/// <summary>The scripts' static state as a new launch of the program has it.</summary>
+	static void FreshLaunch()
+	{
+		if (launchValues == null)
+			launchValues = typeof(Game).Assembly.GetTypes().Where(t => !t.IsGenericTypeDefinition)
+				.SelectMany(t => t.GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+				.Where(f => !f.IsLiteral && !f.IsInitOnly)
+				.ToDictionary(f => f, f => f.GetValue(null));
+		foreach (var pair in launchValues)
+		{
+			object value = pair.Value;
+			if (value is System.Collections.IDictionary || value is System.Collections.IList && !(value is Array))
+				value = Activator.CreateInstance(value.GetType());
+			else if (value is Array array)
+				value = array.Clone();
+			pair.Key.SetValue(null, value);
+		}
+	}
+
+	public static T Script<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
+
+	public static string Text(string name) =>
+		EngineLoop.Texts().Where(t => t.StartsWith(name + ": ")).Select(t => t.Substring(name.Length + 2)).FirstOrDefault();
+
+	public static IEnumerable<string> Exceptions => EngineLoop.LogLines.Where(l => l.StartsWith("Exception:"));
+
+	/// <summary>Reads a private field, as a test reads what the engine's inspector would show.</summary>
+	public static TValue Field<TValue>(object owner, string name)
+	{
+		for (Type t = owner.GetType(); t != null; t = t.BaseType)
+		{
+			FieldInfo f = t.GetField(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+			if (f != null) return (TValue)f.GetValue(owner);
+		}
+		throw new MissingFieldException(owner.GetType().Name, name);
+	}
+}
