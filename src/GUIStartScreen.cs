@@ -75,7 +75,7 @@ public class GUIStartScreen : CheckedMonoBehaviour
 		ShowNumPlayersPanelAtLaunch();
 	}
 
-	private void OpenResolutionPanel()
+	public void OpenResolutionPanel()
 	{
 		panelResolution.SetActive(true);
 		panelResolution.GetComponent<Image>().color = GUITheme.CurrentTheme.cameraBackgroundColor;
@@ -257,8 +257,8 @@ public class GUIStartScreen : CheckedMonoBehaviour
 		panelResolution.SetActive(false);
 	}
 	
-	public Image[] btnImgPlayerPortrait;
-	public Image[] imgPlayerPortraitSelectionMark;
+	public Image[] btnImgPlayerPortrait = new Image[12];
+	public Image[] imgPlayerPortraitSelectionMark = new Image[12];
 	public HSVPicker colorPicker;
 	
 	public void OpenPlayersColorsPanel()
@@ -318,7 +318,7 @@ public class GUIStartScreen : CheckedMonoBehaviour
 		bool enabledTimer = (0 != PlayerPrefs.GetInt("timer", 1));
 		enabledTimer = !enabledTimer;
 		
-		PlayerPrefs.SetInt("timer", enabledTimer ? 1 : 1);
+		PlayerPrefs.SetInt("timer", enabledTimer ? 1 : 0);
 		UpdateTimerBtn();
 	}
 	
