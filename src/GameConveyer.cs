@@ -25,7 +25,7 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 	public SpriteRenderer singleplayerDeadline;
 	public GameObject bandRoot;
 
-	public SpriteRenderer[] shapesPrefabsPool;
+	public SpriteRenderer[] shapesPrefabsPool = new SpriteRenderer[9];
 	SpriteRenderer[] shapesPrefabs;
 	SpriteRenderer[] shapesPrefabsOfPlayers;
 	public SpriteRenderer prefabExampleSlot; // used for every player

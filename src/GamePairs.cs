@@ -4,7 +4,7 @@ using UnityEngine;
 
 public class GamePairs : GameSameScreenMultiplayerScored
 {
-    public SpriteRenderer[] prefabsCardPicturesPool; //pool of the pair pictures to place on the cards
+    public SpriteRenderer[] prefabsCardPicturesPool = new SpriteRenderer[18]; //pool of the pair pictures to place on the cards
     private SpriteRenderer[] prefabsUsedCardPictures;
     public SpriteRenderer prefabCard;
     public float cardPicturesOpacity = 1f;

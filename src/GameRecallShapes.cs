@@ -19,7 +19,7 @@ public class GameRecallShapes : GameSameScreenMultiplayerScored
 	/// max shapes per column on a path which leads to game's victory
 	public int maxRows = 9;
 
-	public SpriteRenderer[] prefabsShapesPool;
+	public SpriteRenderer[] prefabsShapesPool = new SpriteRenderer[12];
 	private SpriteRenderer[]prefabsShapes;
 	public SpriteRenderer prefabTile;
 	#endregion
