@@ -148,6 +148,7 @@ namespace UnityEngine
 			Transform old = transform;
 			RectTransform rt = new RectTransform();
 			rt.gameObjectRef = this;
+			rt.TakePlaceOf(old);
 			rt.CopyFrom(old);
 			components[0] = rt;
 		}
@@ -264,12 +265,18 @@ namespace UnityEngine
 
 		internal Transform() { }
 
-		internal virtual void CopyFrom(Transform o)
+		/// <summary>Takes the place of o in the hierarchy (a Transform replaced by a RectTransform).</summary>
+		internal void TakePlaceOf(Transform o)
 		{
 			parentRef = o.parentRef;
 			if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
 			children.AddRange(o.children);
 			foreach (Transform c in children) c.parentRef = this;
+		}
+
+		/// <summary>Copies the values only: a clone must leave the original in its parent.</summary>
+		internal virtual void CopyFrom(Transform o)
+		{
 			localPosition = o.localPosition; localRotation = o.localRotation; localScale = o.localScale;
 		}
 
