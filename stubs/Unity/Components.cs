@@ -157,7 +157,10 @@ namespace UnityEngine
 		{
 			get
 			{
-				if (done || request == null || !request.IsCompleted) return done;
+				if (done || request == null) return done;
+				// While a request is in flight a frame takes its 1/60 s of real time, as in Unity.
+				if (!request.IsCompleted) ((IAsyncResult)request).AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(EngineLoop.FrameSeconds));
+				if (!request.IsCompleted) return false;
 				if (request.IsFaulted || request.IsCanceled) failure = request.Exception?.GetBaseException().Message ?? "Request canceled";
 				else if (!request.Result.IsSuccessStatusCode) failure = (int)request.Result.StatusCode + " " + request.Result.ReasonPhrase;
 				else body = request.Result.Content.ReadAsStringAsync().Result;
