@@ -12,7 +12,7 @@ public class GameBingo : GameSameScreenMultiplayerScored {
 	public SpriteRenderer turnProgressBar;
 	float turnProgressBarXScaleAtTurnStart;
 	float timestampTurnStarted;
-	public SpriteRenderer[] prefabsShapesPool;
+	public SpriteRenderer[] prefabsShapesPool = new SpriteRenderer[12];
 	SpriteRenderer[] prefabsShapes;
 	SpriteRenderer[][] shapesOfPlayers;
 	int[][] shapeIndicesOfPlayers;

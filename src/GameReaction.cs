@@ -10,13 +10,13 @@ public class GameReaction : GameSameScreenMultiplayerScored {
     
     public SpriteRenderer centralArea;
     /// <summary>At least 3 because at least two different shapes are needed in each turn.</summary>
-    public SpriteRenderer[] prefabsShapesPool;
+    public SpriteRenderer[] prefabsShapesPool = new SpriteRenderer[6];
     /// <summary>
     /// How many random shapes from shapes pool should be picked for single/multiplayer games,
     /// needed to cut higher difficulty shapes to lower difficulty games.
     /// Must contain elements for 1~6 players! Element at [0] must be 0!
     /// </summary>
-    public int[] numShapesPerPlayer;
+    public int[] numShapesPerPlayer = new int[] { 0, 6, 5, 4, 4, 3, 3 };
 
     private SpriteRenderer[] prefabsShapes;
     private SpriteRenderer shapeToMatch;

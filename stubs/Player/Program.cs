@@ -1,6 +1,6 @@
 // Stand-in for the Unity player: loads a scene of the scene list (StartScreen unless one is
 // named) and then reads commands, one a line, from standard input, printing the engine's log.
-//   wait SECONDS | tap X Y | down X Y | up | key NAME | click METHOD [ARG] | show | quit
+//   wait SECONDS | tap X Y | down X Y | up | key NAME | click METHOD [ARG...] | show | quit
 using System;
 using System.Globalization;
 using UnityEngine;

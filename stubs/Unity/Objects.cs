@@ -149,6 +149,10 @@ namespace UnityEngine
 			RectTransform rt = new RectTransform();
 			rt.gameObjectRef = this;
 			rt.CopyFrom(old);
+			rt.parentRef = old.parentRef;
+			if (rt.parentRef != null) rt.parentRef.children[rt.parentRef.children.IndexOf(old)] = rt;
+			rt.children.AddRange(old.children);
+			foreach (Transform c in rt.children) c.parentRef = rt;
 			components[0] = rt;
 		}
 
@@ -264,12 +268,9 @@ namespace UnityEngine
 
 		internal Transform() { }
 
+		/// <summary>The local values only: an Instantiate copy must leave the original's parent and children as they are.</summary>
 		internal virtual void CopyFrom(Transform o)
 		{
-			parentRef = o.parentRef;
-			if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
-			children.AddRange(o.children);
-			foreach (Transform c in children) c.parentRef = this;
 			localPosition = o.localPosition; localRotation = o.localRotation; localScale = o.localScale;
 		}
 

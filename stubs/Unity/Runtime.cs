@@ -209,15 +209,22 @@ namespace UnityEngine
 
 		public static void SetAcceleration(Vector3 a) => Input.acceleration = a;
 
-		/// <summary>Calls a public method of the scene's active scripts, as a UI button's OnClick does.</summary>
+		/// <summary>
+		/// Calls a public method of the scene's active scripts, as a UI button's OnClick does. For a
+		/// method of several parameters, the words of arg are its arguments, one each.
+		/// </summary>
 		public static bool Click(string method, string arg = null)
 		{
+			string[] words = arg == null ? new string[0] : arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 			foreach (MonoBehaviour mb in Engine.FindObjects(typeof(MonoBehaviour), false).Cast<MonoBehaviour>().ToList())
 			{
-				MethodInfo m = mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public)
-					.FirstOrDefault(x => x.Name == method && x.GetParameters().Length == (arg == null ? 0 : 1));
+				MethodInfo[] named = mb.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public).Where(x => x.Name == method).ToArray();
+				MethodInfo m = named.FirstOrDefault(x => x.GetParameters().Length == (arg == null ? 0 : 1))
+					?? named.FirstOrDefault(x => words.Length > 1 && x.GetParameters().Length == words.Length);
 				if (m == null) continue;
-				object[] args = arg == null ? null : new[] { Convert.ChangeType(arg, m.GetParameters()[0].ParameterType, System.Globalization.CultureInfo.InvariantCulture) };
+				ParameterInfo[] ps = m.GetParameters();
+				string[] values = ps.Length == 1 ? new[] { arg } : words;
+				object[] args = arg == null ? null : ps.Select((p, i) => Convert.ChangeType(values[i], p.ParameterType, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
 				try { m.Invoke(mb, args); }
 				catch (Exception e) { Engine.LogException(e); }
 				return true;
