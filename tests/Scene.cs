@@ -12,6 +12,10 @@ static class Scene
 {
 	public static void Load(string name, Action<string> beforeLoad = null)
 	{
+		// No test reaches outside this machine: without a test's own server, the config download
+		// goes to a closed loopback port and fails, as it does offline.
+		if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("UNITY_URL_BASE")))
+			Environment.SetEnvironmentVariable("UNITY_URL_BASE", "http://127.0.0.1:9");
 		EngineLoop.Reset();
 		PlayerPrefs.DeleteAll();
 		FreshLaunch();
