@@ -459,10 +459,10 @@ public class GameParticleCannon: GameSameScreenMultiplayerScored {
 
     private int GetOwnerOfAreaOn5PlayersFieldAt(Vector3 worldPos) {
         if (worldPos.x > 0) {
-            if (worldPos.y < -fieldWidth * 0.1667f) {
+            if (worldPos.y < -fieldHeight * 0.1667f) {
                 return 0;
             }
-            if (worldPos.y < fieldWidth * 0.1667f) {
+            if (worldPos.y < fieldHeight * 0.1667f) {
                 return 2;
             }
             return 4;
@@ -484,10 +484,10 @@ public class GameParticleCannon: GameSameScreenMultiplayerScored {
     /// SetUpFieldFor6Players.
     /// </summary>
     private int GetOwnerOfAreaOn6PlayersFieldAt(Vector3 worldPos) {
-        if (worldPos.y < -fieldWidth * 0.1667f) {
+        if (worldPos.y < -fieldHeight * 0.1667f) {
             return worldPos.x > 0 ? 0 : 1;
         }
-        if (worldPos.y < fieldWidth * 0.1667f) {
+        if (worldPos.y < fieldHeight * 0.1667f) {
             return worldPos.x > 0 ? 2 : 3;
         }
         return worldPos.x > 0 ? 4 : 5;

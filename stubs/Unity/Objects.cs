@@ -266,10 +266,15 @@ namespace UnityEngine
 
 		internal virtual void CopyFrom(Transform o)
 		{
-			parentRef = o.parentRef;
-			if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
-			children.AddRange(o.children);
-			foreach (Transform c in children) c.parentRef = this;
+			// Takes over the parent and children only when it replaces its own object's transform;
+			// a clone's copy leaves the original's hierarchy as it is.
+			if (o.gameObjectRef == gameObjectRef)
+			{
+				parentRef = o.parentRef;
+				if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
+				children.AddRange(o.children);
+				foreach (Transform c in children) c.parentRef = this;
+			}
 			localPosition = o.localPosition; localRotation = o.localRotation; localScale = o.localScale;
 		}
 

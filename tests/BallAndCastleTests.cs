@@ -1,0 +1,145 @@
+using System.Collections;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+/// <summary>Rounds of Football, ParticleCannon, Castles and CastlesTeamed, played through their scenes.</summary>
+public class BallAndCastleTests
+{
+	/// <summary>A tap at a world point (camera at the origin, 150 px a unit).</summary>
+	static void TapWorld(Vector3 p) => EngineLoop.Tap(160 + p.x * 150, 240 + p.y * 150);
+
+	static void WaitForRoundEnd(float maxSeconds)
+	{
+		for (float t = 0; t < maxSeconds && Scene.Text("RoundEndMessage") == ""; t += 1) EngineLoop.Wait(1);
+	}
+
+	/// <summary>The castle owned by a player and one of its roads that leads to a neutral castle.</summary>
+	static (object castle, Collider2D road) CastleAndRoadToNeutral(Object game, int player)
+	{
+		object castle = Scene.Field<object[]>(game, "castles").First(c => Scene.Field<int>(c, "owner") == player);
+		IList neighbours = Scene.Field<IList>(castle, "connectedCastles");
+		int i = Enumerable.Range(0, neighbours.Count).First(n => Scene.Field<int>(neighbours[n], "owner") == -1);
+		return (castle, Scene.Field<IList>(castle, "connectedRoads")[i] as Collider2D);
+	}
+
+	[Fact]
+	public void FootballKickIntoTheOtherGateScoresAndTheTimerEndsTheRound()
+	{
+		Scene.Load("GameFootball");
+		EngineLoop.Wait(1);
+		Random.InitState(141); // the ball starts straight up, at player 2's gate
+		EngineLoop.Click("StartNewRound");
+		TapWorld(new Vector3(0, -0.05f)); // player 1's half: the reflector goes onto the ball
+		EngineLoop.Wait(2);
+		Assert.Equal("1", Scene.Text("PlayerScore"));
+		Assert.Equal("0", Scene.Text("PlayerScore(Clone)"));
+
+		EngineLoop.Wait(60);
+		Assert.Contains(">1</color> wins!", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
+	public void FootballSoloPlayerScoresIntoTheComputersGateAndLosesAtTheirOwn()
+	{
+		Scene.Load("GameFootball", _ => PlayerPrefs.SetInt("num_players", 1));
+		EngineLoop.Wait(1);
+		Random.InitState(141);
+		EngineLoop.Click("StartNewRound");
+		TapWorld(new Vector3(0, 0.9f)); // the computer's half, on the ball's way: no reflector there in solo play
+		TapWorld(new Vector3(0, -0.05f));
+		EngineLoop.Wait(2);
+		Assert.Equal("1", Scene.Text("PlayerScore"));
+
+		var game = Scene.Script<GameFootball>();
+		Scene.Field<Collider2D>(game, "ball").transform.position = Scene.Field<Collider2D[]>(game, "gates")[0].transform.position;
+		EngineLoop.Frame();
+		Assert.Equal("New highscore: 1!", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
+	public void ParticleCannonSoloGivesThreeForTheOwnColourAndEndsAtTheGate()
+	{
+		Scene.Load("GameParticleCannon", _ => PlayerPrefs.SetInt("num_players", 1));
+		EngineLoop.Wait(1);
+		Random.InitState(2411); // the first particle, of player 1's colour, heads for the gate's middle
+		EngineLoop.Click("StartNewRound");
+		TapWorld(new Vector3(0.5f, 0));
+		EngineLoop.Wait(3);
+
+		Assert.Equal("3", Scene.Text("PlayerScore"));
+		Assert.Equal("New highscore: 3!", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
+	public void ParticleCannonMiddleRightBandScoresOneForAnotherColourWithFiveAndSixPlayers()
+	{
+		foreach (int players in new[] { 5, 6 })
+		{
+			Scene.Load("GameParticleCannon", _ => PlayerPrefs.SetInt("num_players", players));
+			EngineLoop.Wait(1);
+			Random.InitState(234); // the first particle, of player 6's colour, crosses the right side at y 0.37
+			EngineLoop.Click("StartNewRound");
+			TapWorld(new Vector3(0.5f, 0.37f)); // player 3's band is drawn up to 2.5 * 0.1667
+			EngineLoop.Wait(3);
+
+			var scores = Scene.Field<UnityEngine.UI.Text[]>(Scene.Script<GameParticleCannon>(), "scoreDisplays");
+			Assert.Equal(new[] { "0", "0", "1", "0", "0" }, scores.Take(5).Select(t => t.text));
+			Assert.Empty(Scene.Exceptions);
+		}
+	}
+
+	[Fact]
+	public void CastlesArmiesWearDownThenCaptureANeutralCastle()
+	{
+		Scene.Load("GameCastles", _ => Random.InitState(1));
+		EngineLoop.Wait(1);
+		EngineLoop.Click("StartNewRound");
+		var (home, road) = CastleAndRoadToNeutral(Scene.Script<GameCastles>(), 0);
+		EngineLoop.Wait(10); // the castle grows to its maximum
+		TapWorld(road.transform.position);
+		TapWorld(road.transform.position);
+		Assert.Equal(0.25f, Scene.Field<float>(home, "population"), 2);
+		EngineLoop.Wait(3);
+
+		Assert.Equal("2", Scene.Text("PlayerScore"));
+		EngineLoop.Wait(50);
+		Assert.Contains(">1</color> wins!", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
+	public void CastlesSoloPlayerLosesTheirCastleToTheComputers()
+	{
+		Scene.Load("GameCastles", _ => { PlayerPrefs.SetInt("num_players", 1); Random.InitState(1); });
+		EngineLoop.Wait(1);
+		EngineLoop.Click("StartNewRound");
+		WaitForRoundEnd(600);
+
+		Assert.Equal("0", Scene.Text("PlayerScore"));
+		Assert.Equal("Your score: 0", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
+	public void CastlesTeamedRoundEndsWithTheLastTeamsPlayersFromTheStartDialog()
+	{
+		Scene.Load("GameCastlesTeamed", _ => Random.InitState(1));
+		EngineLoop.Wait(1);
+		EngineLoop.Click("CycleTypeOfPlayer", "2"); // computer (medium)
+		for (int i = 0; i < 3; i++) EngineLoop.Click("CycleTypeOfPlayer", "3"); // off
+		for (int i = 0; i < 2; i++) EngineLoop.Click("CycleTypeOfPlayer", "4"); // computer (easy)
+		EngineLoop.Click("CycleTeamOfPlayer", "4"); // team 2
+		EngineLoop.Click("StartNewRound");
+		var (home, road) = CastleAndRoadToNeutral(Scene.Script<GameCastlesTeamed>(), 0);
+		TapWorld(road.transform.position);
+		Assert.True(Scene.Field<float>(home, "population") < 0.5f);
+		WaitForRoundEnd(600);
+
+		Assert.Matches(@"^Players <color=#\w+>3</color>, <color=#\w+>5</color> win!$", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+}
