@@ -302,8 +302,6 @@ namespace UnityEngine
 				copy.AddComponent(typeof(RectTransform), false);
 			Transform t = copy.transform;
 			t.CopyFrom(o.transform);
-			t.children.Clear();
-			t.parentRef = null;
 			map[o.transform] = t;
 			if (parent != null) { t.parentRef = parent; parent.children.Add(t); }
 			foreach (Component c in o.components)

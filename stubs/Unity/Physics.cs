@@ -100,15 +100,19 @@ namespace UnityEngine
 			List<(Collider2D c, Bounds b, bool listens)> items = all.Select(c => (c, c.bounds, Listens(c.gameObject))).ToList();
 			HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
 			List<(Collider2D, Collider2D)> entered = new List<(Collider2D, Collider2D)>();
+			// Only pairs with a listener matter; each such pair is visited once.
 			for (int i = 0; i < items.Count; i++)
-				for (int j = i + 1; j < items.Count; j++)
+			{
+				if (!items[i].listens) continue;
+				for (int j = 0; j < items.Count; j++)
 				{
-					if (!items[i].listens && !items[j].listens) continue;
+					if (j == i || (items[j].listens && j < i)) continue;
 					if (items[i].c.gameObject == items[j].c.gameObject || !Overlap(items[i].b, items[j].b)) continue;
-					var pair = (items[i].c, items[j].c);
+					var pair = i < j ? (items[i].c, items[j].c) : (items[j].c, items[i].c);
 					now.Add(pair);
 					if (!touching.Contains(pair)) entered.Add(pair);
 				}
+			}
 			touching = now;
 			foreach ((Collider2D a, Collider2D b) in entered)
 			{
