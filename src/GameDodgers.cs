@@ -297,6 +297,7 @@ public class GameDodgers : GameSameScreenMultiplayerScored {
         humans[1].transform.position = new Vector3(-fieldWidth * 0.25f, -fieldHeight * 0.25f, 0);
         humans[2].transform.position = new Vector3( fieldWidth * 0.25f,  fieldHeight * 0.25f, 0);
         humans[3].transform.position = new Vector3( fieldWidth * 0.25f, -fieldHeight * 0.25f, 0);
+        humans[4].transform.position = new Vector3(                 0,                    0, 0);
     }
 
     private void PlaceHumansAtDefaultPosFor6Players() {

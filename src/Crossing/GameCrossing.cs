@@ -9,7 +9,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 
 	public Collider2D prefabPedestrian;
 	public float distanceBtwPedestrians = 0.3f;
-	public Sprite[] pedestrianSpritesPool;
+	public Sprite[] pedestrianSpritesPool = new Sprite[MAX_PLAYERS];
 
 	public SpriteRenderer prefabMoveButton;
 

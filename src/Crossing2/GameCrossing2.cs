@@ -21,7 +21,7 @@ namespace Crossing2 {
 [RequireComponent(typeof (Rigidbody2D))]
 public class GameCrossing2 : GameSameScreenMultiplayerScored {
 	public Collider2D prefabPedestrian;
-	public Sprite[] pedestrianSpritesPool;
+	public Sprite[] pedestrianSpritesPool = new Sprite[MAX_PLAYERS];
 	public SpriteRenderer prefabMoveButton;
 
 	private Collider2D[] pedestrians;

@@ -264,12 +264,16 @@ namespace UnityEngine
 
 		internal Transform() { }
 
+		/// <summary>Takes over the place in the hierarchy only when it replaces o on o's own object.</summary>
 		internal virtual void CopyFrom(Transform o)
 		{
-			parentRef = o.parentRef;
-			if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
-			children.AddRange(o.children);
-			foreach (Transform c in children) c.parentRef = this;
+			if (gameObjectRef == o.gameObjectRef)
+			{
+				parentRef = o.parentRef;
+				if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
+				children.AddRange(o.children);
+				foreach (Transform c in children) c.parentRef = this;
+			}
 			localPosition = o.localPosition; localRotation = o.localRotation; localScale = o.localScale;
 		}
 
