@@ -258,6 +258,8 @@ public class GameFloaters : GameSameScreenMultiplayerScored
             line.start = new Vector2(-2 + i * maxLineLength, 0);
             line.end = new Vector2(-2 + (i + 1) * maxLineLength, 0);
             UpdateLineSprite(line);
+            // Laid out where it is, the bar has not passed any glider yet.
+            line.xPosInPrevUpdate = line.collider.transform.position.x;
         }
 
         for(int i = numHorizLinesAtStart; i < MAX_LINES; i++)

@@ -11,7 +11,7 @@ public class GameRunners : GameSameScreenMultiplayerScored
 
 	// Prefabs:
 	// -----------------------------------
-	public Collider2D[] prefabRunnersPool;
+	public Collider2D[] prefabRunnersPool = new Collider2D[6];
 	public SpriteRenderer prefabJumpButton;
 	public Collider2D ground;
 

@@ -266,10 +266,15 @@ namespace UnityEngine
 
 		internal virtual void CopyFrom(Transform o)
 		{
-			parentRef = o.parentRef;
-			if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
-			children.AddRange(o.children);
-			foreach (Transform c in children) c.parentRef = this;
+			// Only a transform replacing the one of its own object takes its place in the
+			// hierarchy; a clone's copy leaves the original where it is.
+			if (o.gameObjectRef == gameObjectRef)
+			{
+				parentRef = o.parentRef;
+				if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
+				children.AddRange(o.children);
+				foreach (Transform c in children) c.parentRef = this;
+			}
 			localPosition = o.localPosition; localRotation = o.localRotation; localScale = o.localScale;
 		}
 
