@@ -22,4 +22,18 @@ public class PlayerTests
 		Assert.Contains(">1</color> wins!", Scene.Text("RoundEndMessage"));
 		Assert.Empty(Scene.Exceptions);
 	}
+
+	[Fact]
+	public void TheMouseButtonIsOneTouchWhenNoFingerTouches()
+	{
+		Scene.Load("GameFastTappers");
+		EngineLoop.Wait(0.5f);
+		EngineLoop.Click("StartNewRound");
+		EngineLoop.MouseDown(270, 240);
+		EngineLoop.Wait(0.2f);
+		EngineLoop.MouseUp();
+
+		Assert.Equal("0", Scene.Text("PlayerScore"));
+		Assert.Equal("1", Scene.Text("PlayerScore(Clone)"));
+	}
 }

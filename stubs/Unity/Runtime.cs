@@ -41,9 +41,10 @@ namespace UnityEngine
 		public static Vector3 mousePosition { get; internal set; }
 		public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
 		public static bool GetKey(KeyCode key) => keysDown.Contains(key);
-		public static bool GetMouseButtonDown(int button) => false;
-		public static bool GetMouseButton(int button) => false;
-		public static bool GetMouseButtonUp(int button) => false;
+		internal static bool mouseHeld, mouseWentDown, mouseWentUp;
+		public static bool GetMouseButtonDown(int button) => button == 0 && mouseWentDown;
+		public static bool GetMouseButton(int button) => button == 0 && mouseHeld;
+		public static bool GetMouseButtonUp(int button) => button == 0 && mouseWentUp;
 		public static int touchCount => touchList.Count;
 		public static Touch[] touches => touchList.ToArray();
 		public static Touch GetTouch(int index) => touchList[index];
@@ -52,6 +53,7 @@ namespace UnityEngine
 		internal static void EndFrame()
 		{
 			keysDown.Clear();
+			mouseWentDown = mouseWentUp = false;
 			touchList.RemoveAll(t => t.phase == TouchPhase.Ended || t.phase == TouchPhase.Canceled);
 			for (int i = 0; i < touchList.Count; i++)
 			{
@@ -158,6 +160,7 @@ namespace UnityEngine
 			Engine.ProcessDestroyQueue();
 			Input.keysDown.Clear();
 			Input.touchList.Clear();
+			Input.mouseHeld = false;
 			Time.time = 0;
 			Time.levelLoadedAt = 0;
 			QuitRequested = false;
@@ -198,6 +201,21 @@ namespace UnityEngine
 				t.phase = TouchPhase.Ended;
 				Input.touchList[i] = t;
 			}
+			Frame();
+		}
+
+		/// <summary>The left mouse button goes down at the pixel this frame; MouseUp releases it.</summary>
+		public static void MouseDown(float x, float y)
+		{
+			Input.mousePosition = new Vector3(x, y, 0);
+			Input.mouseHeld = Input.mouseWentDown = true;
+			Frame();
+		}
+
+		public static void MouseUp()
+		{
+			Input.mouseHeld = false;
+			Input.mouseWentUp = true;
 			Frame();
 		}
 
