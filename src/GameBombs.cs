@@ -6,7 +6,7 @@ using System.Collections.Generic;
 /// bombs.
 /// </summary>
 public class GameBombs : GameSameScreenMultiplayerScored {
-	public SpriteRenderer[] prefabsNumbers;
+	public SpriteRenderer[] prefabsNumbers = new SpriteRenderer[9];
 	public SpriteRenderer prefabBomb;
 	public SpriteRenderer prefabTile;
 	

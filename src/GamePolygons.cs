@@ -20,8 +20,8 @@ public class GamePolygons : GameSameScreenMultiplayerScored {
     public SpriteRenderer btnDown;
 
     public SpriteRenderer prefabPolygon;
-    public Sprite[] sprPolygonWithVertices;
-    public int[] scoreForCreatingPolygon;
+    public Sprite[] sprPolygonWithVertices = new Sprite[6];
+    public int[] scoreForCreatingPolygon = new int[] { 1, 2, 3, 4, 5, 6 };
 
     public SpriteRenderer prefabTile;
     private SpriteRenderer[][] tiles;

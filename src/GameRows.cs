@@ -21,7 +21,7 @@ public class GameRows : GameSameScreenMultiplayerScored
 	/// number of columns in the field
 	public int columns = 6;
 
-	public SpriteRenderer[] prefabsPiecesPool;
+	public SpriteRenderer[] prefabsPiecesPool = new SpriteRenderer[6];
 	private SpriteRenderer[]prefabsPlayersPieces;
 	public SpriteRenderer prefabTile;
 	#endregion
