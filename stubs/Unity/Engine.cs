@@ -301,9 +301,8 @@ namespace UnityEngine
 			if (o.transform is RectTransform)
 				copy.AddComponent(typeof(RectTransform), false);
 			Transform t = copy.transform;
-			t.CopyFrom(o.transform);
-			t.children.Clear();
-			t.parentRef = null;
+			// Values only: the original keeps its parent and children.
+			t.CopyValues(o.transform);
 			map[o.transform] = t;
 			if (parent != null) { t.parentRef = parent; parent.children.Add(t); }
 			foreach (Component c in o.components)

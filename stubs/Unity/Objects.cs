@@ -264,12 +264,18 @@ namespace UnityEngine
 
 		internal Transform() { }
 
-		internal virtual void CopyFrom(Transform o)
+		/// <summary>Takes the place of o in the hierarchy, with its values.</summary>
+		internal void CopyFrom(Transform o)
 		{
 			parentRef = o.parentRef;
 			if (parentRef != null) parentRef.children[parentRef.children.IndexOf(o)] = this;
 			children.AddRange(o.children);
 			foreach (Transform c in children) c.parentRef = this;
+			CopyValues(o);
+		}
+
+		internal virtual void CopyValues(Transform o)
+		{
 			localPosition = o.localPosition; localRotation = o.localRotation; localScale = o.localScale;
 		}
 
@@ -378,9 +384,9 @@ namespace UnityEngine
 		public Vector2 anchoredPosition { get { return localPosition; } set { localPosition = new Vector3(value.x, value.y, localPosition.z); } }
 		public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
 
-		internal override void CopyFrom(Transform o)
+		internal override void CopyValues(Transform o)
 		{
-			base.CopyFrom(o);
+			base.CopyValues(o);
 			if (o is RectTransform r) { sizeDelta = r.sizeDelta; anchorMin = r.anchorMin; anchorMax = r.anchorMax; pivot = r.pivot; offsetMin = r.offsetMin; offsetMax = r.offsetMax; }
 		}
 	}

@@ -97,14 +97,16 @@ namespace UnityEngine
 			}
 
 			List<Collider2D> all = Engine.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled).ToList();
-			List<(Collider2D c, Bounds b, bool listens)> items = all.Select(c => (c, c.bounds, Listens(c.gameObject))).ToList();
+			List<(Collider2D c, bool listens)> items = all.Select(c => (c, Listens(c.gameObject))).ToList();
+			// Bounds are read only when some collider listens: a scene of plain sprites costs no more.
+			Bounds[] bounds = items.Any(x => x.listens) ? items.Select(x => x.c.bounds).ToArray() : null;
 			HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
 			List<(Collider2D, Collider2D)> entered = new List<(Collider2D, Collider2D)>();
 			for (int i = 0; i < items.Count; i++)
 				for (int j = i + 1; j < items.Count; j++)
 				{
 					if (!items[i].listens && !items[j].listens) continue;
-					if (items[i].c.gameObject == items[j].c.gameObject || !Overlap(items[i].b, items[j].b)) continue;
+					if (items[i].c.gameObject == items[j].c.gameObject || !Overlap(bounds[i], bounds[j])) continue;
 					var pair = (items[i].c, items[j].c);
 					now.Add(pair);
 					if (!touching.Contains(pair)) entered.Add(pair);
