@@ -97,7 +97,9 @@ namespace UnityEngine
 			}
 
 			List<Collider2D> all = Engine.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled).ToList();
-			List<(Collider2D c, Bounds b, bool listens)> items = all.Select(c => (c, c.bounds, Listens(c.gameObject))).ToList();
+			List<(Collider2D c, bool listens)> items = all.Select(c => (c, Listens(c.gameObject))).ToList();
+			// Bounds are read only when some collider listens: a scene of plain sprites costs no more.
+			Bounds[] bounds = items.Any(x => x.listens) ? items.Select(x => x.c.bounds).ToArray() : null;
 			HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
 			List<(Collider2D, Collider2D)> entered = new List<(Collider2D, Collider2D)>();
 			// Only pairs with a listener matter; each such pair is visited once.
@@ -107,7 +109,7 @@ namespace UnityEngine
 				for (int j = 0; j < items.Count; j++)
 				{
 					if (j == i || (items[j].listens && j < i)) continue;
-					if (items[i].c.gameObject == items[j].c.gameObject || !Overlap(items[i].b, items[j].b)) continue;
+					if (items[i].c.gameObject == items[j].c.gameObject || !Overlap(bounds[i], bounds[j])) continue;
 					var pair = i < j ? (items[i].c, items[j].c) : (items[j].c, items[i].c);
 					now.Add(pair);
 					if (!touching.Contains(pair)) entered.Add(pair);
