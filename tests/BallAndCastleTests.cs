@@ -6,9 +6,6 @@ using Xunit;
 /// <summary>Rounds of Football, ParticleCannon, Castles and CastlesTeamed, played through their scenes.</summary>
 public class BallAndCastleTests
 {
-	/// <summary>A tap at a world point (camera at the origin, 150 px a unit).</summary>
-	static void TapWorld(Vector3 p) => EngineLoop.Tap(160 + p.x * 150, 240 + p.y * 150);
-
 	static void WaitForRoundEnd(float maxSeconds)
 	{
 		for (float t = 0; t < maxSeconds && Scene.Text("RoundEndMessage") == ""; t += 1) EngineLoop.Wait(1);
@@ -30,7 +27,7 @@ public class BallAndCastleTests
 		EngineLoop.Wait(1);
 		Random.InitState(141); // the ball starts straight up, at player 2's gate
 		EngineLoop.Click("StartNewRound");
-		TapWorld(new Vector3(0, -0.05f)); // player 1's half: the reflector goes onto the ball
+		Scene.Tap(new Vector3(0, -0.05f)); // player 1's half: the reflector goes onto the ball
 		EngineLoop.Wait(2);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 		Assert.Equal("0", Scene.Text("PlayerScore(Clone)"));
@@ -47,8 +44,8 @@ public class BallAndCastleTests
 		EngineLoop.Wait(1);
 		Random.InitState(141);
 		EngineLoop.Click("StartNewRound");
-		TapWorld(new Vector3(0, 0.9f)); // the computer's half, on the ball's way: no reflector there in solo play
-		TapWorld(new Vector3(0, -0.05f));
+		Scene.Tap(new Vector3(0, 0.9f)); // the computer's half, on the ball's way: no reflector there in solo play
+		Scene.Tap(new Vector3(0, -0.05f));
 		EngineLoop.Wait(2);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 
@@ -66,7 +63,7 @@ public class BallAndCastleTests
 		EngineLoop.Wait(1);
 		Random.InitState(2411); // the first particle, of player 1's colour, heads for the gate's middle
 		EngineLoop.Click("StartNewRound");
-		TapWorld(new Vector3(0.5f, 0));
+		Scene.Tap(new Vector3(0.5f, 0));
 		EngineLoop.Wait(3);
 
 		Assert.Equal("3", Scene.Text("PlayerScore"));
@@ -83,7 +80,7 @@ public class BallAndCastleTests
 			EngineLoop.Wait(1);
 			Random.InitState(234); // the first particle, of player 6's colour, crosses the right side at y 0.37
 			EngineLoop.Click("StartNewRound");
-			TapWorld(new Vector3(0.5f, 0.37f)); // player 3's band is drawn up to 2.5 * 0.1667
+			Scene.Tap(new Vector3(0.5f, 0.37f)); // player 3's band is drawn up to 2.5 * 0.1667
 			EngineLoop.Wait(3);
 
 			var scores = Scene.Field<UnityEngine.UI.Text[]>(Scene.Script<GameParticleCannon>(), "scoreDisplays");
@@ -100,8 +97,8 @@ public class BallAndCastleTests
 		EngineLoop.Click("StartNewRound");
 		var (home, road) = CastleAndRoadToNeutral(Scene.Script<GameCastles>(), 0);
 		EngineLoop.Wait(10); // the castle grows to its maximum
-		TapWorld(road.transform.position);
-		TapWorld(road.transform.position);
+		Scene.Tap(road.transform.position);
+		Scene.Tap(road.transform.position);
 		Assert.Equal(0.25f, Scene.Field<float>(home, "population"), 2);
 		EngineLoop.Wait(3);
 
@@ -135,7 +132,7 @@ public class BallAndCastleTests
 		EngineLoop.Click("CycleTeamOfPlayer", "4"); // team 2
 		EngineLoop.Click("StartNewRound");
 		var (home, road) = CastleAndRoadToNeutral(Scene.Script<GameCastlesTeamed>(), 0);
-		TapWorld(road.transform.position);
+		Scene.Tap(road.transform.position);
 		Assert.True(Scene.Field<float>(home, "population") < 0.5f);
 		WaitForRoundEnd(600);
 

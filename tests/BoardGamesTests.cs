@@ -17,12 +17,6 @@ public class BoardGamesTests
 
 	static bool RoundEnded => Scene.Text("RoundEndMessage") != "";
 
-	static void Tap(Vector3 world)
-	{
-		Vector3 pixel = Camera.main.WorldToScreenPoint(world);
-		EngineLoop.Tap(pixel.x, pixel.y);
-	}
-
 	static bool SameHue(Color a, Color b) => Mathf.Approximately(a.r, b.r) && Mathf.Approximately(a.g, b.g) && Mathf.Approximately(a.b, b.b);
 
 	[Fact]
@@ -54,8 +48,8 @@ public class BoardGamesTests
 	public void CatsSentToFishInTheirTerritoryScoreThreeForTheirColourElseOne()
 	{
 		StartRound("GameMaze2", 2);
-		Tap(FishInTerritory(0, 0));
-		Tap(FishInTerritory(1, 0));
+		Scene.Tap(FishInTerritory(0, 0));
+		Scene.Tap(FishInTerritory(1, 0));
 		EngineLoop.Wait(5);
 		Assert.Equal("3", Scene.Text("PlayerScore"));
 		Assert.Equal("1", Scene.Text("PlayerScore(Clone)"));
@@ -82,7 +76,7 @@ public class BoardGamesTests
 		{
 			for (int row = 0; row < 6; row++)
 				for (int column = 0; column < 6; column++)
-					Tap(new Vector3(-0.5f + 0.2f * column, 0.6f - 0.2f * row));
+					Scene.Tap(new Vector3(-0.5f + 0.2f * column, 0.6f - 0.2f * row));
 			EngineLoop.Wait(0.3f);
 		}
 
@@ -108,7 +102,7 @@ public class BoardGamesTests
 
 		for (int tilt = 0; !RoundEnded && Time.timeSinceLevelLoad < 60; tilt++)
 		{
-			Tap(places[tilt % 4]);
+			Scene.Tap(places[tilt % 4]);
 			EngineLoop.Wait(0.1f);
 		}
 
@@ -157,7 +151,7 @@ public class BoardGamesTests
 		Assert.Empty(Scene.Exceptions);
 	}
 
-	static void TapTile(int row, int column) => Tap(new Vector3(-0.5f + 0.2f * column, 0.6f - 0.2f * row));
+	static void TapTile(int row, int column) => Scene.Tap(new Vector3(-0.5f + 0.2f * column, 0.6f - 0.2f * row));
 
 	[Fact]
 	public void LinesOfThreeScoreUntilTheGridIsFull()

@@ -6,12 +6,6 @@ using Xunit;
 /// <summary>Memory and sequence minigames: RecallShapes, Pairs, Dancers, Smasher, Conveyer.</summary>
 public class MemoryGamesTests
 {
-	static void TapAt(Component target)
-	{
-		Vector3 screen = Camera.main.WorldToScreenPoint(target.transform.position);
-		EngineLoop.Tap(screen.x, screen.y);
-	}
-
 	static void StartRound(string scene, int players)
 	{
 		Scene.Load("StartScreen");
@@ -33,7 +27,7 @@ public class MemoryGamesTests
 		var correct = Scene.Field<SpriteRenderer[]>(game, "shapesPrefabsUsedThisTurn")[0];
 		var tile = Tiles(game).First(t => Scene.Field<int>(t, "owner") == 0 && Scene.Field<SpriteRenderer>(t, "shapePrefab") == correct);
 
-		TapAt(Scene.Field<Collider2D>(tile, "collider"));
+		Scene.Tap(Scene.Field<Collider2D>(tile, "collider"));
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 
 		EngineLoop.Wait(60);
@@ -50,7 +44,7 @@ public class MemoryGamesTests
 		var decoy = Scene.Field<SpriteRenderer[]>(game, "shapesPrefabsUsedThisTurn")[1];
 		var tile = Tiles(game).First(t => Scene.Field<SpriteRenderer>(t, "shapePrefab") == decoy);
 
-		TapAt(Scene.Field<Collider2D>(tile, "collider"));
+		Scene.Tap(Scene.Field<Collider2D>(tile, "collider"));
 		Assert.Equal("Your score: 0", Scene.Text("RoundEndMessage"));
 	}
 
@@ -64,13 +58,13 @@ public class MemoryGamesTests
 		int first = 0, pair = System.Array.FindIndex(pictures, 1, p => p == pictures[0]);
 		int other = System.Array.FindIndex(pictures, p => p != pictures[0]), otherMiss = System.Array.FindIndex(pictures, p => p != pictures[0] && p != pictures[other]);
 
-		TapAt(cards[first]);
-		TapAt(cards[pair]);
+		Scene.Tap(cards[first]);
+		Scene.Tap(cards[pair]);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 		Assert.Equal(0, Scene.Field<int>(game, "playerMakingTurn"));
 
-		TapAt(cards[other]);
-		TapAt(cards[otherMiss]);
+		Scene.Tap(cards[other]);
+		Scene.Tap(cards[otherMiss]);
 		EngineLoop.Wait(1.2f);
 		Assert.Equal(1, Scene.Field<int>(game, "playerMakingTurn"));
 		Assert.False(Scene.Field<SpriteRenderer[][]>(game, "picturesOnCards").SelectMany(r => r).ToArray()[other].gameObject.activeSelf);
@@ -89,9 +83,9 @@ public class MemoryGamesTests
 		int step = (int)((System.Collections.IList)Scene.Field<object>(game, "correctSequence"))[0];
 		var buttons = Scene.Field<SpriteRenderer[][]>(game, "directionalButtons");
 
-		TapAt(buttons[1][(step + 1) % 4]);
+		Scene.Tap(buttons[1][(step + 1) % 4]);
 		Assert.False(buttons[1][0].gameObject.activeInHierarchy);
-		TapAt(buttons[0][step]);
+		Scene.Tap(buttons[0][step]);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 
 		EngineLoop.Wait(60);
@@ -112,7 +106,7 @@ public class MemoryGamesTests
 		}
 
 		int owner = insect.owner;
-		TapAt(insect);
+		Scene.Tap(insect);
 		Assert.Equal("1", Scene.Text(owner == 0 ? "PlayerScore" : "PlayerScore(Clone)"));
 		Assert.False(insect.gameObject.activeSelf);
 
@@ -131,8 +125,8 @@ public class MemoryGamesTests
 		var own = tiles.First(t => Scene.Field<int>(t, "owner") == 0);
 		var other = tiles.First(t => Scene.Field<int>(t, "owner") != 0);
 
-		TapAt(Scene.Field<Collider2D>(own, "collider"));
-		TapAt(Scene.Field<Collider2D>(other, "collider"));
+		Scene.Tap(Scene.Field<Collider2D>(own, "collider"));
+		Scene.Tap(Scene.Field<Collider2D>(other, "collider"));
 		Assert.Equal("4", Scene.Text("PlayerScore"));
 
 		EngineLoop.Wait(60);

@@ -44,6 +44,15 @@ static class Scene
 		}
 	}
 
+	/// <summary>A finger taps the screen pixel over a world point, for a frame and the next.</summary>
+	public static void Tap(Vector3 world)
+	{
+		Vector3 pixel = Camera.main.WorldToScreenPoint(world);
+		EngineLoop.Tap(pixel.x, pixel.y);
+	}
+
+	public static void Tap(Component target) => Tap(target.transform.position);
+
 	public static T Script<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
 	public static string Text(string name) =>

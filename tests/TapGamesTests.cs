@@ -7,12 +7,6 @@ using Xunit;
 /// <summary>Rounds of the tap-the-right-thing minigames, played through their scenes.</summary>
 public class TapGamesTests
 {
-	static void TapOn(Component c)
-	{
-		Vector3 p = Camera.main.WorldToScreenPoint(c.transform.position);
-		EngineLoop.Tap(p.x, p.y);
-	}
-
 	static T StartRound<T>(string scene) where T : GameWithRounds
 	{
 		Scene.Load(scene);
@@ -30,12 +24,12 @@ public class TapGamesTests
 		var shapes = Scene.Field<int[][]>(game, "shapeIndicesOfPlayers")[0];
 
 		int wrong = Array.FindIndex(shapes, s => s != Scene.Field<int>(game, "correctShapeIndex"));
-		TapOn(card[wrong]);
+		Scene.Tap(card[wrong]);
 		Assert.Equal("0", Scene.Text("PlayerScore"));
 		while (Scene.Text("RoundEndMessage") == "" && Time.time < 60)
 		{
 			int slot = Array.IndexOf(shapes, Scene.Field<int>(game, "correctShapeIndex"));
-			if (slot >= 0) TapOn(card[slot]);
+			if (slot >= 0) Scene.Tap(card[slot]);
 			else EngineLoop.Frame();
 		}
 
@@ -50,10 +44,10 @@ public class TapGamesTests
 	{
 		var game = StartRound<GameReaction>("GameReaction");
 		var shapes = Scene.Field<SpriteRenderer[][]>(game, "shapesOfPlayers");
-		TapOn(shapes[0][Scene.Field<int>(game, "correctShapeIndex")]);
-		TapOn(shapes[1][(Scene.Field<int>(game, "correctShapeIndex") + 1) % shapes[1].Length]);
-		TapOn(shapes[0][Scene.Field<int>(game, "correctShapeIndex")]);
-		TapOn(shapes[1][Scene.Field<int>(game, "correctShapeIndex")]);
+		Scene.Tap(shapes[0][Scene.Field<int>(game, "correctShapeIndex")]);
+		Scene.Tap(shapes[1][(Scene.Field<int>(game, "correctShapeIndex") + 1) % shapes[1].Length]);
+		Scene.Tap(shapes[0][Scene.Field<int>(game, "correctShapeIndex")]);
+		Scene.Tap(shapes[1][Scene.Field<int>(game, "correctShapeIndex")]);
 		Assert.Equal("2", Scene.Text("PlayerScore"));
 		Assert.Equal("1", Scene.Text("PlayerScore(Clone)"));
 
@@ -72,7 +66,7 @@ public class TapGamesTests
 		{
 			while (Scene.Field<bool>(game, "isDisplayedShapeAnAnimal") != animal || Scene.Field<bool>(game, "wasShapeGrabbedThisTurn"))
 				EngineLoop.Frame();
-			TapOn(buttons[player]);
+			Scene.Tap(buttons[player]);
 		}
 
 		GrabWhenShown(true, 0);
@@ -114,9 +108,9 @@ public class TapGamesTests
 	{
 		var game = StartRound<GameRacing>("GameRacing");
 		var pedals = Scene.Field<SpriteRenderer[]>(game, "gasPedals");
-		for (int i = 0; i < 65; i++) TapOn(pedals[1]);
+		for (int i = 0; i < 65; i++) Scene.Tap(pedals[1]);
 		Assert.Equal("21", Scene.Text("PlayerScore(Clone)"));
-		while (Scene.Text("RoundEndMessage") == "" && Time.time < 60) TapOn(pedals[0]);
+		while (Scene.Text("RoundEndMessage") == "" && Time.time < 60) Scene.Tap(pedals[0]);
 
 		Assert.Equal("100", Scene.Text("PlayerScore"));
 		Assert.Equal("21", Scene.Text("PlayerScore(Clone)"));
@@ -134,7 +128,7 @@ public class TapGamesTests
 		Assert.Equal("98", Scene.Text("PlayerScore"));
 
 		var pedal = Scene.Field<SpriteRenderer[]>(Scene.Script<GameRacing>(), "gasPedals")[0];
-		while (Scene.Text("RoundEndMessage") == "" && Time.time < 100) TapOn(pedal);
+		while (Scene.Text("RoundEndMessage") == "" && Time.time < 100) Scene.Tap(pedal);
 		Assert.Equal("New highscore: 89!", Scene.Text("RoundEndMessage"));
 		Assert.Empty(Scene.Exceptions);
 	}
