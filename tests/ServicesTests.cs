@@ -139,7 +139,7 @@ public class ServicesTests
 		EngineLoop.Click("LoadScene", "StartScreen");
 		EngineLoop.Wait(1);
 		Assert.Same(player, Scene.Script<PersistentMusicPlayer>());
-		Assert.Equal(1, Count("Sound: Music plays on PersistentMusicPlayer (loop)"));
+		Assert.Equal(1, Count("Sound: clip plays on PersistentMusicPlayer"));
 
 		PersistentMusicPlayer.Pause();
 		Assert.False(player.GetComponent<AudioSource>().isPlaying);
@@ -156,7 +156,7 @@ public class ServicesTests
 		Assert.Equal(1, Count("Sound: Other plays on OtherMusic"));
 
 		Scene.Load("StartScreen", _ => MyAudioSettings.IsMusicOn = false);
-		Assert.Equal(0, Count("Sound: Music plays on PersistentMusicPlayer (loop)"));
+		Assert.Equal(0, Count("Sound: clip plays on PersistentMusicPlayer"));
 		Assert.False(Scene.Script<PersistentMusicPlayer>().GetComponent<AudioSource>().isPlaying);
 		Assert.Empty(Scene.Exceptions);
 	}

@@ -399,6 +399,11 @@ namespace UnityEngine
 		internal static void FillSerializedFields(object owner, int depth)
 		{
 			bool ownerIsPrefab = owner is Component oc && oc.gameObject.isPrefab;
+			// The engine's own components: their assets (a sound's clip, an image's sprite).
+			if (owner is Component && IsEngineType(owner.GetType()))
+				foreach (FieldInfo f in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public))
+					if (IsAssetType(f.FieldType) && (Object)f.GetValue(owner) == null)
+						f.SetValue(owner, BlankAsset(f.FieldType, f.Name));
 			foreach (FieldInfo f in SerializedFields(owner.GetType()))
 			{
 				if (f.GetCustomAttributes(true).Any(a => a.GetType().Name == "CanBeNull")) continue;
@@ -436,16 +441,27 @@ namespace UnityEngine
 			}
 		}
 
+		static readonly Dictionary<(Type, string), Object> blankAssets = new Dictionary<(Type, string), Object>();
+
+		/// <summary>One blank asset per type and name: an asset that several scenes name is one object, as in Unity.</summary>
+		internal static Object BlankAsset(Type type, string name)
+		{
+			Type concrete = ConcreteType(type);
+			if (concrete == null) return null;
+			if (!blankAssets.TryGetValue((concrete, name), out Object asset))
+			{
+				asset = (Object)Activator.CreateInstance(concrete, true);
+				asset.name = name;
+				blankAssets[(concrete, name)] = asset;
+			}
+			return asset;
+		}
+
+		static bool IsAssetType(Type t) => typeof(Object).IsAssignableFrom(t) && !typeof(GameObject).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t);
+
 		internal static Object MakePlaceholder(Type type, string name, bool inPrefab, int depth)
 		{
-			if (!typeof(GameObject).IsAssignableFrom(type) && !typeof(Component).IsAssignableFrom(type))
-			{
-				Type concrete = ConcreteType(type);
-				if (concrete == null) return null;
-				Object asset = (Object)Activator.CreateInstance(concrete, true);
-				asset.name = name;
-				return asset;
-			}
+			if (IsAssetType(type)) return BlankAsset(type, name);
 			bool prefab = inPrefab || name.StartsWith("prefab", StringComparison.Ordinal);
 			GameObject g = new GameObject(name, prefab || building == null) { isPlaceholder = true, isPrefab = prefab };
 			if (building != null && !prefab) building.Add(g);

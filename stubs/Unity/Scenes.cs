@@ -1,8 +1,7 @@
 // Stand-in for the Unity engine (UnityEngine.SceneManagement): scenes come from the scene list
 // (Data/Scenes.json, Unity's build settings) and Resources prefabs from Resources/*.json. With no
-// scene file, each object is built as Unity's deserializer would leave it: its components, the
-// field values the scene list gives ("fields": component name to its values), then a blank
-// placeholder for each serialized field left null.
+// scene file, each object is built as Unity's deserializer would leave it: its components, then
+// a blank placeholder for each serialized field left null.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -22,7 +21,6 @@ namespace UnityEngine
 	internal static class SceneBuilder
 	{
 		static Dictionary<string, JsonElement> sceneList;
-		static readonly Dictionary<(Type, string), Object> assets = new Dictionary<(Type, string), Object>();
 
 		internal static Dictionary<string, JsonElement> SceneList
 		{
@@ -69,9 +67,6 @@ namespace UnityEngine
 					Type t = FindType(c.GetString());
 					if (t != null) g.AddComponent(t);
 				}
-				if (o.TryGetProperty("fields", out JsonElement fields))
-					foreach (JsonProperty c in fields.EnumerateObject())
-						Apply(g.components.First(x => x.GetType().Name == c.Name), c.Value);
 				built.Add(g);
 			}
 			foreach (GameObject g in built)
@@ -103,8 +98,7 @@ namespace UnityEngine
 		{
 			foreach (JsonProperty p in fields.EnumerateObject())
 			{
-				FieldInfo f = target.GetType().Assembly == typeof(SceneBuilder).Assembly ? target.GetType().GetField(p.Name)
-					: Engine.SerializedFields(target.GetType()).FirstOrDefault(x => x.Name == p.Name);
+				FieldInfo f = Engine.SerializedFields(target.GetType()).FirstOrDefault(x => x.Name == p.Name);
 				if (f == null) { Engine.Log("No serialized field " + p.Name + " in " + target.GetType().Name, Engine.LogKind.Error); continue; }
 				f.SetValue(target, Convert(p.Value, f.FieldType));
 			}
@@ -135,17 +129,7 @@ namespace UnityEngine
 				for (int i = 0; i < items.Length; i++) a.SetValue(Convert(items[i], t.GetElementType()), i);
 				return a;
 			}
-			if (typeof(Object).IsAssignableFrom(t))
-			{
-				// One asset per name, as an asset that several scenes name is one object in Unity.
-				if (!assets.TryGetValue((t, v.GetString()), out Object asset))
-				{
-					asset = (Object)Activator.CreateInstance(t, true);
-					asset.name = v.GetString();
-					assets[(t, asset.name)] = asset;
-				}
-				return asset;
-			}
+			if (typeof(Object).IsAssignableFrom(t)) return Engine.BlankAsset(t, v.GetString());
 			object o = Activator.CreateInstance(t, true);
 			Apply(o, v);
 			return o;
