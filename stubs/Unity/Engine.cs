@@ -330,7 +330,7 @@ namespace UnityEngine
 			for (Type t = from.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
 				foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
 				{
-					if (f.IsNotSerialized || (!IsEngineType(t) && !IsSerialized(f))) continue;
+					if (f.IsDefined(typeof(NonSerializedAttribute), false) || (!IsEngineType(t) && !IsSerialized(f))) continue;
 					if (f.IsInitOnly) continue;
 					f.SetValue(to, CopyValue(f.GetValue(from), map));
 				}
@@ -354,7 +354,7 @@ namespace UnityEngine
 				foreach (object e in (IList)v) copy.Add(CopyValue(e, map));
 				return copy;
 			}
-			if (t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t))
+			if (t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t))
 			{
 				object copy = Activator.CreateInstance(t, true);
 				foreach (FieldInfo f in SerializedFields(t)) f.SetValue(copy, CopyValue(f.GetValue(v), map));
@@ -366,7 +366,7 @@ namespace UnityEngine
 		// ---- serialized fields and placeholders -----------------------------------------
 
 		internal static bool IsSerialized(FieldInfo f) =>
-			!f.IsStatic && !f.IsLiteral && !f.IsInitOnly && !f.IsNotSerialized
+			!f.IsStatic && !f.IsLiteral && !f.IsInitOnly && !f.IsDefined(typeof(NonSerializedAttribute), false)
 			&& (f.IsPublic || f.IsDefined(typeof(SerializeField), true))
 			&& IsSerializableType(f.FieldType);
 
