@@ -6,7 +6,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>The start screen's settings and buttons, through the StartScreen scene as the program loads it.</summary>
-public class StartScreenTests : IDisposable
+public class StartScreenTests
 {
 	/// <summary>The StartScreen scene with no config to download (every lookup gets its default).</summary>
 	static GUIStartScreen Load(string configText = "")
@@ -14,8 +14,6 @@ public class StartScreenTests : IDisposable
 		Scene.Load("StartScreen", _ => { ConfigLoader.configText = configText; ConfigLoader.hasLoaded = true; });
 		return Scene.Script<GUIStartScreen>();
 	}
-
-	public void Dispose() => Screen.SetResolution(320, 480, false);
 
 	[Fact]
 	public void FirstLaunchAsksForThePlayersAndOnePlayerHidesTheTimer()

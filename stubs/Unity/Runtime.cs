@@ -67,8 +67,8 @@ namespace UnityEngine
 
 	public static class Screen
 	{
-		public static int width { get; private set; } = 320;
-		public static int height { get; private set; } = 480;
+		public static int width { get; internal set; } = 320;
+		public static int height { get; internal set; } = 480;
 		public static bool fullScreen { get; set; }
 		public static float dpi => 160;
 		public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
@@ -161,6 +161,8 @@ namespace UnityEngine
 			Input.keysDown.Clear();
 			Input.touchList.Clear();
 			Input.mouseHeld = false;
+			Screen.width = 320;
+			Screen.height = 480;
 			Time.time = 0;
 			Time.levelLoadedAt = 0;
 			QuitRequested = false;
