@@ -10,6 +10,7 @@ public class RulesTests
 	[Fact]
 	public void HeapPriorityQueueDequeuesLowestFirstAndFollowsUpdatesAndRemovals()
 	{
+		Scene.Load("StartScreen");
 		var queue = new HeapPriorityQueue<string>(8);
 		queue.Enqueue("c", 3);
 		queue.Enqueue("a", 1);
@@ -41,6 +42,7 @@ public class RulesTests
 	[Fact]
 	public void DisjointSetJoinsKeepOneRootPerSet()
 	{
+		Scene.Load("StartScreen");
 		var nodes = Enumerable.Range(0, 5).Select(_ => new DisjointSet.Node()).ToArray();
 		nodes[0].JoinSetsWith(nodes[1]);
 		nodes[2].JoinSetsWith(nodes[3]);
