@@ -92,4 +92,15 @@ public class RulesTests
 		Assert.Equal(0, counts[0]);
 		Assert.InRange(counts[1], 2800, 3200);
 	}
+
+	[Fact]
+	public void ScriptsLogThePublicFieldsTheirAttributesDoNotAllowAndOnlyThose()
+	{
+		Scene.Load("GameBombs");
+		Assert.Contains("Error: Field 'borders' of GameBombs on 'Main Camera' is empty", EngineLoop.LogLines);
+
+		Scene.Load("GameTunnel");
+		Assert.Equal(-1, Scene.Script<GameTunnel>().runnerYPosAtStart);
+		Assert.DoesNotContain(EngineLoop.LogLines, l => l.StartsWith("Error: Field"));
+	}
 }
