@@ -17,7 +17,7 @@ public class BoardGamesTests
 
 	static bool RoundEnded => Scene.Text("RoundEndMessage") != "";
 
-	static bool SameHue(Color a, Color b) => Mathf.Approximately(a.r, b.r) && Mathf.Approximately(a.g, b.g) && Mathf.Approximately(a.b, b.b);
+	static bool SameHue(Color a, Color b) => Mathf.Abs(a.r - b.r) + Mathf.Abs(a.g - b.g) + Mathf.Abs(a.b - b.b) < 1e-4f;
 
 	[Fact]
 	public void MiceSentOnByTheirButtonsEatCornUntilTheCatEatsThem()

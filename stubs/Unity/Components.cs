@@ -11,13 +11,9 @@ namespace UnityEngine
 	public class Camera : Behaviour
 	{
 		public float orthographicSize = 1.6f;
-		public bool orthographic = true;
 		public Color backgroundColor;
 
 		public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
-		public float aspect => Screen.width / (float)Screen.height;
-		public int pixelWidth => Screen.width;
-		public int pixelHeight => Screen.height;
 
 		public Vector3 ScreenToWorldPoint(Vector3 p)
 		{
@@ -46,9 +42,7 @@ namespace UnityEngine
 	{
 		public bool enabled = true;
 		public int sortingOrder;
-		public string sortingLayerName = "Default";
 		public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
-		public bool isVisible => enabled && gameObject.activeInHierarchy;
 
 		/// <summary>The axis-aligned box around a local box turned and scaled as the object is.</summary>
 		internal static Bounds WorldBox(Transform t, Vector2 center, Vector2 size)
@@ -86,8 +80,6 @@ namespace UnityEngine
 	{
 		public AudioClip clip;
 		public bool loop;
-		public float volume = 1;
-		public bool playOnAwake = true;
 		[NonSerialized] bool playing;
 
 		public bool isPlaying => playing;

@@ -88,12 +88,6 @@ namespace UnityEngine
 			}
 		}
 
-		internal static void SendMessage(GameObject g, string name, object arg)
-		{
-			foreach (Component c in g.components.ToList())
-				if (c is MonoBehaviour && !c.isDestroyed) Call(c, name, arg);
-		}
-
 		// ---- life cycle -----------------------------------------------------------------
 
 		internal static void Awaken(Component c)
@@ -296,7 +290,7 @@ namespace UnityEngine
 
 		static GameObject CloneHierarchy(GameObject o, Transform parent, Dictionary<Object, Object> map)
 		{
-			GameObject copy = new GameObject(o.name, o.activeSelfFlag) { isPlaceholder = o.isPlaceholder, tag = o.tag };
+			GameObject copy = new GameObject(o.name, o.activeSelfFlag) { isPlaceholder = o.isPlaceholder };
 			map[o] = copy;
 			if (o.transform is RectTransform)
 				copy.AddComponent(typeof(RectTransform), false);

@@ -17,7 +17,6 @@ namespace UnityEngine
 		string objName = "";
 
 		public virtual string name { get { return objName; } set { objName = value; } }
-		public int GetInstanceID() => instanceId;
 
 		static bool IsNull(Object o) => ReferenceEquals(o, null) || o.isDestroyed;
 		public static bool operator ==(Object a, Object b) { bool an = IsNull(a), bn = IsNull(b); return an || bn ? an && bn : ReferenceEquals(a, b); }
@@ -56,7 +55,6 @@ namespace UnityEngine
 
 		public static void Destroy(Object obj) => Engine.Destroy(obj);
 		public static void Destroy(Object obj, float t) => Engine.Destroy(obj);
-		public static void DestroyImmediate(Object obj) => Engine.Destroy(obj);
 		public static void DontDestroyOnLoad(Object target)
 		{
 			Transform t = TransformOf(target);
@@ -97,8 +95,6 @@ namespace UnityEngine
 
 		public Transform transform => (Transform)components[0];
 		public GameObject gameObject => this;
-		public string tag { get; set; } = "Untagged";
-		public bool CompareTag(string t) => tag == t;
 		public bool activeSelf => activeSelfFlag;
 		public bool activeInHierarchy
 		{
@@ -209,7 +205,6 @@ namespace UnityEngine
 			return g;
 		}
 
-		public void SendMessage(string methodName) => Engine.SendMessage(this, methodName, null);
 	}
 
 	public class Component : Object
@@ -220,8 +215,6 @@ namespace UnityEngine
 		public GameObject gameObject => gameObjectRef;
 		public Transform transform => gameObjectRef.transform;
 		public override string name { get { return gameObjectRef.name; } set { gameObjectRef.name = value; } }
-		public string tag { get { return gameObjectRef.tag; } set { gameObjectRef.tag = value; } }
-		public bool CompareTag(string t) => gameObjectRef.CompareTag(t);
 
 		public T GetComponent<T>() => gameObjectRef.GetComponent<T>();
 		public Component GetComponent(Type type) => gameObjectRef.GetComponent(type);
@@ -231,7 +224,6 @@ namespace UnityEngine
 		public T[] GetComponentsInChildren<T>() => gameObjectRef.GetComponentsInChildren<T>();
 		public T[] GetComponentsInChildren<T>(bool includeInactive) => gameObjectRef.GetComponentsInChildren<T>(includeInactive);
 		public T GetComponentInParent<T>() => gameObjectRef.GetComponentInParent<T>();
-		public void SendMessage(string methodName) => gameObjectRef.SendMessage(methodName);
 	}
 
 	public class Behaviour : Component
@@ -250,9 +242,6 @@ namespace UnityEngine
 		internal bool awoken, started;
 
 		public Coroutine StartCoroutine(IEnumerator routine) => Engine.StartCoroutine(this, routine);
-		public void StopCoroutine(Coroutine routine) { if (routine != null) routine.stopped = true; }
-		public void StopAllCoroutines() => Engine.StopCoroutines(this);
-		public static void print(object message) => Debug.Log(message);
 	}
 
 	public class Transform : Component, IEnumerable
@@ -290,12 +279,7 @@ namespace UnityEngine
 			get { return parentRef == null ? localRotation : parentRef.rotation * localRotation; }
 			set { localRotation = parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value; }
 		}
-		public Vector3 eulerAngles { get { return rotation.eulerAngles; } set { rotation = Quaternion.Euler(value); } }
-		public Vector3 localEulerAngles { get { return localRotation.eulerAngles; } set { localRotation = Quaternion.Euler(value); } }
 		public Vector3 lossyScale => parentRef == null ? localScale : Vector3.Scale(parentRef.lossyScale, localScale);
-		public Vector3 right => rotation * Vector3.right;
-		public Vector3 up => rotation * Vector3.up;
-		public Vector3 forward => rotation * Vector3.forward;
 
 		public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 		public Vector3 InverseTransformPoint(Vector3 p)
@@ -303,7 +287,6 @@ namespace UnityEngine
 			Vector3 s = lossyScale, v = Quaternion.Inverse(rotation) * (p - position);
 			return new Vector3(s.x != 0 ? v.x / s.x : 0, s.y != 0 ? v.y / s.y : 0, s.z != 0 ? v.z / s.z : 0);
 		}
-		public Vector3 TransformDirection(Vector3 d) => rotation * d;
 
 		public Transform parent
 		{
@@ -328,7 +311,6 @@ namespace UnityEngine
 			if (!wasActive && gameObject.activeInHierarchy) Engine.OnBecameActive(gameObject);
 		}
 
-		public int childCount => children.Count;
 		public Transform GetChild(int index)
 		{
 			// A placeholder has the children that the scripts ask for.
@@ -340,10 +322,7 @@ namespace UnityEngine
 			}
 			return children[index];
 		}
-		public Transform Find(string n) => children.FirstOrDefault(c => c.name == n);
 		public void SetAsFirstSibling() { if (parentRef != null) { parentRef.children.Remove(this); parentRef.children.Insert(0, this); } }
-		public void SetAsLastSibling() { if (parentRef != null) { parentRef.children.Remove(this); parentRef.children.Add(this); } }
-		public int GetSiblingIndex() => parentRef == null ? 0 : parentRef.children.IndexOf(this);
 		public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 
 		internal IEnumerable<GameObject> SelfAndDescendants()
@@ -359,9 +338,6 @@ namespace UnityEngine
 		public void Translate(float x, float y, float z) => Translate(new Vector3(x, y, z), Space.Self);
 		public void Translate(float x, float y, float z, Space relativeTo) => Translate(new Vector3(x, y, z), relativeTo);
 
-		public void Rotate(Vector3 eulers) => Rotate(eulers, Space.Self);
-		public void Rotate(Vector3 eulers, Space relativeTo) => ApplyRotation(Quaternion.Euler(eulers), relativeTo);
-		public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z), Space.Self);
 		public void Rotate(Vector3 axis, float angle) => Rotate(axis, angle, Space.Self);
 		public void Rotate(Vector3 axis, float angle, Space relativeTo) => ApplyRotation(Quaternion.AngleAxis(angle, axis), relativeTo);
 		void ApplyRotation(Quaternion q, Space relativeTo)
@@ -382,7 +358,6 @@ namespace UnityEngine
 		public Vector2 sizeDelta = new Vector2(100, 100);
 		public Vector2 anchorMin = new Vector2(0.5f, 0.5f), anchorMax = new Vector2(0.5f, 0.5f), pivot = new Vector2(0.5f, 0.5f);
 		public Vector2 offsetMin = Vector2.zero, offsetMax = Vector2.zero;
-		public Vector2 anchoredPosition { get { return localPosition; } set { localPosition = new Vector3(value.x, value.y, localPosition.z); } }
 		public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
 
 		internal override void CopyFrom(Transform o)

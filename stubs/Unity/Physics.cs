@@ -28,18 +28,15 @@ namespace UnityEngine
 		}
 		public Vector2 position { get { return transform.position; } set { transform.position = new Vector3(value.x, value.y, transform.position.z); } }
 		public void MovePosition(Vector2 p) => moveTo = p;
-		public void AddForce(Vector2 force) => velocity += force / mass;
 	}
 
 	public class Collider2D : Behaviour
 	{
-		public bool isTrigger;
 		public Vector2 offset;
 
 		public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
 		public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 		public bool IsTouching(Collider2D other) => Physics2D.IsTouching(this, other);
-		public bool OverlapPoint(Vector2 p) => Physics2D.Contains(bounds, p);
 	}
 
 	/// <summary>Its size when one is set, else the sprite's on the same object.</summary>
@@ -65,8 +62,6 @@ namespace UnityEngine
 		public Collider2D otherCollider { get; internal set; }
 		public GameObject gameObject => collider.gameObject;
 		public Transform transform => collider.transform;
-		public Rigidbody2D rigidbody => collider.attachedRigidbody;
-		public Vector2 relativeVelocity { get; internal set; }
 	}
 
 	public static class Physics2D

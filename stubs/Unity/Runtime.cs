@@ -40,14 +40,11 @@ namespace UnityEngine
 		public static Vector3 acceleration { get; internal set; } = new Vector3(0, 0, -1);
 		public static Vector3 mousePosition { get; internal set; }
 		public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
-		public static bool GetKey(KeyCode key) => keysDown.Contains(key);
-		internal static bool mouseHeld, mouseWentDown, mouseWentUp;
+		internal static bool mouseWentDown, mouseWentUp;
 		public static bool GetMouseButtonDown(int button) => button == 0 && mouseWentDown;
-		public static bool GetMouseButton(int button) => button == 0 && mouseHeld;
 		public static bool GetMouseButtonUp(int button) => button == 0 && mouseWentUp;
 		public static int touchCount => touchList.Count;
 		public static Touch[] touches => touchList.ToArray();
-		public static Touch GetTouch(int index) => touchList[index];
 
 		/// <summary>After a frame: a key is down for one frame; a finger that began stays, one that ended lifts.</summary>
 		internal static void EndFrame()
@@ -70,7 +67,6 @@ namespace UnityEngine
 		public static int width { get; internal set; } = 320;
 		public static int height { get; internal set; } = 480;
 		public static bool fullScreen { get; set; }
-		public static float dpi => 160;
 		public static Resolution currentResolution => new Resolution { width = 1920, height = 1080, refreshRate = 60 };
 		public static void SetResolution(int w, int h, bool fullscreen)
 		{
@@ -93,7 +89,6 @@ namespace UnityEngine
 	{
 		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
 		public static string identifier => "com.DefaultCompany.Games";
-		public static bool isEditor => false;
 		public static void OpenURL(string url) => Engine.Log("URL opened: " + url, Engine.LogKind.Log);
 		public static void Quit()
 		{
@@ -114,11 +109,7 @@ namespace UnityEngine
 		public static void SetFloat(string key, float value) => values[key] = value;
 		public static string GetString(string key) => GetString(key, "");
 		public static string GetString(string key, string defaultValue) => values.TryGetValue(key, out object v) && v is string s ? s : defaultValue;
-		public static void SetString(string key, string value) => values[key] = value;
-		public static bool HasKey(string key) => values.ContainsKey(key);
-		public static void DeleteKey(string key) => values.Remove(key);
 		public static void DeleteAll() => values.Clear();
-		public static void Save() { if (EngineLoop.PrefsPath != null) EngineLoop.SavePrefs(EngineLoop.PrefsPath); }
 	}
 
 	public static class Resources
@@ -150,7 +141,6 @@ namespace UnityEngine
 		public static Action<string> Output;
 		public static bool Verbose;
 		public static bool QuitRequested;
-		public static string PrefsPath;
 		public static string DataPath = AppContext.BaseDirectory;
 
 		/// <summary>Destroys every object, kept ones too, and starts the clock again.</summary>
@@ -160,7 +150,6 @@ namespace UnityEngine
 			Engine.ProcessDestroyQueue();
 			Input.keysDown.Clear();
 			Input.touchList.Clear();
-			Input.mouseHeld = false;
 			Screen.width = 320;
 			Screen.height = 480;
 			Time.time = 0;
@@ -210,13 +199,12 @@ namespace UnityEngine
 		public static void MouseDown(float x, float y)
 		{
 			Input.mousePosition = new Vector3(x, y, 0);
-			Input.mouseHeld = Input.mouseWentDown = true;
+			Input.mouseWentDown = true;
 			Frame();
 		}
 
 		public static void MouseUp()
 		{
-			Input.mouseHeld = false;
 			Input.mouseWentUp = true;
 			Frame();
 		}
@@ -227,7 +215,6 @@ namespace UnityEngine
 			Frame();
 		}
 
-		public static void SetAcceleration(Vector3 a) => Input.acceleration = a;
 
 		/// <summary>
 		/// Calls a public method of the scene's active scripts, as a UI button's OnClick does. For a
@@ -260,7 +247,6 @@ namespace UnityEngine
 		/// <summary>PlayerPrefs.json holds one object per kind: "int", "float" and "string".</summary>
 		public static void LoadPrefs(string path)
 		{
-			PrefsPath = path;
 			if (!File.Exists(path)) return;
 			foreach (JsonProperty kind in JsonDocument.Parse(File.ReadAllText(path)).RootElement.EnumerateObject())
 				foreach (JsonProperty p in kind.Value.EnumerateObject())
