@@ -156,11 +156,6 @@ namespace UnityEngine
 			return co;
 		}
 
-		internal static void StopCoroutines(MonoBehaviour owner)
-		{
-			foreach (Coroutine co in coroutines) if (co.owner == owner) co.stopped = true;
-		}
-
 		static void Step(Coroutine co)
 		{
 			co.waitingOn = null;
@@ -187,12 +182,12 @@ namespace UnityEngine
 		{
 			foreach (Coroutine co in coroutines.ToList())
 			{
-				if (co.stopped || co.finished || co.owner == null || !co.owner.gameObject.activeInHierarchy)
+				if (co.finished || co.owner == null || !co.owner.gameObject.activeInHierarchy)
 				{
 					coroutines.Remove(co);
 					continue;
 				}
-				bool ready = co.waitingOn is Coroutine other ? other.finished || other.stopped
+				bool ready = co.waitingOn is Coroutine other ? other.finished
 					: co.waitingOn is WWW www ? www.isDone
 					: co.resumeAt > 0 ? Time.time >= co.resumeAt - 1e-4f
 					: frameCount >= co.resumeFrame;

@@ -409,6 +409,6 @@ namespace UnityEngine
 		internal object waitingOn;
 		internal float resumeAt;
 		internal int resumeFrame;
-		internal bool stopped, finished;
+		internal bool finished;
 	}
 }

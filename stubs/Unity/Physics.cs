@@ -8,8 +8,6 @@ using System.Linq;
 
 namespace UnityEngine
 {
-	public enum RigidbodyType2D { Dynamic, Kinematic, Static }
-
 	public class Rigidbody2D : Component
 	{
 		public Vector2 velocity;
@@ -17,15 +15,8 @@ namespace UnityEngine
 		/// <summary>0 by default here: the scripts set it where they want gravity.</summary>
 		public float gravityScale;
 		public bool isKinematic;
-		public float mass = 1;
-		public bool simulated = true;
 		[NonSerialized] internal Vector2? moveTo;
 
-		public RigidbodyType2D bodyType
-		{
-			get { return isKinematic ? RigidbodyType2D.Kinematic : RigidbodyType2D.Dynamic; }
-			set { isKinematic = value != RigidbodyType2D.Dynamic; }
-		}
 		public Vector2 position { get { return transform.position; } set { transform.position = new Vector3(value.x, value.y, transform.position.z); } }
 		public void MovePosition(Vector2 p) => moveTo = p;
 	}
@@ -34,7 +25,6 @@ namespace UnityEngine
 	{
 		public Vector2 offset;
 
-		public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>();
 		public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 		public bool IsTouching(Collider2D other) => Physics2D.IsTouching(this, other);
 	}
@@ -59,9 +49,6 @@ namespace UnityEngine
 	public class Collision2D
 	{
 		public Collider2D collider { get; internal set; }
-		public Collider2D otherCollider { get; internal set; }
-		public GameObject gameObject => collider.gameObject;
-		public Transform transform => collider.transform;
 	}
 
 	public static class Physics2D
@@ -78,14 +65,12 @@ namespace UnityEngine
 		public static Collider2D[] OverlapPointAll(Vector2 point) =>
 			Engine.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled && Contains(c.bounds, point)).ToArray();
 
-		public static Collider2D OverlapPoint(Vector2 point) => OverlapPointAll(point).FirstOrDefault();
-
 		internal static void Step(float dt)
 		{
 			foreach (Rigidbody2D rb in Engine.FindObjects(typeof(Rigidbody2D), false).Cast<Rigidbody2D>().ToList())
 			{
 				if (rb.moveTo.HasValue) { rb.position = rb.moveTo.Value; rb.moveTo = null; }
-				if (rb.isKinematic || !rb.simulated) continue;
+				if (rb.isKinematic) continue;
 				rb.velocity += gravity * rb.gravityScale * dt;
 				rb.transform.position += (Vector3)(rb.velocity * dt);
 				if (rb.angularVelocity != 0) rb.transform.Rotate(Vector3.forward, rb.angularVelocity * dt, Space.World);
@@ -128,7 +113,7 @@ namespace UnityEngine
 				if (!(c is MonoBehaviour) || c.isDestroyed) continue;
 				if (Engine.HasMethod(c, "OnTriggerEnter2D")) Engine.Call(c, "OnTriggerEnter2D", other);
 				if (Engine.HasMethod(c, "OnCollisionEnter2D"))
-					Engine.Call(c, "OnCollisionEnter2D", new Collision2D { collider = other, otherCollider = self });
+					Engine.Call(c, "OnCollisionEnter2D", new Collision2D { collider = other });
 			}
 		}
 	}

@@ -56,13 +56,6 @@ namespace UnityEngine.UI
 	public class Selectable : Behaviour, IRectTransformComponent
 	{
 		public ColorBlock colors;
-		public bool interactable = true;
-		public Graphic targetGraphic;
-		public Image image
-		{
-			get { return targetGraphic as Image ?? GetComponent<Image>(); }
-			set { targetGraphic = value; }
-		}
 	}
 
 	public class Button : Selectable
@@ -74,15 +67,6 @@ namespace UnityEngine.UI
 
 	public class Toggle : Selectable
 	{
-		[Serializable]
-		public class ToggleEvent : UnityEvent<bool> { }
-		public ToggleEvent onValueChanged = new ToggleEvent();
-		bool on = true;
-		public bool isOn
-		{
-			get { return on; }
-			set { if (on != value) { on = value; onValueChanged.Invoke(value); } }
-		}
 	}
 
 	public class ScrollRect : Behaviour, IRectTransformComponent
