@@ -371,7 +371,7 @@ public class GUIStartScreen : CheckedMonoBehaviour
 	{
 		if(panelLanguages.activeSelf ||
 		   panelPlayersColors.activeSelf ||
-		   panelLanguages.activeSelf ||
+		   panelResolution.activeSelf ||
 		   panelNumPlayers.activeSelf)
 		{
 			CloseAllSettingsPanels();
@@ -387,8 +387,6 @@ public class GUIStartScreen : CheckedMonoBehaviour
 	}
 
     private static string[] MINIGAME_SCENES_IN_RANDOM_SELECTION = new string[]{
-		"GameAppReviewer",
-        "GameAreas",
         "GameBingo",
         "GameBombs",
 		"GameCastles",
@@ -415,15 +413,11 @@ public class GUIStartScreen : CheckedMonoBehaviour
         "GameRows",
         "GameRunners",
         "GameSmasher",
-        "GameSquares",
-        "GameTapCircles",
-        "GameTapTiles",
         "GameTunnel",
         "GameZoo"
     };
 
     private static string[] MINIGAME_SCENES_IN_RANDOM_SELECTION_IOS = new string[]{
-        "GameAreas",
         "GameBingo",
         "GameCastles",
         "GameChameleons",
@@ -444,8 +438,6 @@ public class GUIStartScreen : CheckedMonoBehaviour
         "GameRecallShapes",
         "GameRows",
         "GameSmasher",
-        "GameSquares",
-        "GameTapCircles",
         "GameZoo"
     };
 

@@ -25,8 +25,8 @@ public class BoardGamesTests
 		StartRound("GameMaze", 3);
 		while (!RoundEnded && Time.timeSinceLevelLoad < 60)
 		{
-			EngineLoop.Tap(40, 45);   // player 1's button, at (-0.8, -1.3)
-			EngineLoop.Tap(280, 45);  // player 2's button, at (0.8, -1.3)
+			Scene.TapView(-0.8f, -1.3f);   // player 1's button
+			Scene.TapView(0.8f, -1.3f);  // player 2's button
 			EngineLoop.Wait(0.25f);
 		}
 

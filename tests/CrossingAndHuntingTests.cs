@@ -4,31 +4,17 @@ using Xunit;
 
 /// <summary>
 /// Rounds of the crossing, stepping, dodging and hunting minigames, each played through its scene
-/// as the program loads it. A world unit is 150 screen pixels: world (x, y) is pixel
-/// (160 + 150x, 240 + 150y).
+/// as the program loads it, on the scene list's layout.
 /// </summary>
 public class CrossingAndHuntingTests
 {
 	const string Winner1 = "Player <color=#3398FFFF>1</color> wins!", Winner2 = "Player <color=#FF33CCFF>2</color> wins!";
 
-	/// <summary>
-	/// Loads the scene and sets it out as the code expects it drawn: the lane borders are only
-	/// lines (no collider), and the police waits just below the view, moving with the camera.
-	/// Then seeds the draws the round makes.
-	/// </summary>
+	/// <summary>Loads the scene, seeds the draws the round makes and starts a round.</summary>
 	static T LoadScrollingGame<T>(string scene, int seed) where T : GameSameScreenMultiplayerScored
 	{
 		Scene.Load(scene);
 		T game = Scene.Script<T>();
-		foreach (SpriteRenderer border in Scene.Field<SpriteRenderer[]>(game, "bordersOfLanes"))
-			border.GetComponent<Collider2D>().enabled = false;
-		Collider2D police = typeof(T).GetField("police")?.GetValue(game) as Collider2D;
-		if (police != null)
-		{
-			police.transform.SetParent(game.transform, false);
-			police.transform.localPosition = new Vector3(0, -1.8f, 10);
-			police.transform.localScale = new Vector3(11, 1, 1);
-		}
 		UnityEngine.Random.InitState(seed);
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
@@ -41,7 +27,7 @@ public class CrossingAndHuntingTests
 		var game = LoadScrollingGame<GameCrossing>("GameCrossing", 1);
 		var pedestrians = Scene.Field<Collider2D[]>(game, "pedestrians");
 
-		EngineLoop.Tap(25, 60);
+		Scene.TapView(-0.9f, -1.2f);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 		EngineLoop.Wait(2);
 		Assert.Null(pedestrians[0]);
@@ -62,14 +48,14 @@ public class CrossingAndHuntingTests
 		var pedestrians = Scene.Field<Collider2D[]>(game, "pedestrians");
 		float lane0Speed = Scene.Field<float[]>(game, "laneXSpeed")[0];
 
-		EngineLoop.Tap(25, 60);
-		EngineLoop.Tap(295, 60);
+		Scene.TapView(-0.9f, -1.2f);
+		Scene.TapView(0.9f, -1.2f);
 		float x = pedestrians[1].transform.position.x;
 		EngineLoop.Wait(0.5f);
 		Assert.Null(pedestrians[0]);
 		Assert.Equal(x + lane0Speed * 0.5f, pedestrians[1].transform.position.x, 2);
 
-		EngineLoop.Tap(295, 60);
+		Scene.TapView(0.9f, -1.2f);
 		EngineLoop.Wait(1);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 		Assert.Equal("2", Scene.Text("PlayerScore(Clone)"));
@@ -85,7 +71,7 @@ public class CrossingAndHuntingTests
 
 		for (int i = 0; i < 4; i++)
 		{
-			EngineLoop.Tap(25, 45);
+			Scene.TapView(-0.9f, -1.3f);
 			EngineLoop.Wait(0.3f);
 		}
 		Assert.Null(steppers[0]);
@@ -107,7 +93,7 @@ public class CrossingAndHuntingTests
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
 
-		EngineLoop.Tap(235, 195);
+		Scene.TapView(0.5f, -0.3f);
 		Assert.Equal(new Vector3(0.5f, -0.3f, 0), humans[0].transform.position);
 		Assert.Equal(new Vector3(0, 0.625f, 0), humans[1].transform.position);
 
@@ -132,8 +118,9 @@ public class CrossingAndHuntingTests
 		var humans = Scene.Field<Collider2D[]>(Scene.Script<GameDodgers>(), "humans");
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
-		EngineLoop.Tap(190, 255);
-		Assert.Equal(new Vector3(0.2f, 0.1f, 0), humans[4].transform.position);
+		Scene.TapView(0.2f, 0.1f);
+		Assert.Equal(0.2f, humans[4].transform.position.x, 4);
+		Assert.Equal(0.1f, humans[4].transform.position.y, 4);
 
 		EngineLoop.Wait(61);
 		Assert.NotEqual("", Scene.Text("RoundEndMessage"));
@@ -156,13 +143,13 @@ public class CrossingAndHuntingTests
 
 		// Player 1 shoots up from the bottom, player 2 down from the top; a bird of player 1's
 		// colour is put in the way of each bullet.
-		EngineLoop.Tap(160, 165);
+		Scene.TapView(0, -0.5f);
 		Assert.True(bullets[0].gameObject.activeSelf);
 		PutInTheWay(birds.First(b => b.gameObject.activeSelf && b.owner == 0), bullets[0], 0.1f);
 		EngineLoop.Wait(0.1f);
 		Assert.Equal("3", Scene.Text("PlayerScore"));
 
-		EngineLoop.Tap(160, 315);
+		Scene.TapView(0, 0.5f);
 		PutInTheWay(birds.First(b => b.gameObject.activeSelf && b.owner == 0), bullets[1], -0.1f);
 		EngineLoop.Wait(0.1f);
 		Assert.Equal("1", Scene.Text("PlayerScore(Clone)"));
@@ -189,7 +176,7 @@ public class CrossingAndHuntingTests
 
 		// A touch near the bottom fires player 1's tongue; an insect of player 2's colour is put on
 		// its second section, one of player 1's colour on its fourth.
-		EngineLoop.Tap(200, 90);
+		Scene.TapView(0.2667f, -1);
 		var other = insects.First(i => i.gameObject.activeSelf && i.owner == 1);
 		var own = insects.First(i => i.gameObject.activeSelf && i.owner == 0);
 		other.transform.position = chameleon.GetChild(1).position;

@@ -21,14 +21,14 @@ public class RoundFrameTests
 		var endDialog = Scene.Field<GameObject>(game, "roundEndDialog");
 		Assert.True(startDialog.activeSelf);
 		Assert.False(endDialog.activeSelf);
-		EngineLoop.Tap(50, 240);
+		Scene.TapView(-0.7333f, 0);
 		Assert.Equal("0", Scene.Text("PlayerScore"));
 
 		EngineLoop.Click("StartNewRound");
 		Assert.False(startDialog.activeSelf);
-		EngineLoop.Tap(270, 240);
+		Scene.TapView(0.7333f, 0);
 		EngineLoop.Wait(65);
-		EngineLoop.Tap(270, 240);
+		Scene.TapView(0.7333f, 0);
 		Assert.True(endDialog.activeSelf);
 		Assert.Equal("Player " + P(1) + " wins!", Scene.Text("RoundEndMessage"));
 		Assert.Equal("1", Scene.Text("PlayerScore(Clone)"));
@@ -53,8 +53,8 @@ public class RoundFrameTests
 		Assert.Equal("60", Scene.Text("LimitMessage"));
 
 		EngineLoop.Click("StartNewRound");
-		EngineLoop.Tap(50, 240);
-		EngineLoop.Tap(270, 240);
+		Scene.TapView(-0.7333f, 0);
+		Scene.TapView(0.7333f, 0);
 		EngineLoop.Wait(10);
 		Assert.Equal("50", Scene.Text("LimitMessage"));
 		EngineLoop.Wait(49.5f);
@@ -75,13 +75,13 @@ public class RoundFrameTests
 		Scene.Load("GameFastTappers", _ => PlayerPrefs.SetInt("timer", 0));
 		EngineLoop.Frame();
 		EngineLoop.Click("StartNewRound");
-		EngineLoop.Tap(270, 240);
-		for (int i = 0; i < 99; i++) EngineLoop.Tap(50, 240);
+		Scene.TapView(0.7333f, 0);
+		for (int i = 0; i < 99; i++) Scene.TapView(-0.7333f, 0);
 		EngineLoop.Wait(70);
 		Assert.Equal("100", Scene.Text("LimitMessage"));
 		Assert.Equal("", Scene.Text("RoundEndMessage"));
 
-		EngineLoop.Tap(50, 240);
+		Scene.TapView(-0.7333f, 0);
 		Assert.Equal("Player " + P(0) + " wins!", Scene.Text("RoundEndMessage"));
 		Assert.Empty(Scene.Exceptions);
 	}
@@ -98,7 +98,7 @@ public class RoundFrameTests
 		Assert.Equal("50", Scene.Text("LimitMessage"));
 
 		EngineLoop.Click("StartNewRound");
-		for (int i = 0; i < 302; i++) EngineLoop.Tap(295, 60);
+		for (int i = 0; i < 302; i++) Scene.TapView(0.9f, -1.2f);
 		int highscore = PlayerPrefs.GetInt("highscore_1_player_GameRacing");
 		Assert.InRange(highscore, 80, 95);
 		Assert.Equal("New highscore: " + highscore + "!", Scene.Text("RoundEndMessage"));
@@ -120,13 +120,13 @@ public class RoundFrameTests
 		zoo.probabilityOfAnimal = 0;
 		EngineLoop.Frame();
 		EngineLoop.Click("StartNewRound");
-		EngineLoop.Tap(33, 60);
+		Scene.TapView(-0.8467f, -1.2f);
 		Assert.Equal("0", Scene.Text("PlayerScore"));
 		Assert.Equal(1, Count("audioPlayerFail"));
 
 		zoo.probabilityOfAnimal = 1;
 		EngineLoop.Wait(1.1f);
-		EngineLoop.Tap(33, 60);
+		Scene.TapView(-0.8467f, -1.2f);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 		Assert.Equal(1, Count("audioPlayerSuccess1"));
 		Assert.Empty(Scene.Exceptions);

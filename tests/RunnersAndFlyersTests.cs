@@ -4,33 +4,22 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// A round of each runner and flyer minigame, played through its scene with two players. Where the
-/// scene would have laid out the ground, ceiling or lava, the test places the blank stand-in there.
+/// A round of each runner and flyer minigame, played through its scene with two players, on the
+/// ground, ceiling, lava and bars as the scene list lays them out.
 /// </summary>
 public class RunnersAndFlyersTests
 {
-	/// <summary>A tap on the screen point under a world position relative to the camera.</summary>
-	static void TapAt(float x, float y) => EngineLoop.Tap(160 + x * 150, 240 + y * 150);
-
-	/// <summary>A strip across the screen at height y.</summary>
-	static void Strip(Component c, float y)
-	{
-		c.transform.position = new Vector3(0, y, 0);
-		c.transform.localScale = new Vector3(20, 1, 1);
-	}
-
 	static void WaitUntil(Func<bool> condition)
 	{
 		for (int i = 0; i < 600 && !condition(); i++) EngineLoop.Frame();
 	}
 
-	/// <summary>Loads the game's scene with Random seeded, lays it out, and starts a round.</summary>
-	static T Start<T>(int seed, Action<T> layOut = null) where T : GameSameScreenMultiplayerScored
+	/// <summary>Loads the game's scene with Random seeded and starts a round.</summary>
+	static T Start<T>(int seed) where T : GameSameScreenMultiplayerScored
 	{
 		Scene.Load(typeof(T).Name);
 		UnityEngine.Random.InitState(seed);
 		T game = Scene.Script<T>();
-		layOut?.Invoke(game);
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
 		return game;
@@ -47,11 +36,11 @@ public class RunnersAndFlyersTests
 	[Fact]
 	public void FlappersBirdKeptUpByFlapsScoresOnPassingTubesAndTheRoundEndsWhenTheLastBirdFalls()
 	{
-		Start<GameFlappers>(11, g => Strip(g.ground, -1.5f));
+		Start<GameFlappers>(11);
 		EngineLoop.Wait(0.6f);
 		for (int i = 0; i < 3; i++)
 		{
-			TapAt(-0.9f, -1.3f);
+			Scene.TapView(-0.9f, -1.3f);
 			EngineLoop.Wait(1.2f);
 		}
 
@@ -62,10 +51,10 @@ public class RunnersAndFlyersTests
 	[Fact]
 	public void RunnersJumpOverAnObstacleScoresAndARunnerLeftOnTheGroundDies()
 	{
-		var game = Start<GameRunners>(1, g => Strip(g.ground, -0.5f));
+		var game = Start<GameRunners>(1);
 		var obstacles = Scene.Field<Collider2D[]>(game, "obstacles");
 		WaitUntil(() => obstacles.Any(o => o.transform.position.x > -1 && o.transform.position.x < -0.5f));
-		TapAt(-0.9f, -1.2f);
+		Scene.TapView(-0.9f, -1.2f);
 
 		EngineLoop.Wait(4);
 		AssertRoundEnd("1", "0");
@@ -74,19 +63,15 @@ public class RunnersAndFlyersTests
 	[Fact]
 	public void SwitchersFlipBetweenGroundAndCeilingPastObstaclesOnBothRows()
 	{
-		var game = Start<GameSwitchers>(1, g =>
-		{
-			Strip(g.ground, -1);
-			Strip(g.ceiling, 1);
-		});
+		var game = Start<GameSwitchers>(1);
 		var below = Scene.Field<Collider2D[]>(game, "obstaclesBelow");
 		var above = Scene.Field<Collider2D[]>(game, "obstaclesAbove");
 		// Player 1 starts on the ground, player 2 on the ceiling; player 1 flips up over the first
 		// obstacle below, then down under the first one above, which then hits player 2.
 		WaitUntil(() => below.Any(o => o.transform.position.x > 0.2f && o.transform.position.x < 0.4f));
-		TapAt(0, -1.3f);
+		Scene.TapView(0, -1.3f);
 		WaitUntil(() => above.Any(o => o.transform.position.x > -0.6f && o.transform.position.x < -0.4f));
-		TapAt(0, -1.3f);
+		Scene.TapView(0, -1.3f);
 
 		EngineLoop.Wait(3);
 		AssertRoundEnd("2", "1");
@@ -101,7 +86,7 @@ public class RunnersAndFlyersTests
 		var bar = UnityEngine.Object.FindObjectsOfType<Collider2D>().Where(c => c.name == "prefabLine(Clone)").ElementAt(2);
 		for (int i = 0; i < 5; i++)
 		{
-			TapAt(-0.9f, -1.3f);
+			Scene.TapView(-0.9f, -1.3f);
 			EngineLoop.Wait(0.4f);
 			// Player 2 does not flap: its upper glider meets the third bar of the opening run,
 			// when the second bar alone has passed it.
@@ -118,9 +103,9 @@ public class RunnersAndFlyersTests
 	[Fact]
 	public void JumpersLivingOnesScoreForEachPlatformSunkBelowTheLava()
 	{
-		var game = Start<GameJumpers>(1, g => Strip(g.lava, -1.5f));
+		var game = Start<GameJumpers>(1);
 		var jumpers = Scene.Field<Collider2D[]>(game, "jumpers");
-		TapAt(-0.9f, -1.2f);
+		Scene.TapView(-0.9f, -1.2f);
 		EngineLoop.Wait(0.6f);
 		// A platform comes under player 1 on its way down; player 2 rides the first one into the
 		// lava.
@@ -137,8 +122,8 @@ public class RunnersAndFlyersTests
 		for (int i = 0; i < 6; i++)
 		{
 			EngineLoop.Wait(0.5f - 4 * EngineLoop.FrameSeconds);
-			TapAt(-0.9f, -1.2f);
-			TapAt(0.9f, -1.2f);
+			Scene.TapView(-0.9f, -1.2f);
+			Scene.TapView(0.9f, -1.2f);
 		}
 		// The first two coins come into the runners' paths: the first is in player 1's colour, the
 		// second is not in player 2's.

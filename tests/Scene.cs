@@ -53,6 +53,9 @@ static class Scene
 
 	public static void Tap(Component target) => Tap(target.transform.position);
 
+	/// <summary>A tap on the point of the view at (x, y) world units from the camera's centre.</summary>
+	public static void TapView(float x, float y) => Tap(Camera.main.transform.position + new Vector3(x, y, 10));
+
 	public static T Script<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
 	public static string Text(string name) =>

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
@@ -83,7 +84,7 @@ public class StartScreenTests
 	}
 
 	[Fact]
-	public void BackClosesTheLanguagesPanelThenTheSettingsThenQuits()
+	public void BackClosesTheResolutionOrLanguagesPanelThenTheSettingsThenQuits()
 	{
 		GUIStartScreen screen = Load();
 		EngineLoop.Frame();
@@ -93,6 +94,10 @@ public class StartScreenTests
 		EngineLoop.Click("OnLanguageSelected");
 		Assert.False(screen.panelLanguages.activeSelf);
 
+		EngineLoop.Click("OpenResolutionPanel");
+		EngineLoop.Key(KeyCode.Escape);
+		Assert.False(screen.panelResolution.activeSelf);
+		Assert.True(screen.panelSettings.activeSelf);
 		EngineLoop.Click("OpenLanguagesPanel");
 		EngineLoop.Key(KeyCode.Escape);
 		Assert.False(screen.panelLanguages.activeSelf);
@@ -156,8 +161,10 @@ public class StartScreenTests
 		Assert.Equal("GameFastTappers", SceneManager.GetActiveScene().name);
 		Assert.NotNull(Scene.Script<GameFastTappers>());
 
+		// Every name the button can draw is a scene of the build.
+		foreach (string name in (string[])typeof(GUIStartScreen).GetField("MINIGAME_SCENES_IN_RANDOM_SELECTION", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+			Assert.NotNull(SceneManager.LoadSceneAsync(name));
 		Load();
-		UnityEngine.Random.InitState(1);
 		EngineLoop.Click("LoadRandomMinigame");
 		EngineLoop.Wait(0.5f);
 		Assert.StartsWith("Game", SceneManager.GetActiveScene().name);

@@ -10,7 +10,7 @@ namespace UnityEngine
 	/// <summary>Orthographic: ortographicSize world units from the centre to the top of the screen.</summary>
 	public class Camera : Behaviour
 	{
-		public float orthographicSize = 1.6f;
+		public float orthographicSize = 2;
 		public Color backgroundColor;
 
 		public static Camera main => Object.FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled);
@@ -30,12 +30,13 @@ namespace UnityEngine
 		}
 	}
 
-	/// <summary>A blank sprite: 0.2 x 0.2 world units around its pivot.</summary>
+	/// <summary>A blank sprite: 0.2 x 0.2 world units around its pivot, unless the scene list gives its size.</summary>
 	public class Sprite : Object
 	{
+		internal Vector2 size = new Vector2(0.2f, 0.2f);
 		public float pixelsPerUnit => 100;
-		public Rect rect => new Rect(0, 0, 20, 20);
-		public Bounds bounds => new Bounds(Vector3.zero, new Vector3(0.2f, 0.2f, 0));
+		public Rect rect => new Rect(0, 0, size.x * pixelsPerUnit, size.y * pixelsPerUnit);
+		public Bounds bounds => new Bounds(Vector3.zero, new Vector3(size.x, size.y, 0));
 	}
 
 	public class Renderer : Component

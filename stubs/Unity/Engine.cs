@@ -127,6 +127,8 @@ namespace UnityEngine
 			frameCount++;
 			Time.deltaTime = dt;
 			Time.time += dt;
+			// What a click destroyed between frames is gone at the end of that frame, as in Unity.
+			ProcessDestroyQueue();
 			SceneManager.Step();
 
 			foreach (MonoBehaviour mb in Behaviours())
@@ -451,7 +453,9 @@ namespace UnityEngine
 		internal static Object MakePlaceholder(Type type, string name, bool inPrefab, int depth)
 		{
 			if (IsAssetType(type)) return BlankAsset(type, name);
-			bool prefab = inPrefab || name.StartsWith("prefab", StringComparison.Ordinal);
+			bool placed = SceneBuilder.TryGetLayout(name, depth, out System.Text.Json.JsonElement layout);
+			bool prefab = inPrefab || name.StartsWith("prefab", StringComparison.Ordinal)
+				|| (placed && layout.TryGetProperty("prefab", out System.Text.Json.JsonElement p) && p.GetBoolean());
 			GameObject g = new GameObject(name, prefab || building == null) { isPlaceholder = true, isPrefab = prefab };
 			if (building != null && !prefab) building.Add(g);
 			List<GameObject> outer = building;
@@ -459,6 +463,7 @@ namespace UnityEngine
 			SpriteRenderer sr = g.AddComponent<SpriteRenderer>();
 			sr.sprite = new Sprite { name = name };
 			g.AddComponent<BoxCollider2D>();
+			if (placed) SceneBuilder.Place(g, layout);
 			Component result = null;
 			if (typeof(Component).IsAssignableFrom(type) && ConcreteType(type) != null)
 			{

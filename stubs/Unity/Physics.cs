@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine (UnityEngine): 2D physics without a solver. After Update each
 // frame, bodies move by their velocity (and gravity times gravityScale), and every pair of
 // colliders on different objects whose bounds start to overlap is told so (OnTriggerEnter2D and
-// OnCollisionEnter2D on both). No bouncing.
+// OnCollisionEnter2D on both). Only a body whose collider has bounciness (the scene list's stand-in
+// for a physics material) bounces: off what it enters, on the axis of least overlap.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -24,6 +25,8 @@ namespace UnityEngine
 	public class Collider2D : Behaviour
 	{
 		public Vector2 offset;
+		/// <summary>Unity's physics material: set from the scene list; 0 is no bounce.</summary>
+		internal float bounciness;
 
 		public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 		public bool IsTouching(Collider2D other) => Physics2D.IsTouching(this, other);
@@ -77,7 +80,7 @@ namespace UnityEngine
 			}
 
 			List<Collider2D> all = Engine.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.enabled).ToList();
-			List<(Collider2D c, bool listens)> items = all.Select(c => (c, Listens(c.gameObject))).ToList();
+			List<(Collider2D c, bool listens)> items = all.Select(c => (c, c.bounciness > 0 || Listens(c.gameObject))).ToList();
 			// Bounds are read only when some collider listens: a scene of plain sprites costs no more.
 			Bounds[] bounds = items.Any(x => x.listens) ? items.Select(x => x.c.bounds).ToArray() : null;
 			HashSet<(Collider2D, Collider2D)> now = new HashSet<(Collider2D, Collider2D)>();
@@ -98,9 +101,26 @@ namespace UnityEngine
 			touching = now;
 			foreach ((Collider2D a, Collider2D b) in entered)
 			{
+				Bounce(a, b);
+				Bounce(b, a);
 				Tell(a, b);
 				Tell(b, a);
 			}
+		}
+
+		/// <summary>A bouncy body reflects its velocity on the axis where it overlaps the other least, when it moves into it.</summary>
+		static void Bounce(Collider2D self, Collider2D other)
+		{
+			if (self.bounciness <= 0) return;
+			Rigidbody2D rb = self.gameObject.components.OfType<Rigidbody2D>().FirstOrDefault();
+			if (rb == null || rb.isKinematic) return;
+			Bounds a = self.bounds, b = other.bounds;
+			float overlapX = Math.Min(a.max.x, b.max.x) - Math.Max(a.min.x, b.min.x);
+			float overlapY = Math.Min(a.max.y, b.max.y) - Math.Max(a.min.y, b.min.y);
+			Vector2 v = rb.velocity;
+			if (overlapX < overlapY) { if ((a.center.x < b.center.x) == (v.x > 0)) v.x = -v.x * self.bounciness; }
+			else if ((a.center.y < b.center.y) == (v.y > 0)) v.y = -v.y * self.bounciness;
+			rb.velocity = v;
 		}
 
 		static bool Listens(GameObject g) => g.components.Any(c => Engine.HasMethod(c, "OnTriggerEnter2D") || Engine.HasMethod(c, "OnCollisionEnter2D"));

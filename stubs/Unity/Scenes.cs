@@ -1,7 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine.SceneManagement): scenes come from the scene list
 // (Data/Scenes.json, Unity's build settings) and Resources prefabs from Resources/*.json. With no
 // scene file, each object is built as Unity's deserializer would leave it: its components, then
-// a blank placeholder for each serialized field left null.
+// a blank placeholder for each serialized field left null. An entry of the scene list with no
+// components is what the scene held for the object a field of that name refers to: its place,
+// parent, sprite size, sorting order, collider and bounciness.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -53,11 +55,36 @@ namespace UnityEngine
 			catch (Exception) { return null; }
 		}
 
+		/// <summary>While a scene is built: its objects, and the entries for the objects its scripts' fields name.</summary>
+		static List<GameObject> built;
+		static Dictionary<string, JsonElement> layout;
+
+		internal static bool TryGetLayout(string fieldName, int depth, out JsonElement entry)
+		{
+			entry = default;
+			return depth == 0 && layout != null && layout.TryGetValue(fieldName, out entry);
+		}
+
+		/// <summary>Gives a field's placeholder what the scene held for it.</summary>
+		internal static void Place(GameObject g, JsonElement entry)
+		{
+			SpriteRenderer sr = g.GetComponent<SpriteRenderer>();
+			BoxCollider2D box = g.GetComponent<BoxCollider2D>();
+			if (entry.TryGetProperty("parent", out JsonElement parent))
+				g.transform.SetParent(built.First(o => o.name == parent.GetString()).transform, false);
+			if (entry.TryGetProperty("position", out JsonElement pos)) g.transform.localPosition = (Vector3)Convert(pos, typeof(Vector3));
+			if (entry.TryGetProperty("size", out JsonElement size)) sr.sprite.size = (Vector2)Convert(size, typeof(Vector2));
+			if (entry.TryGetProperty("sortingOrder", out JsonElement order)) sr.sortingOrder = order.GetInt32();
+			if (entry.TryGetProperty("bounciness", out JsonElement bounciness)) box.bounciness = bounciness.GetSingle();
+			if (entry.TryGetProperty("collider", out JsonElement collider) && !collider.GetBoolean()) g.components.Remove(box);
+		}
+
 		internal static void BuildScene(string name)
 		{
-			List<GameObject> built = new List<GameObject>();
+			built = new List<GameObject>();
+			layout = SceneList[name].EnumerateArray().Where(o => !o.TryGetProperty("components", out _)).ToDictionary(o => o.GetProperty("name").GetString());
 			Engine.building = new List<GameObject>();
-			foreach (JsonElement o in SceneList[name].EnumerateArray())
+			foreach (JsonElement o in SceneList[name].EnumerateArray().Where(o => o.TryGetProperty("components", out _)))
 			{
 				GameObject g = new GameObject(o.GetProperty("name").GetString(), false);
 				if (o.TryGetProperty("position", out JsonElement pos)) g.transform.position = (Vector3)Convert(pos, typeof(Vector3));
@@ -73,6 +100,7 @@ namespace UnityEngine
 					Engine.FillSerializedFields(c, 0);
 			List<GameObject> placeholders = Engine.building;
 			Engine.building = null;
+			layout = null;
 			foreach (GameObject g in placeholders.Concat(built)) g.SetActive(true);
 		}
 
