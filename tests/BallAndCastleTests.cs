@@ -21,14 +21,14 @@ public class BallAndCastleTests
 	}
 
 	[Fact]
-	public void FootballKickIntoTheOtherGateScoresAndTheTimerEndsTheRound()
+	public void FootballBounceOffAReflectorIntoTheOtherGateScoresAndTheTimerEndsTheRound()
 	{
 		Scene.Load("GameFootball");
 		EngineLoop.Wait(1);
-		Random.InitState(141); // the ball starts straight up, at player 2's gate
+		Random.InitState(28); // the ball starts down, at player 1's own gate
 		EngineLoop.Click("StartNewRound");
-		Scene.Tap(new Vector3(0, -0.05f)); // player 1's half: the reflector goes onto the ball
-		EngineLoop.Wait(2);
+		Scene.Tap(new Vector3(0.06f, -0.6f)); // player 1's reflector in its way bounces it up into player 2's gate
+		EngineLoop.Wait(3);
 		Assert.Equal("1", Scene.Text("PlayerScore"));
 		Assert.Equal("0", Scene.Text("PlayerScore(Clone)"));
 

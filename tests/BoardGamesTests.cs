@@ -91,18 +91,15 @@ public class BoardGamesTests
 	public void TiltsMergeEqualShapesUntilTheLargestIsMade()
 	{
 		Scene.Load("GamePolygons");
-		// The scene would have placed the four tilt buttons around the field.
 		GamePolygons game = Scene.Script<GamePolygons>();
 		SpriteRenderer[] buttons = { game.btnLeft, game.btnDown, game.btnRight, game.btnUp };
-		Vector3[] places = { new Vector3(-0.85f, 0.1f), new Vector3(0, -0.75f), new Vector3(0.85f, 0.1f), new Vector3(0, 0.95f) };
-		for (int i = 0; i < 4; i++) buttons[i].transform.position = places[i];
 		UnityEngine.Random.InitState(1);
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
 
 		for (int tilt = 0; !RoundEnded && Time.timeSinceLevelLoad < 60; tilt++)
 		{
-			Scene.Tap(places[tilt % 4]);
+			Scene.Tap(buttons[tilt % 4]);
 			EngineLoop.Wait(0.1f);
 		}
 
