@@ -30,9 +30,11 @@ public class BannerAds : MonoBehaviour {
         if(instance != this)
             return;
 
-        // The id comes from remote config, with the constant as fallback; the Android key is used
-        // on every platform.
-        ConfigLoader.GetValueForKeyAsync("ADMOB_BANNER_ID_ANDROID", ADMOB_BANNER_ID_ANDROID, CreateBanner, this);       
+        // The id comes from remote config, with the constant as fallback; iOS has its own key.
+        if(Application.platform == RuntimePlatform.IPhonePlayer)
+            ConfigLoader.GetValueForKeyAsync("ADMOB_BANNER_ID_IOS", ADMOB_BANNER_ID_IOS, CreateBanner, this);
+        else
+            ConfigLoader.GetValueForKeyAsync("ADMOB_BANNER_ID_ANDROID", ADMOB_BANNER_ID_ANDROID, CreateBanner, this);       
     }
 
     private void CreateBanner(string id)

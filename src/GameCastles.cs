@@ -616,7 +616,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		Army armyA = GetArmyWithCollider(armyCollider);
 
 		Castle castle = GetCastleWithCollider(otherCollider);
-		if(null != castle) {
+		if(null != castle && null != armyA) {
 			ProcessCollisionOfArmyWithCastle(armyA, castle);
 			return;
 		}
@@ -671,7 +671,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 			}
 			
 			//Overtake castle
-			SetCastlePopulation(castle, castle.population - army.size);
+			SetCastlePopulation(castle, army.size - castle.population);
 			// Ownership changes after points are settled, so castle.owner above still names the
 			// losing side.
 			SetCastleOwner(castle, army.owner);

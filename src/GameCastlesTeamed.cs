@@ -706,7 +706,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
         Army army = GetArmyWithCollider(armyCollider);
 
         Castle castle = GetCastleWithCollider(otherCollider);
-        if (null != castle)
+        if (null != castle && null != army)
         {
             ProcessCollisionOfArmyWithCastle(army, castle);
         }
@@ -762,12 +762,11 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
         }
         else
         {
-            // A strictly larger army captures the castle; the negative remainder is clamped up to
-            // the minimum, e.g. 0.5 against 0.3 leaves 0.1, not 0.2. Equal sizes leave the
-            // defender in control.
+            // A strictly larger army captures the castle and its surplus stays there, e.g. 0.5
+            // against 0.3 leaves 0.2. Equal sizes leave the defender in control.
             if (army.size > castle.population)
             {
-                SetCastlePopulation(castle, castle.population - army.size);
+                SetCastlePopulation(castle, army.size - castle.population);
                 SetCastleOwner(castle, army.owner);
                 KillArmy(army);
             }

@@ -726,6 +726,10 @@ public class GameChameleons : GameSameScreenMultiplayerScored
         // An insect of the eater's own color scores 3, and any other color scores 1 (default
         // values).
         EarnPoints(insect.owner == player ? scoreForEatingSameColorInsect : scoreForEatingWrongColorInsect, player);
+        if (numPlayers == 1)
+        {
+            Reset1PlayerTurnTimer();
+        }
     }
 
     private void GlueInsectToTongueSection(Insect insect, SpriteRenderer tongueSection)

@@ -39,7 +39,7 @@ public class GameFastTappers : GameSameScreenMultiplayerScored
 	protected override void HandleOnTouchDownEvent(Vector3 tapPos)
 	{
 		// Determine which player tapped
-		if (tapPos.x < Screen.width * 0.5f) {
+		if (tapPos.x < Screen.width * 0.5f || this.numPlayers == 1) {
 			if (!this.hasPlayerTappedDuringUpdate[0]) {
 				this.Earn1Point(0);
 				this.hasPlayerTappedDuringUpdate[0] = true;
@@ -57,7 +57,8 @@ public class GameFastTappers : GameSameScreenMultiplayerScored
 	/// </summary>
 	private void LateUpdate()
 	{
-		this.hasPlayerTappedDuringUpdate[0] = false;
-		this.hasPlayerTappedDuringUpdate[1] = false;
+		for (int i = 0; i < this.hasPlayerTappedDuringUpdate.Length; i++) {
+			this.hasPlayerTappedDuringUpdate[i] = false;
+		}
 	}
 }

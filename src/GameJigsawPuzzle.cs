@@ -155,6 +155,9 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
         for (int r = 0; r < rows; r++) {
             for (int c = 0; c < columns; c++) {
                 Tile tile = tiles [r] [c];
+                tile.isRotating = false;
+                tile.angle = 0;
+                tile.collider.transform.localRotation = Quaternion.identity;
                 SetTileGlued (tile, false);
                 ResetTileConnectors (tile);
             }

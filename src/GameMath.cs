@@ -72,8 +72,8 @@ public class GameMath : GameSameScreenMultiplayerScored {
 
 		numButtons = buttonRows * buttonColumns;
 		CheckIfNumButtonsValid();
-		// Integer division. If the grid does not divide evenly, the leftover buttons keep default
-		// values: owner 0 and number 0.
+		// Integer division. If the grid does not divide evenly, the leftover buttons get owner 0
+		// and number 0 each round.
 		numNumbers = numButtons / numPlayers;
 
 		lastNumberPressedByPlayer = new int[numPlayers];
@@ -140,6 +140,10 @@ public class GameMath : GameSameScreenMultiplayerScored {
 			allNumbers.RemoveAt(randomButtonIndex);
 
 			AssignColoredNumberToButtonID(coloredNumbertoPutOnButton, buttonIdToPutColoredNumberOn);
+		}
+
+		foreach (var leftoverButtonID in allNumbers) {
+			AssignColoredNumberToButtonID(new ColoredNumber(0, 0), leftoverButtonID);
 		}
 	}
 

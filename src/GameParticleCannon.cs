@@ -423,14 +423,14 @@ public class GameParticleCannon: GameSameScreenMultiplayerScored {
 
     private int GetOwnerOfAreaOn1PlayerFieldAt(Vector3 worldPos) {
         // The solo player owns only the right half of the field.
-        if (worldPos.y < fieldWidth * 0.5f && worldPos.y > -fieldWidth * 0.5f && worldPos.x > 0) {
+        if (worldPos.y < fieldHeight * 0.25f && worldPos.y > -fieldHeight * 0.25f && worldPos.x > 0) {
             return 0;
         }
         return -1;
     }
 
     private int GetOwnerOfAreaOn2PlayersFieldAt(Vector3 worldPos) {
-        if (worldPos.y < fieldWidth * 0.5f && worldPos.y > -fieldWidth * 0.5f) {
+        if (worldPos.y < fieldHeight * 0.25f && worldPos.y > -fieldHeight * 0.25f) {
             return worldPos.x > 0 ? 0 : 1;
         }
         return -1;
@@ -438,7 +438,7 @@ public class GameParticleCannon: GameSameScreenMultiplayerScored {
 
     private int GetOwnerOfAreaOn3PlayersFieldAt(Vector3 worldPos) {
         if (worldPos.x < 0) {
-            if (worldPos.y < fieldWidth * 0.5f && worldPos.y > -fieldWidth * 0.5f) {
+            if (worldPos.y < fieldHeight * 0.25f && worldPos.y > -fieldHeight * 0.25f) {
                 return 1;
             }
             return -1;

@@ -375,8 +375,8 @@ public class GameRecallShapes : GameSameScreenMultiplayerScored
 			}
 		}
 		PositionTilesAsTable();
-		// The progress bar restarts for the tapping phase. timestampWaitStarted is not reset here,
-		// so the time already spent memorising counts against turnLimitSec.
+		// The progress bar and the tap time limit restart for the tapping phase.
+		timestampWaitStarted = Time.time;
 		if (isTimerOn || numPlayers == 1) {
 			waitProgressBar.gameObject.SetActive(true);
 			UpdateWaitProgressBar(0, turnLimitSec);

@@ -205,6 +205,7 @@ public partial class GameTunnel : GameSameScreenMultiplayerScored {
 	void ShowAllTurnButtons() {
 		foreach (var item in turnButtons) {
 			item.gameObject.SetActive(true);
+			item.transform.localRotation = prefabTurnButton.transform.localRotation;
 		}
 	}
 

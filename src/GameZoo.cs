@@ -300,7 +300,7 @@ public class GameZoo : GameSameScreenMultiplayerScored {
         // A player with no animals loses only the point.
         if(collectedAnimals[player].Count != 0) {
             int lastIndex = collectedAnimals[player].Count - 1;
-            Destroy(collectedAnimals[player][lastIndex]);
+            Destroy(collectedAnimals[player][lastIndex].gameObject);
             collectedAnimals[player].RemoveAt(lastIndex);
         }
     }

@@ -35,7 +35,10 @@ public class InterstitialAds : MonoBehaviour {
             return;
 
         ConfigLoader.GetValueForKeyAsync("MIN_PAUSE_BTW_INTERSTITIALS_SEC", MIN_PAUSE_BTW_INTERSTITIALS_SEC, SetMinPauseBtwInterstitials, this);            
-        ConfigLoader.GetValueForKeyAsync("ADMOB_INTERSTITIAL_ID_ANDROID", ADMOB_INTERSTITIAL_ID_ANDROID, InitInterstitial, this);        
+        if(Application.platform == RuntimePlatform.IPhonePlayer)
+            ConfigLoader.GetValueForKeyAsync("ADMOB_INTERSTITIAL_ID_IOS", ADMOB_INTERSTITIAL_ID_IOS, InitInterstitial, this);
+        else
+            ConfigLoader.GetValueForKeyAsync("ADMOB_INTERSTITIAL_ID_ANDROID", ADMOB_INTERSTITIAL_ID_ANDROID, InitInterstitial, this);        
     }
 
     /// <summary>

@@ -11,13 +11,30 @@ public class BallAndCastleTests
 		for (float t = 0; t < maxSeconds && Scene.Text("RoundEndMessage") == ""; t += 1) EngineLoop.Wait(1);
 	}
 
-	/// <summary>The castle owned by a player and one of its roads that leads to a neutral castle.</summary>
-	static (object castle, Collider2D road) CastleAndRoadToNeutral(Object game, int player)
+	/// <summary>The castle owned by a player, one of its roads and the neutral castle it leads to.</summary>
+	static (object castle, Collider2D road, object neutral) CastleAndRoadToNeutral(Object game, int player)
 	{
 		object castle = Scene.Field<object[]>(game, "castles").First(c => Scene.Field<int>(c, "owner") == player);
 		IList neighbours = Scene.Field<IList>(castle, "connectedCastles");
-		int i = Enumerable.Range(0, neighbours.Count).First(n => Scene.Field<int>(neighbours[n], "owner") == -1);
-		return (castle, Scene.Field<IList>(castle, "connectedRoads")[i] as Collider2D);
+		int i = Enumerable.Range(0, neighbours.Count).Last(n => Scene.Field<int>(neighbours[n], "owner") == -1);
+		return (castle, Scene.Field<IList>(castle, "connectedRoads")[i] as Collider2D, neighbours[i]);
+	}
+
+	/// <summary>
+	/// Player 1's full castle sends armies of 0.5 and 0.25 to a neutral castle; the population that
+	/// castle has once player 1 takes it.
+	/// </summary>
+	static float PopulationOfANeutralCastleTakenByTwoArmies(Object game)
+	{
+		var (home, road, neutral) = CastleAndRoadToNeutral(game, 0);
+		// Near the road's far end, clear of the home castle's other roads.
+		Vector3 onRoad = road.transform.position + (road.transform.position - Scene.Field<Collider2D>(home, "castleCollider").transform.position) * 0.6f;
+		EngineLoop.Wait(10); // the castle grows to its maximum
+		Scene.Tap(onRoad);
+		Scene.Tap(onRoad);
+		Assert.Equal(0.25f, Scene.Field<float>(home, "population"), 2);
+		for (int i = 0; i < 300 && Scene.Field<int>(neutral, "owner") != 0; i++) EngineLoop.Frame();
+		return Scene.Field<float>(neutral, "population");
 	}
 
 	[Fact]
@@ -95,12 +112,9 @@ public class BallAndCastleTests
 		Scene.Load("GameCastles", _ => Random.InitState(1));
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
-		var (home, road) = CastleAndRoadToNeutral(Scene.Script<GameCastles>(), 0);
-		EngineLoop.Wait(10); // the castle grows to its maximum
-		Scene.Tap(road.transform.position);
-		Scene.Tap(road.transform.position);
-		Assert.Equal(0.25f, Scene.Field<float>(home, "population"), 2);
-		EngineLoop.Wait(3);
+		// The first army wears the castle down to the minimum (0.1), the second keeps its surplus there.
+		Assert.Equal(0.15f, PopulationOfANeutralCastleTakenByTwoArmies(Scene.Script<GameCastles>()), 3);
+		EngineLoop.Wait(2);
 
 		Assert.Equal("2", Scene.Text("PlayerScore"));
 		EngineLoop.Wait(50);
@@ -131,9 +145,8 @@ public class BallAndCastleTests
 		for (int i = 0; i < 2; i++) EngineLoop.Click("CycleTypeOfPlayer", "4"); // computer (easy)
 		EngineLoop.Click("CycleTeamOfPlayer", "4"); // team 2
 		EngineLoop.Click("StartNewRound");
-		var (home, road) = CastleAndRoadToNeutral(Scene.Script<GameCastlesTeamed>(), 0);
-		Scene.Tap(road.transform.position);
-		Assert.True(Scene.Field<float>(home, "population") < 0.5f);
+		// The computers have worn the castle down to the minimum (0.1): the first army keeps 0.4 there.
+		Assert.Equal(0.4f, PopulationOfANeutralCastleTakenByTwoArmies(Scene.Script<GameCastlesTeamed>()), 3);
 		WaitForRoundEnd(600);
 
 		Assert.Matches(@"^Players <color=#\w+>3</color>, <color=#\w+>5</color> win!$", Scene.Text("RoundEndMessage"));

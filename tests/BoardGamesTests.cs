@@ -84,6 +84,18 @@ public class BoardGamesTests
 		Assert.Equal("5", Scene.Text("PlayerScore"));
 		Assert.Equal("3", Scene.Text("PlayerScore(Clone)"));
 		Assert.Contains(">1</color> wins!", Scene.Text("RoundEndMessage"));
+
+		// A tile still turning when the timer ends the next round is at rest for the one after.
+		var tiles = Scene.Field<object[][]>(Scene.Script<GameJigsawPuzzle>(), "tiles").SelectMany(r => r).Select(t => Scene.Field<Collider2D>(t, "collider").transform);
+		EngineLoop.Click("PrepareToStartNewRound");
+		EngineLoop.Click("StartNewRound");
+		EngineLoop.Wait(59.9f);
+		Scene.Tap(new Vector3(-0.5f, 0.6f));
+		EngineLoop.Wait(0.2f);
+		Assert.True(RoundEnded);
+		Assert.Contains(tiles, t => t.localRotation != Quaternion.identity);
+		EngineLoop.Click("PrepareToStartNewRound");
+		Assert.All(tiles, t => Assert.Equal(Quaternion.identity, t.localRotation));
 		Assert.Empty(Scene.Exceptions);
 	}
 

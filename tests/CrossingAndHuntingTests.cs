@@ -196,4 +196,28 @@ public class CrossingAndHuntingTests
 		Assert.Equal(Winner1, Scene.Text("RoundEndMessage"));
 		Assert.Empty(Scene.Exceptions);
 	}
+
+	[Fact]
+	public void ChameleonAloneEachInsectEatenRestartsTheTurnTimer()
+	{
+		Scene.Load("GameChameleons", _ => PlayerPrefs.SetInt("num_players", 1));
+		var game = Scene.Script<GameChameleons>();
+		var insects = Scene.Field<Chameleons.Insect[]>(game, "insects");
+		Transform chameleon = Scene.Field<SpriteRenderer[]>(game, "chameleons")[0].transform;
+		UnityEngine.Random.InitState(1);
+		EngineLoop.Wait(1);
+		EngineLoop.Click("StartNewRound");
+		EngineLoop.Wait(1.5f);
+
+		// The tongue catches an insect at the mouth, where the chameleon eats it at once.
+		Scene.TapView(0, -1);
+		insects.First(i => i.gameObject.activeSelf).transform.position = chameleon.position;
+		EngineLoop.Wait(1.5f);
+		Assert.NotEqual("0", Scene.Text("PlayerScore"));
+		Assert.Equal("", Scene.Text("RoundEndMessage"));
+
+		for (int t = 0; t < 60 && Scene.Text("RoundEndMessage") == ""; t++) EngineLoop.Wait(1);
+		Assert.StartsWith("New highscore: ", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
 }

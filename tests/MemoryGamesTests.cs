@@ -40,7 +40,8 @@ public class MemoryGamesTests
 	{
 		StartRound("GameRecallShapes", 1);
 		var game = Scene.Script<GameRecallShapes>();
-		EngineLoop.Wait(2.5f);
+		EngineLoop.Wait(11.5f); // the 10 s to tap count from the end of the 2 s to memorise
+		Assert.Equal("", Scene.Text("RoundEndMessage"));
 		var decoy = Scene.Field<SpriteRenderer[]>(game, "shapesPrefabsUsedThisTurn")[1];
 		var tile = Tiles(game).First(t => Scene.Field<SpriteRenderer>(t, "shapePrefab") == decoy);
 

@@ -24,6 +24,18 @@ public class PlayerTests
 	}
 
 	[Fact]
+	public void ALonePlayerScoresATapOnEitherHalf()
+	{
+		Scene.Load("GameFastTappers", _ => PlayerPrefs.SetInt("num_players", 1));
+		EngineLoop.Wait(0.5f);
+		EngineLoop.Click("StartNewRound");
+		EngineLoop.Tap(50, 240);
+		EngineLoop.Tap(270, 240);
+		Assert.Equal("2", Scene.Text("PlayerScore"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
 	public void TheMouseButtonIsOneTouchWhenNoFingerTouches()
 	{
 		Scene.Load("GameFastTappers");

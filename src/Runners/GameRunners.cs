@@ -299,8 +299,7 @@ public class GameRunners : GameSameScreenMultiplayerScored
 	{
 		var runnerRBD = runners[player].GetComponent<Rigidbody2D>();
 		runnerRBD.velocity = new Vector2(0, ySpeedAfterJump);
-		// Gravity is set to 1 here, not to the gravity setting used by UnfreezeRunners.
-		runnerRBD.gravityScale = 1;
+		runnerRBD.gravityScale = gravity;
 
 		AudioUtils.PlaySound(GetComponent<AudioSource>(), audioJump);
 
