@@ -633,6 +633,10 @@ public class GameHunt : GameSameScreenMultiplayerScored
             {
                 EarnPoints(scoreForShootingWrongColorBird, owner);
             }
+            if (numPlayers == 1)
+            {
+                Reset1PlayerTurnTimer();
+            }
             bird.gameObject.SetActive(false);
         }
         bullet.gameObject.SetActive(false);

@@ -159,6 +159,26 @@ public class CrossingAndHuntingTests
 		Assert.Empty(Scene.Exceptions);
 	}
 
+	[Fact]
+	public void HuntAloneEachBirdHitRestartsTheTurnTimer()
+	{
+		Scene.Load("GameHunt", _ => PlayerPrefs.SetInt("num_players", 1));
+		var game = Scene.Script<GameHunt>();
+		UnityEngine.Random.InitState(1);
+		EngineLoop.Wait(1);
+		EngineLoop.Click("StartNewRound");
+		EngineLoop.Wait(1.5f);
+
+		Scene.TapView(0, -0.5f);
+		PutInTheWay(Scene.Field<Hunt.Bird[]>(game, "birds").First(b => b.gameObject.activeSelf), Scene.Field<SpriteRenderer[]>(game, "bullets")[0], 0.1f);
+		EngineLoop.Wait(1);
+		Assert.NotEqual("0", Scene.Text("PlayerScore"));
+		Assert.Equal("", Scene.Text("RoundEndMessage"));
+		EngineLoop.Wait(2);
+		Assert.StartsWith("New highscore: ", Scene.Text("RoundEndMessage"));
+		Assert.Empty(Scene.Exceptions);
+	}
+
 	static void PutInTheWay(Component target, Component shot, float dy) =>
 		target.transform.position = shot.transform.position + new Vector3(0, dy, 0);
 
