@@ -159,26 +159,6 @@ public class CrossingAndHuntingTests
 		Assert.Empty(Scene.Exceptions);
 	}
 
-	[Fact]
-	public void HuntAloneEachBirdHitRestartsTheTurnTimer()
-	{
-		Scene.Load("GameHunt", _ => PlayerPrefs.SetInt("num_players", 1));
-		var game = Scene.Script<GameHunt>();
-		UnityEngine.Random.InitState(1);
-		EngineLoop.Wait(1);
-		EngineLoop.Click("StartNewRound");
-		EngineLoop.Wait(1.5f);
-
-		Scene.TapView(0, -0.5f);
-		PutInTheWay(Scene.Field<Hunt.Bird[]>(game, "birds").First(b => b.gameObject.activeSelf), Scene.Field<SpriteRenderer[]>(game, "bullets")[0], 0.1f);
-		EngineLoop.Wait(1);
-		Assert.NotEqual("0", Scene.Text("PlayerScore"));
-		Assert.Equal("", Scene.Text("RoundEndMessage"));
-		EngineLoop.Wait(2);
-		Assert.StartsWith("New highscore: ", Scene.Text("RoundEndMessage"));
-		Assert.Empty(Scene.Exceptions);
-	}
-
 	static void PutInTheWay(Component target, Component shot, float dy) =>
 		target.transform.position = shot.transform.position + new Vector3(0, dy, 0);
 
@@ -217,21 +197,18 @@ public class CrossingAndHuntingTests
 		Assert.Empty(Scene.Exceptions);
 	}
 
-	[Fact]
-	public void ChameleonAloneEachInsectEatenRestartsTheTurnTimer()
+	/// <summary>
+	/// A lone player catches something 1.5 s into the 2 s turn, which restarts the turn: the round
+	/// goes on past 2 s and ends later with the new highscore.
+	/// </summary>
+	static void AloneACatchRestartsTheTurnTimer<T>(string scene, System.Action<T> catchOne) where T : Object
 	{
-		Scene.Load("GameChameleons", _ => PlayerPrefs.SetInt("num_players", 1));
-		var game = Scene.Script<GameChameleons>();
-		var insects = Scene.Field<Chameleons.Insect[]>(game, "insects");
-		Transform chameleon = Scene.Field<SpriteRenderer[]>(game, "chameleons")[0].transform;
+		Scene.Load(scene, _ => PlayerPrefs.SetInt("num_players", 1));
 		UnityEngine.Random.InitState(1);
 		EngineLoop.Wait(1);
 		EngineLoop.Click("StartNewRound");
 		EngineLoop.Wait(1.5f);
-
-		// The tongue catches an insect at the mouth, where the chameleon eats it at once.
-		Scene.TapView(0, -1);
-		insects.First(i => i.gameObject.activeSelf).transform.position = chameleon.position;
+		catchOne(Scene.Script<T>());
 		EngineLoop.Wait(1.5f);
 		Assert.NotEqual("0", Scene.Text("PlayerScore"));
 		Assert.Equal("", Scene.Text("RoundEndMessage"));
@@ -239,5 +216,23 @@ public class CrossingAndHuntingTests
 		for (int t = 0; t < 60 && Scene.Text("RoundEndMessage") == ""; t++) EngineLoop.Wait(1);
 		Assert.StartsWith("New highscore: ", Scene.Text("RoundEndMessage"));
 		Assert.Empty(Scene.Exceptions);
+	}
+
+	[Fact]
+	public void AloneEachBirdHitOrInsectEatenRestartsTheTurnTimer()
+	{
+		// A bird is put in the way of the bullet shot up from the bottom.
+		AloneACatchRestartsTheTurnTimer<GameHunt>("GameHunt", game =>
+		{
+			Scene.TapView(0, -0.5f);
+			PutInTheWay(Scene.Field<Hunt.Bird[]>(game, "birds").First(b => b.gameObject.activeSelf), Scene.Field<SpriteRenderer[]>(game, "bullets")[0], 0.1f);
+		});
+		// The tongue catches an insect at the mouth, where the chameleon eats it at once.
+		AloneACatchRestartsTheTurnTimer<GameChameleons>("GameChameleons", game =>
+		{
+			Scene.TapView(0, -1);
+			Scene.Field<Chameleons.Insect[]>(game, "insects").First(i => i.gameObject.activeSelf).transform.position =
+				Scene.Field<SpriteRenderer[]>(game, "chameleons")[0].transform.position;
+		});
 	}
 }
