@@ -85,7 +85,7 @@ public class BoardGamesTests
 		Assert.Equal("3", Scene.Text("PlayerScore(Clone)"));
 		Assert.Contains(">1</color> wins!", Scene.Text("RoundEndMessage"));
 
-		// A tile still turning when the timer ends the next round is at rest for the one after.
+		// The timer ends the next round while a tile turns; the round after starts with every tile at rest.
 		var tiles = Scene.Field<object[][]>(Scene.Script<GameJigsawPuzzle>(), "tiles").SelectMany(r => r).Select(t => Scene.Field<Collider2D>(t, "collider").transform);
 		EngineLoop.Click("PrepareToStartNewRound");
 		EngineLoop.Click("StartNewRound");
