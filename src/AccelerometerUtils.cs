@@ -2,7 +2,7 @@ using UnityEngine;
 
 public static class AccelerometerUtils
 {
-	private static Vector3 runningAverage = Vector3.zero;
+	private static Vector3 runningSum = Vector3.zero;
 	private static int lastSampleIndex = 0;
 	private static int numAvailableSamples = 0;
 	private const int MAX_SAMPLES = 15;
@@ -19,9 +19,9 @@ public static class AccelerometerUtils
 			samples = new Vector3[MAX_SAMPLES];
 		}
 		
-		// Subtracting the sample being overwritten keeps runningAverage the sum of the last 15
+		// Subtracting the sample being overwritten keeps runningSum the sum of the last 15
 		// readings.
-		runningAverage += acceleration - samples[lastSampleIndex];
+		runningSum += acceleration - samples[lastSampleIndex];
 		samples[lastSampleIndex++] = acceleration;
 		
 		if(lastSampleIndex > numAvailableSamples)
@@ -33,6 +33,6 @@ public static class AccelerometerUtils
 		
 		// Divides by the samples seen so far, e.g. 3 after three calls, so early results are not
 		// pulled toward zero.
-		return runningAverage / numAvailableSamples;
+		return runningSum / numAvailableSamples;
 	}
 }
