@@ -26,7 +26,7 @@ public class Assets : SingletonPrefab
 	public AudioClip audioRoundEnd;
 
 	public Sprite sprTimer;
-	public Sprite[] sprPlayerTypes = new Sprite[5];
+	public Sprite[] sprPlayerTypes = new Sprite[(int)GameSameScreenMultiplayerTeamed.PlayerType.NUM_OF];
 	public Sprite sprScoreForVictory;
 	public Sprite sprHighscore;
 
