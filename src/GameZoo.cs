@@ -61,7 +61,7 @@ public class GameZoo : GameSameScreenMultiplayerScored {
         btnGrab = new SpriteRenderer[numPlayers];
         Vector3[] positions = CalculateGrabButtonsPositons();
         for (int i = 0; i < numPlayers; i++) {
-            btnGrab[i] = (Instantiate(prefabGrabButton.gameObject, positions[i], prefabGrabButton.transform.localRotation) as GameObject).GetComponent<SpriteRenderer>();
+            btnGrab[i] = Instantiate(prefabGrabButton.gameObject, positions[i], prefabGrabButton.transform.localRotation).GetComponent<SpriteRenderer>();
             btnGrab[i].color = PlayersColors.GetColorOfPlayerWithAlpha(i, prefabGrabButton.color.a);
         }
     }
@@ -215,7 +215,7 @@ public class GameZoo : GameSameScreenMultiplayerScored {
         }
 
         // The previous shape is destroyed first, so only one displayed shape ever exists.
-        displayedShape = (Instantiate(prefabDisplayedShape.gameObject, centralArea.transform.position, Quaternion.identity) as GameObject).GetComponent<SpriteRenderer>();
+        displayedShape = Instantiate(prefabDisplayedShape.gameObject, centralArea.transform.position, Quaternion.identity).GetComponent<SpriteRenderer>();
         displayedShape.color = GUITheme.CurrentTheme.fontColor;
 
         AudioUtils.PlaySound(GetComponent<AudioSource>(), audioNewShape);
@@ -268,7 +268,7 @@ public class GameZoo : GameSameScreenMultiplayerScored {
     }
 
     void GiveDisplayedAnimalToPlayer(int player) {
-        SpriteRenderer addedAnimal = (Instantiate(prefabDisplayedShape.gameObject) as GameObject).GetComponent<SpriteRenderer>();
+        SpriteRenderer addedAnimal = Instantiate(prefabDisplayedShape.gameObject).GetComponent<SpriteRenderer>();
         addedAnimal.transform.position = GetPositionForNewAnimalForPlayer(player);
         addedAnimal.color = PlayersColors.GetColorOfPlayerWithAlpha(player, collectedAnimalsOpacity);
         addedAnimal.transform.localScale = prefabDisplayedShape.transform.localScale * collectedAnimalsScale;
