@@ -100,9 +100,9 @@ public class GameBingo : GameSameScreenMultiplayerScored {
 			
 			float cellX = -this.fieldWidth * 0.5f + (ix + 0.5f) * cellWidth;
 			
-			SpriteRenderer obj = ((GameObject) Instantiate(spriteToSpawn.gameObject
+			SpriteRenderer obj = Instantiate(spriteToSpawn.gameObject
 				, new Vector3(cellX, cellY, 0)
-				, Quaternion.identity)).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
+				, Quaternion.identity).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
 			obj.color = PlayersColors.GetColorOfPlayerWithAlpha(player, this.shapeOpacity);
 			
 			this.shapesOfPlayers[player][ix] = obj;
@@ -219,9 +219,9 @@ public class GameBingo : GameSameScreenMultiplayerScored {
 		// Moves the cross one unit nearer the camera on z, so it draws in front of the shape.
 		Vector3 atPos = this.shapesOfPlayers[player][cardSlot].transform.position + new Vector3(0, 0, -1);
 		
-		this.crossesOverShapesOfPlayers[player][cardSlot] = ((GameObject) Instantiate(this.prefabCrossedOut.gameObject
+		this.crossesOverShapesOfPlayers[player][cardSlot] = Instantiate(this.prefabCrossedOut.gameObject
 			, atPos
-			, this.prefabCrossedOut.transform.localRotation)).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
+			, this.prefabCrossedOut.transform.localRotation).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
 	}
 	
 	bool AreAllShapesOfPlayerCrossed(int player) {
@@ -301,9 +301,9 @@ public class GameBingo : GameSameScreenMultiplayerScored {
 			this.shapeToMatch = null;
 		}
 		
-		this.shapeToMatch = ((GameObject) Instantiate(this.prefabsShapes[this.correctShapeIndex].gameObject
+		this.shapeToMatch = Instantiate(this.prefabsShapes[this.correctShapeIndex].gameObject
 			, this.topArea.transform.position
-			, Quaternion.identity)).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
+			, Quaternion.identity).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
 		
 		shapeToMatch.color = GUITheme.CurrentTheme.fontColor;
 		
