@@ -100,12 +100,12 @@ public class GameBingo : GameSameScreenMultiplayerScored {
 			
 			float cellX = -this.fieldWidth * 0.5f + (ix + 0.5f) * cellWidth;
 			
-			SpriteRenderer obj = Instantiate(spriteToSpawn.gameObject
+			SpriteRenderer shape = Instantiate(spriteToSpawn.gameObject
 				, new Vector3(cellX, cellY, 0)
 				, Quaternion.identity).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
-			obj.color = PlayersColors.GetColorOfPlayerWithAlpha(player, this.shapeOpacity);
+			shape.color = PlayersColors.GetColorOfPlayerWithAlpha(player, this.shapeOpacity);
 			
-			this.shapesOfPlayers[player][ix] = obj;
+			this.shapesOfPlayers[player][ix] = shape;
 			// Stores the index into prefabsShapes rather than the sprite, so that taps can be
 			// compared with correctShapeIndex.
 			this.shapeIndicesOfPlayers[player][ix] = System.Array.IndexOf(this.prefabsShapes, spriteToSpawn);
