@@ -167,14 +167,14 @@ public class GameReaction : GameSameScreenMultiplayerScored {
         float x = Random.Range(-fieldWidth * 0.5f, fieldWidth * 0.5f);
         float y = fieldYCenter + Random.Range(-fieldHeight * 0.5f, fieldHeight * 0.5f);
         var pos = new Vector3(x, y, 0);
-        var rs = shapesOfPlayers[player][shapeIndex];
-        rs.transform.position = pos;
+        var shape = shapesOfPlayers[player][shapeIndex];
+        shape.transform.position = pos;
         // Don't place shapes over the central area
-        if (GFXUtils.AreSpriteBoundsColliding(rs,centralArea)) {
+        if (GFXUtils.AreSpriteBoundsColliding(shape,centralArea)) {
             return false;
         }
         // Don't place shapes together - they shouldn't intersect!
-        if (IsShapeIntersectingWithAlreadyPlacedShapes(rs, shapeIndex, player)) {
+        if (IsShapeIntersectingWithAlreadyPlacedShapes(shape, shapeIndex, player)) {
             return false;
         }
 
