@@ -132,7 +132,7 @@ public class GameReaction : GameSameScreenMultiplayerScored {
         PutAllShapesOfAllPlayersFarOutside();
         for (int player = 0; player < numPlayers; ++player) {
             for (int i = 0; i < prefabsShapes.Length; ++i) {
-                if (!TryPlaceShapesRandomlyManyTimes(i, player)) {
+                if (!TryPlaceShapeRandomlyManyTimes(i, player)) {
                     return false;
                 }
             }
@@ -150,7 +150,7 @@ public class GameReaction : GameSameScreenMultiplayerScored {
     /// Up to 1000 random positions are tried per shape before the whole layout attempt is
     /// abandoned.
     /// </summary>
-    private bool TryPlaceShapesRandomlyManyTimes(int shapeIndex, int player) {
+    private bool TryPlaceShapeRandomlyManyTimes(int shapeIndex, int player) {
         for (int i = 0; i < 1000; ++i) {
             if (TryPlaceShapeRandomly(shapeIndex, player)) {
                 return true;
