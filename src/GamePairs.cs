@@ -345,7 +345,7 @@ public class GamePairs : GameSameScreenMultiplayerScored
         // This is the fraction of the turn left, from 1 at turn start down to 0 at the limit. For
         // example, with a 2s limit and 0.5s elapsed it is 0.75.
         float timeLeftBeforeTurnTimeout = (turnDurationLimitSec - turnDuration) / turnDurationLimitSec;
-        float turnProgressBarScaleXAtTheEndOfTurn = turnProgressBarXScaleAtTurnStart * timeLeftBeforeTurnTimeout;
-        turnProgressBar.transform.localScale = new Vector3(turnProgressBarScaleXAtTheEndOfTurn, turnProgressBar.transform.localScale.y, 1f);
+        float turnProgressBarXScale = turnProgressBarXScaleAtTurnStart * timeLeftBeforeTurnTimeout;
+        turnProgressBar.transform.localScale = new Vector3(turnProgressBarXScale, turnProgressBar.transform.localScale.y, 1f);
     }
 }
