@@ -420,8 +420,7 @@ public class GameMaze2 : GameSameScreenMultiplayerScored {
         if (tile.fish.spr.gameObject.activeSelf) {
             return false;
         }
-        bool isAnyCatAtOrMovingToTile = IsAnyCatAtOrMovingToTile(tile);
-        if (isAnyCatAtOrMovingToTile) {
+        if (IsAnyCatAtOrMovingToTile(tile)) {
             return false;
         }
         PlaceFishAtTile(tile);
