@@ -446,7 +446,7 @@ public class GameMaze2 : GameSameScreenMultiplayerScored {
     private int GetRandomFishOwner() {
         if (numPlayers == 1) {
             // special case, it is single player game, so fish can be any of player colors
-            return Random.Range(0, 6);
+            return Random.Range(0, MAX_PLAYERS);
         }
         return Random.Range(0, numPlayers);
     }
