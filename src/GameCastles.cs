@@ -358,9 +358,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		}
 
 
-		public override int Compare(Castle obj1, Castle obj2) {
-			Castle castle1 = obj1;
-			Castle castle2 = obj2;
+		public override int Compare(Castle castle1, Castle castle2) {
 			Vector3 val1 = castle1.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
 			Vector3 val2 = castle2.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
 			float sqDist1 = val1.sqrMagnitude;
