@@ -359,10 +359,10 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 
 
 		public override int Compare(Castle castle1, Castle castle2) {
-			Vector3 val1 = castle1.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
-			Vector3 val2 = castle2.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
-			float sqDist1 = val1.sqrMagnitude;
-			float sqDist2 = val2.sqrMagnitude;
+			Vector3 diff1 = castle1.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
+			Vector3 diff2 = castle2.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
+			float sqDist1 = diff1.sqrMagnitude;
+			float sqDist2 = diff2.sqrMagnitude;
 			return Comparer<float>.Default.Compare(sqDist1, sqDist2);
 		}
 		
