@@ -1138,11 +1138,8 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
             this.castleToMeasureDistanceFrom = castleToMeasureDistanceFrom;
         }
 
-        public override int Compare(Castle obj1, Castle obj2)
+        public override int Compare(Castle castle1, Castle castle2)
         {
-            Castle castle1 = obj1 as Castle;
-            Castle castle2 = obj2 as Castle;
-
             Vector3 diff1 = castle1.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
             Vector3 diff2 = castle2.castleCollider.transform.position - castleToMeasureDistanceFrom.castleCollider.transform.position;
 
