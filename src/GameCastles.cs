@@ -145,7 +145,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		castles = new Castle[numCastles];
 		for(int i = 0; i < numCastles; i++) {
 			Collider2D prefabCastleClone = Instantiate(prefabCastle.gameObject).GetComponent(typeof(Collider2D)) as Collider2D;
-			castles[i] = new Castle(prefabCastleClone, -1, 0);
+			castles[i] = new Castle(prefabCastleClone, Castle.NO_OWNER, 0);
 		}
 	}
 
@@ -190,7 +190,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 
 	private void ResetCastles() {
 		foreach(Castle castle in castles) {
-			SetCastleOwner(castle, -1);
+			SetCastleOwner(castle, Castle.NO_OWNER);
 			SetCastlePopulation(castle, initialCastlesPopulation);
 			CleanUpRoadsAroundCastle(castle);
 		}
@@ -200,7 +200,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		castle.owner = newOwner;
 		// A neutral castle uses theme colours. An owned one takes the player colour with the
 		// prefab's alpha.
-		if(newOwner == -1) {
+		if(newOwner == Castle.NO_OWNER) {
 			castle.castleCollider.GetComponent<SpriteRenderer>().color = GFXUtils.ColorWithMultAlpha(GUITheme.CurrentTheme.gameObjectPrimaryColor, castleOpacity);
 			foreach(Collider2D road in castle.connectedRoads) {
 				road.GetComponent<SpriteRenderer>().color = GFXUtils.ColorWithMultAlpha(GUITheme.CurrentTheme.gameObjectSecondaryColor, roadOpacity);
@@ -512,7 +512,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		foreach(Castle castle in castles) {
 			// Only human-owned castles react to taps. AI castles are driven through
 			// UpdateAIForPlayer.
-			if(castle.owner != -1 && !isPlayerAI[castle.owner]) {
+			if(castle.owner != Castle.NO_OWNER && !isPlayerAI[castle.owner]) {
 				int indexOfSender = castle.connectedRoads.IndexOf(collider);
 				if(indexOfSender != -1) {
 					// The army is aimed at the road's center, which lies on the line to the
@@ -601,7 +601,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		// Only owned castles grow.
 		if(Time.time - timestapLastTimeCastlesGrew > GROW_CASTLES_EVERY_SEC) { //this stuff doesn't need to be updated every frame
 			foreach(Castle castle in castles) {
-				if(castle.owner != -1) {
+				if(castle.owner != Castle.NO_OWNER) {
 					float populationInOneSec = Mathf.Min(maxCastlePopulation, castle.population + growCastlesPopulationPerSecBy);
 					SetCastlePopulation(castle, populationInOneSec);
 				}
@@ -664,7 +664,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 				Earn1Point(army.owner);
 			}
             //Check if not neutral castle
-			if(castle.owner != -1 && !isPlayerAI[castle.owner]) {
+			if(castle.owner != Castle.NO_OWNER && !isPlayerAI[castle.owner]) {
 				EarnPoints(-1, castle.owner);
 			}
 			
@@ -788,7 +788,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
     private int[] GetNumCastlesOwnedByPlayers() {
         var numCastlesOwnedByPlayers = new int[numPlayersIncludingAIs];
         foreach(Castle castle in castles) {
-            if(castle.owner != -1) {
+            if(castle.owner != Castle.NO_OWNER) {
                 // Owners index the array directly, so every owner must be below
                 // numPlayersIncludingAIs.
                 numCastlesOwnedByPlayers[castle.owner]++;
@@ -800,7 +800,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
     private int[] GetNumArmiesOwnedByPlayers() {
         var numArmiesOwnedByPlayers = new int[numPlayersIncludingAIs];
         foreach(Army army in armies) {
-            if(army.owner != -1) {
+            if(army.owner != Castle.NO_OWNER) {
                 numArmiesOwnedByPlayers[army.owner]++;
             }
         }
@@ -880,7 +880,7 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		float[] priorityList = new float[castle.connectedCastles.Count];
 		for(int i = 0; i < castle.connectedCastles.Count; i++) {
 			Castle connectedCastle = castle.connectedCastles[i];
-			if(connectedCastle.owner == -1) {
+			if(connectedCastle.owner == Castle.NO_OWNER) {
 				priorityList[i] = aiTargetEmptyCastlesPriority;
 			}
 			else if(!isPlayerAI[connectedCastle.owner]) {
