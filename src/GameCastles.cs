@@ -120,19 +120,19 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 	private void InitAI() {
 		// Seats are fixed at six. Seats from numPlayers up are always marked AI, but when AIs are
 		// excluded numPlayersIncludingAIs equals numPlayers and those seats are never iterated.
-		isPlayerAI = new bool[6];
+		isPlayerAI = new bool[MAX_PLAYERS];
 		if(numPlayers == 1) {
-			numPlayersIncludingAIs = 6;
+			numPlayersIncludingAIs = MAX_PLAYERS;
 		}
 		else {
             if(includeAIPlayersInMultiplayer) {
-			    numPlayersIncludingAIs = 6;
+			    numPlayersIncludingAIs = MAX_PLAYERS;
             }
             else {
                 numPlayersIncludingAIs = numPlayers;
             }
 		}
-		for(int i = numPlayers; i < 6; i++) {
+		for(int i = numPlayers; i < MAX_PLAYERS; i++) {
 			isPlayerAI[i] = true;
 		}
 
