@@ -509,7 +509,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
         // Walks all 12 player slots and gives each participating player one random starting
         // castle.
-        for (int player = 0; player < 12; player++)
+        for (int player = 0; player < MAX_PLAYERS; player++)
         {
             if (PlayerType.DISABLED != typeOfPlayer[player])
             {
@@ -860,7 +860,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
         int teamRemaining = -1;
 
         // A team remains if any of its players still owns a castle or an army.
-        for (int player = 0; player < 12; player++)
+        for (int player = 0; player < MAX_PLAYERS; player++)
         {
             if (numCastlesOwned[player] > 0 || numArmiesOwned[player] > 0)
             {
@@ -884,7 +884,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
     private int[] GetNumCastlesOwnedByPlayers()
     {
-        int[] numCastlesOwned = new int[12];
+        int[] numCastlesOwned = new int[MAX_PLAYERS];
 
         foreach(Castle castle in castles)
         {
@@ -899,7 +899,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
     private int[] GetNumArmiesOwnedByPlayers()
     {
-        int[] numArmiesOwned = new int[12];
+        int[] numArmiesOwned = new int[MAX_PLAYERS];
 
         foreach(Army army in armies)
         {
@@ -924,7 +924,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
     private void DoUpdateAIs()
     {
-        for (int i = 0; i < 12; i++)
+        for (int i = 0; i < MAX_PLAYERS; i++)
         {
             if (IsPlayerAI(i))
             {
@@ -1063,7 +1063,7 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
         int winningTeam = -1;
 
-        for (int player = 0; player < 12; player++)
+        for (int player = 0; player < MAX_PLAYERS; player++)
         {
             if (numCastlesOwned[player] > 0 || numArmiesOwned[ player ] > 0)
             {
