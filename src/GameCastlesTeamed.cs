@@ -205,8 +205,8 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
                 // Arrows are shown only on roads of human-owned castles, since tapping one of
                 // those roads is how a human sends an army.
-                GameObject prefabArrow = road.transform.GetChild(0).gameObject;
-                prefabArrow.SetActive(typeOfPlayer[newOwner] == PlayerType.HUMAN);
+                GameObject arrow = road.transform.GetChild(0).gameObject;
+                arrow.SetActive(typeOfPlayer[newOwner] == PlayerType.HUMAN);
             }
         }
     }
