@@ -286,13 +286,13 @@ public class GameCastles : GameSameScreenMultiplayerScored {
 		float randomX = UnityEngine.Random.Range(fieldLeft, fieldRight);
 		float randomY = UnityEngine.Random.Range(fieldBottom, fieldTop);
 		castles[castleIndex].castleCollider.transform.position = new Vector3(randomX, randomY, 0);
-		// The name reads inverted. This returns true when the new spot is at least
+		// This returns true when the new spot is at least
 		// minDistanceBtwCastles from every castle placed before it, which is what counts as
 		// success for the caller.
-		return IsCastleTooCloseToAlreadyPlacedCastles(castleIndex);
+		return IsCastleNotTooCloseToAlreadyPlacedCastles(castleIndex);
 	}
 
-	private bool IsCastleTooCloseToAlreadyPlacedCastles(int castleIndex) {
+	private bool IsCastleNotTooCloseToAlreadyPlacedCastles(int castleIndex) {
 		// Only indices below castleIndex are checked, because higher ones are still parked outside
 		// the field.
 		for(int i = 0; i < castleIndex; i++) {

@@ -318,10 +318,10 @@ public class GameCastlesTeamed : GameSameScreenMultiplayerTeamed
 
         // 2. Check if it is OK:
 
-        return IsCastleTooCloseToAlreadyPlacedCastles(castleIndex);
+        return IsCastleNotTooCloseToAlreadyPlacedCastles(castleIndex);
     }
 
-    private bool IsCastleTooCloseToAlreadyPlacedCastles(int castleIndex)
+    private bool IsCastleNotTooCloseToAlreadyPlacedCastles(int castleIndex)
     {
         // Compare the distance of this castle to all the other castle center points:
 
