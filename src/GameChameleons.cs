@@ -446,7 +446,7 @@ public class GameChameleons : GameSameScreenMultiplayerScored
             return;
         }
         insect.gameObject.SetActive(true);
-        insect.owner = GetRandomInsectOwner();
+        insect.owner = GetNextCycledInsectOwner();
         insect.GetComponent<SpriteRenderer>().color = PlayersColors.GetColorOfPlayerWithAlpha(insect.owner, prefabInsect.GetComponent<SpriteRenderer>().color.a);
         // Pooled insects may still carry a parent or glue link from earlier use, so both are
         // cleared before the insect is reused.
@@ -468,7 +468,7 @@ public class GameChameleons : GameSameScreenMultiplayerScored
         return null;
     }
 
-    private int GetRandomInsectOwner()
+    private int GetNextCycledInsectOwner()
     {
         int chosenOwner = nextInsectOwner;
         ++nextInsectOwner;

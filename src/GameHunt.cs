@@ -683,7 +683,7 @@ public class GameHunt : GameSameScreenMultiplayerScored
         // show bird:
         bird.gameObject.SetActive(true);
         // set owner & color:
-        bird.owner = GetRandomBirdOwner();
+        bird.owner = GetNextCycledBirdOwner();
         bird.GetComponent<SpriteRenderer>().color = PlayersColors.
             GetColorOfPlayerWithAlpha(bird.owner, prefabBird.GetComponent<SpriteRenderer>().color.a);
         
@@ -711,7 +711,7 @@ public class GameHunt : GameSameScreenMultiplayerScored
     /// through six colours, so only every sixth bird has the player's colour and the rest score as
     /// wrong-colour birds.
     /// </summary>
-    private int GetRandomBirdOwner()
+    private int GetNextCycledBirdOwner()
     {
         int owner = nextBirdOwner;
         nextBirdOwner++;
