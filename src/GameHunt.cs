@@ -566,8 +566,8 @@ public class GameHunt : GameSameScreenMultiplayerScored
             AudioUtils.PlaySound(GetComponent<AudioSource>(), audioShot);
 
             // apply speed:
-            Vector3 velocity = (pos - hunters[owner].transform.position).normalized;
-            bullet.GetComponent<Rigidbody2D>().velocity = velocity * bulletSpeed;
+            Vector3 direction = (pos - hunters[owner].transform.position).normalized;
+            bullet.GetComponent<Rigidbody2D>().velocity = direction * bulletSpeed;
 
             // set position:
             bullet.transform.position = hunters[owner].transform.position;
