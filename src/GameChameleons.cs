@@ -477,7 +477,7 @@ public class GameChameleons : GameSameScreenMultiplayerScored
         // present.
         if (numPlayers == 1)
         {
-            nextInsectOwner %= 6; // 6 colors
+            nextInsectOwner %= MAX_PLAYERS; // 6 colors
         }
         else
         {

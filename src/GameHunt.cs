@@ -717,7 +717,7 @@ public class GameHunt : GameSameScreenMultiplayerScored
         nextBirdOwner++;
         if (numPlayers == 1)
         {
-            nextBirdOwner %= 6;
+            nextBirdOwner %= MAX_PLAYERS;
         }
         else
         {

@@ -574,7 +574,7 @@ public class GameParticleCannon: GameSameScreenMultiplayerScored {
             // The colour owner is drawn from all six player indices whatever numPlayers is. In
             // games with fewer players, some particles match no reflector and can only ever earn
             // the single point.
-            particle.owner = Random.Range(0, 6);
+            particle.owner = Random.Range(0, MAX_PLAYERS);
             particle.GetComponent<SpriteRenderer>().color = PlayersColors.GetColorOfPlayer(particle.owner);
             AudioUtils.PlaySound(GetComponent<AudioSource>(), audioShot);
         }
