@@ -89,9 +89,9 @@ public class GameBombs : GameSameScreenMultiplayerScored {
 				float x = xc + this.distanceBtwTiles * column;
 				float y = yc - this.distanceBtwTiles * row;
 				
-				t.bg = ((GameObject) Instantiate(this.prefabTile.gameObject
+				t.bg = Instantiate(this.prefabTile.gameObject
 					, new Vector3(x, y, 0)
-					, Quaternion.identity)).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
+					, Quaternion.identity).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
 				
 				tiles[row][column] = t;
 			}
@@ -286,9 +286,9 @@ public class GameBombs : GameSameScreenMultiplayerScored {
 				this.tilesOfPlayers[player].ToArray(), tilesToBomb);
 		foreach (Tile t in bombedTiles) {
 			t.isBomb = true;
-			t.image = ((GameObject) Instantiate(this.prefabBomb.gameObject
+			t.image = Instantiate(this.prefabBomb.gameObject
 				, t.bg.transform.position
-				, this.prefabBomb.transform.localRotation)).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
+				, this.prefabBomb.transform.localRotation).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
 			// Parents the bomb to its tile, so it moves with the tile.
 			t.image.transform.parent = t.bg.transform;
 		}
@@ -329,9 +329,9 @@ public class GameBombs : GameSameScreenMultiplayerScored {
 		if (t.numBombsNearby > 0 || this.showEmptyTilesAs0) {
 			// place number on tile
 			SpriteRenderer numberPrefab = this.prefabsNumbers[ t.numBombsNearby ];
-			t.image = ((GameObject) Instantiate(numberPrefab.gameObject
+			t.image = Instantiate(numberPrefab.gameObject
 				, t.bg.transform.position
-				, numberPrefab.transform.localRotation)).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
+				, numberPrefab.transform.localRotation).GetComponent(typeof(SpriteRenderer)) as SpriteRenderer;
 			t.image.transform.parent = t.bg.transform;
 		}
 	}
