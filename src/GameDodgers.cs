@@ -67,26 +67,26 @@ public class GameDodgers : GameSameScreenMultiplayerScored {
     private void CreateHumans() {
         humans = new Collider2D[numPlayers];
         for (int i = 0; i < numPlayers; ++i) {
-            humans[i] = (Instantiate(prefabHuman.gameObject) as GameObject).GetComponent(typeof(Collider2D)) as Collider2D;
+            humans[i] = Instantiate(prefabHuman.gameObject).GetComponent(typeof(Collider2D)) as Collider2D;
             humans[i].GetComponent<SpriteRenderer>().color = PlayersColors.GetColorOfPlayerWithAlpha(i, prefabHuman.GetComponent<SpriteRenderer>().color.a); // pretty colors for players!
         }
     }
 
     private void PutFieldBorders() {
         // The borders sit on the same rectangle that IsOutsideField tests, centred at the origin.
-        topBorder = (Instantiate(fieldBorder.gameObject, new Vector3(0, fieldHeight * 0.5f, 0), Quaternion.identity) as GameObject).GetComponent<SpriteRenderer>();
+        topBorder = Instantiate(fieldBorder.gameObject, new Vector3(0, fieldHeight * 0.5f, 0), Quaternion.identity).GetComponent<SpriteRenderer>();
         topBorder.transform.localScale = new Vector3(fieldWidth * 1.5f, 0.1f, 1f);
         topBorder.GetComponent<SpriteRenderer>().color = GUITheme.CurrentTheme.gameObjectSecondaryColor;
 
-        bottomBorder = (Instantiate(fieldBorder.gameObject, new Vector3(0, -fieldHeight * 0.5f, 0), Quaternion.identity) as GameObject).GetComponent<SpriteRenderer>();
+        bottomBorder = Instantiate(fieldBorder.gameObject, new Vector3(0, -fieldHeight * 0.5f, 0), Quaternion.identity).GetComponent<SpriteRenderer>();
         bottomBorder.transform.localScale = new Vector3(fieldWidth * 1.5f, 0.1f, 1f);
         bottomBorder.GetComponent<SpriteRenderer>().color = GUITheme.CurrentTheme.gameObjectSecondaryColor;
 
-        leftBorder = (Instantiate(fieldBorder.gameObject, new Vector3(-fieldWidth * 0.5f, 0, 0), Quaternion.identity) as GameObject).GetComponent<SpriteRenderer>();
+        leftBorder = Instantiate(fieldBorder.gameObject, new Vector3(-fieldWidth * 0.5f, 0, 0), Quaternion.identity).GetComponent<SpriteRenderer>();
         leftBorder.transform.localScale = new Vector3(0.1f, fieldHeight * 1.5f, 1f);
         leftBorder.GetComponent<SpriteRenderer>().color = GUITheme.CurrentTheme.gameObjectSecondaryColor;
 
-        rightBorder = (Instantiate(fieldBorder.gameObject, new Vector3(fieldWidth * 0.5f, 0, 0), Quaternion.identity) as GameObject).GetComponent<SpriteRenderer>();
+        rightBorder = Instantiate(fieldBorder.gameObject, new Vector3(fieldWidth * 0.5f, 0, 0), Quaternion.identity).GetComponent<SpriteRenderer>();
         rightBorder.transform.localScale = new Vector3(0.1f, fieldHeight * 1.5f, 1f);
         rightBorder.GetComponent<SpriteRenderer>().color = GUITheme.CurrentTheme.gameObjectSecondaryColor;
     }
@@ -207,7 +207,7 @@ public class GameDodgers : GameSameScreenMultiplayerScored {
     private void CreateBullets() {
         bullets = new Bullet[maxBullets];
         for (int i = 0; i < maxBullets; ++i) {
-            var newBullet = (Instantiate(prefabBullet.gameObject) as GameObject).GetComponent<Bullet>();
+            var newBullet = Instantiate(prefabBullet.gameObject).GetComponent<Bullet>();
             newBullet.BindToGame(this);
             newBullet.gameObject.SetActive(false);
             bullets[i] = newBullet;
