@@ -479,31 +479,31 @@ public class GameFloaters : GameSameScreenMultiplayerScored
             prevLine = MAX_LINES - 1;
         }
 
-        Line b1 = lines[line];
-        Line b2 = lines[prevLine];
-        Vector2 pos = b2.collider.transform.position;
-        Vector2 centerOfPrevLine = (b2.start + b2.end) * 0.5f;
+        Line loopedLine = lines[line];
+        Line precedingLine = lines[prevLine];
+        Vector2 pos = precedingLine.collider.transform.position;
+        Vector2 centerOfPrevLine = (precedingLine.start + precedingLine.end) * 0.5f;
         Vector2 centerToPivotDist = pos - centerOfPrevLine;
-        b1.start = lines[prevLine].end + centerToPivotDist;
+        loopedLine.start = lines[prevLine].end + centerToPivotDist;
 
         // When the start is above maxYLinePos, the angle is limited to zero or below, and below
         // minYLinePos to zero or above, which steers the chain back toward the allowed band.
         float angleMax = maxLineAngle;
         float angleMin = -maxLineAngle;
-        if (b1.start.y > maxYLinePos)
+        if (loopedLine.start.y > maxYLinePos)
         {
             angleMax = 0;
         }
-        if (b1.start.y < minYLinePos)
+        if (loopedLine.start.y < minYLinePos)
         {
             angleMin = 0;
         }
 
-        b1.angle = Random.Range(angleMin, angleMax);
-        b1.length = Random.Range(minLineLength, maxLineLength);
-        b1.end = (b1.start + new Vector2(b1.length * Mathf.Cos(b1.angle * Mathf.Deg2Rad),
-            b1.length * Mathf.Sin(b1.angle * Mathf.Deg2Rad)));
-        UpdateLineSprite(b1);
+        loopedLine.angle = Random.Range(angleMin, angleMax);
+        loopedLine.length = Random.Range(minLineLength, maxLineLength);
+        loopedLine.end = (loopedLine.start + new Vector2(loopedLine.length * Mathf.Cos(loopedLine.angle * Mathf.Deg2Rad),
+            loopedLine.length * Mathf.Sin(loopedLine.angle * Mathf.Deg2Rad)));
+        UpdateLineSprite(loopedLine);
     }
 
     void StopLinesMovement()
