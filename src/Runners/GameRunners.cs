@@ -11,7 +11,7 @@ public class GameRunners : GameSameScreenMultiplayerScored
 
 	// Prefabs:
 	// -----------------------------------
-	public Collider2D[] prefabRunnersPool = new Collider2D[6];
+	public Collider2D[] prefabRunnersPool = new Collider2D[MAX_PLAYERS];
 	public SpriteRenderer prefabJumpButton;
 	public Collider2D ground;
 
@@ -72,9 +72,9 @@ public class GameRunners : GameSameScreenMultiplayerScored
 	{
 		base.OnAwake();
 
-		if (prefabRunnersPool.Length < 6)
+		if (prefabRunnersPool.Length < MAX_PLAYERS)
 		{
-			Debug.LogError("prefabRunnersPool.Length=" + prefabRunnersPool.Length + "!, must be at least " + 6);
+			Debug.LogError("prefabRunnersPool.Length=" + prefabRunnersPool.Length + "!, must be at least " + MAX_PLAYERS);
 		}
 
 		CreateJumpButtons();
