@@ -180,14 +180,14 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
         foreach (Connector con in tile.connectors) {
             con.spr.gameObject.SetActive (true);
             // Owner -1 is Connector.NO_OWNER and shows the primary theme colour.
-            SetConnectorOwner (con, -1);
+            SetConnectorOwner (con, Connector.NO_OWNER);
         }
     }
 
     private void SetConnectorOwner(Connector connector, int owner)
     {
         connector.owner = owner;
-        if (owner == -1) {
+        if (owner == Connector.NO_OWNER) {
             connector.spr.color = GUITheme.CurrentTheme.gameObjectPrimaryColor;
         } else {
             connector.spr.color = PlayersColors.GetColorOfPlayer(owner);
