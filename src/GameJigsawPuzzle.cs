@@ -408,7 +408,7 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
 
     private void CheckIfTileConnectsToNeighbors(Tile tile)
     {
-        for (int i = 0; i < 4; i++) {
+        for (int i = 0; i < (int)Direction.NUM_OF; i++) {
             Tile neigh = GetNeighborTileInDirectionTo (tile, i);
             // A neighbour that is mid-rotation has owners that do not yet match its visual pose,
             // so it is skipped. It is checked again when its own rotation completes.
@@ -445,7 +445,7 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
     /// </summary>
     private void HideConnectorsToGluedTilesFromTile(Tile tile)
     {
-        for (int i = 0; i < 4; i++) {
+        for (int i = 0; i < (int)Direction.NUM_OF; i++) {
             Connector con = tile.connectors [i];
             Tile neigh = GetNeighborTileInDirectionTo (tile, i);
             if (neigh == null) {
@@ -499,7 +499,7 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
         if (!HasTileConnectorsOfPlayer (tile, player)) {
             return false;
         }
-        for (int i = 0; i < 4; i++) {
+        for (int i = 0; i < (int)Direction.NUM_OF; i++) {
             if (CouldTileBeMatchedInDirectionToEarnSchoreForPlayer (tile, i, player)) {
                 return true;
             }
