@@ -396,14 +396,14 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
     {
         // UP is read before the loop overwrites it. Without saving it first, the old UP owner
         // would be lost.
-        int leftOwner = tile.connectors [(int)Direction.UP].owner;
+        int upOwner = tile.connectors [(int)Direction.UP].owner;
         // Rotating clockwise moves each edge colour one step along RIGHT, DOWN, LEFT, UP, so index
         // i takes the owner of i-1 and UP wraps round to RIGHT. The loop relies on that enum order
         // and on exactly four connectors.
         for (int i = 3; i > 0; i--) {
             SetConnectorOwner (tile.connectors [i], tile.connectors [i - 1].owner);
         }
-        SetConnectorOwner (tile.connectors [(int)Direction.RIGHT], leftOwner);
+        SetConnectorOwner (tile.connectors [(int)Direction.RIGHT], upOwner);
     }
 
     private void CheckIfTileConnectsToNeighbors(Tile tile)
