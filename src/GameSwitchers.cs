@@ -72,7 +72,7 @@ public class GameSwitchers : GameSameScreenMultiplayerScored
         Vector3[] switchButtonsPositons = CalculateSwitchButtonsPositons();
         for (int i = 0; i < numPlayers; i++)
         {
-            switchButtons[i] = (GameObject.Instantiate(prefabSwitchButton.gameObject, switchButtonsPositons[i], prefabSwitchButton.transform.localRotation) as GameObject).GetComponent<SpriteRenderer>();
+            switchButtons[i] = GameObject.Instantiate(prefabSwitchButton.gameObject, switchButtonsPositons[i], prefabSwitchButton.transform.localRotation).GetComponent<SpriteRenderer>();
             switchButtons[i].color = PlayersColors.GetColorOfPlayerWithAlpha(i, prefabSwitchButton.color.a);
         }
     }
@@ -151,7 +151,7 @@ public class GameSwitchers : GameSameScreenMultiplayerScored
             float x = tmp + distanceBetweenSwitchers * i;
             Vector3 pos = new Vector3(x, 0, 0);
 
-            switchers[i] = (GameObject.Instantiate(prefabSwitcher.gameObject, pos, prefabSwitcher.transform.localRotation) as GameObject).GetComponent(typeof(Collider2D)) as Collider2D;
+            switchers[i] = GameObject.Instantiate(prefabSwitcher.gameObject, pos, prefabSwitcher.transform.localRotation).GetComponent(typeof(Collider2D)) as Collider2D;
             switchers[i].GetComponent<SpriteRenderer>().color = PlayersColors.GetColorOfPlayerWithAlpha(i, prefabSwitcher.GetComponent<SpriteRenderer>().color.a);
 
             switchers[i].gameObject.AddComponent<Switchers.Switcher>().BindToGame(this);
@@ -351,8 +351,8 @@ public class GameSwitchers : GameSameScreenMultiplayerScored
             // New obstacles are parked far off screen, 100 units apart in y so they don't overlap;
             // the first Update moves below-obstacles to the right edge because x = -1000 is under
             // -2, and above-obstacles to the left edge because +1000 is over 3.
-            obstaclesBelow[i] = (GameObject.Instantiate(prefabObstacleBelow.gameObject, new Vector3(-1000f, 100f * i, 0f), Quaternion.identity) as GameObject).GetComponent(typeof(Collider2D)) as Collider2D;
-            obstaclesAbove[i] = (GameObject.Instantiate(prefabObstacleAbove.gameObject, new Vector3(1000f, 100f * i, 0f), Quaternion.identity) as GameObject).GetComponent(typeof(Collider2D)) as Collider2D;
+            obstaclesBelow[i] = GameObject.Instantiate(prefabObstacleBelow.gameObject, new Vector3(-1000f, 100f * i, 0f), Quaternion.identity).GetComponent(typeof(Collider2D)) as Collider2D;
+            obstaclesAbove[i] = GameObject.Instantiate(prefabObstacleAbove.gameObject, new Vector3(1000f, 100f * i, 0f), Quaternion.identity).GetComponent(typeof(Collider2D)) as Collider2D;
         }
         minXDistanceBtwObstacles = initialMinXDistanceBtwObstacles;
     }
