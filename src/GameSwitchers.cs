@@ -145,10 +145,10 @@ public class GameSwitchers : GameSameScreenMultiplayerScored
 
         // Centers the row on x = 0; for 5 players at 0.2 spacing the first runner sits at -0.4 and
         // the last at +0.4.
-        float tmp = -(numPlayers - 1) * 0.5f * distanceBetweenSwitchers;
+        float firstX = -(numPlayers - 1) * 0.5f * distanceBetweenSwitchers;
         for (int i = 0; i < numPlayers; i++)
         {
-            float x = tmp + distanceBetweenSwitchers * i;
+            float x = firstX + distanceBetweenSwitchers * i;
             Vector3 pos = new Vector3(x, 0, 0);
 
             switchers[i] = GameObject.Instantiate(prefabSwitcher.gameObject, pos, prefabSwitcher.transform.localRotation).GetComponent(typeof(Collider2D)) as Collider2D;
