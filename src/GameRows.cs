@@ -21,7 +21,7 @@ public class GameRows : GameSameScreenMultiplayerScored
 	/// number of columns in the field
 	public int columns = 6;
 
-	public SpriteRenderer[] prefabsPiecesPool = new SpriteRenderer[6];
+	public SpriteRenderer[] prefabsPiecesPool = new SpriteRenderer[MAX_PLAYERS];
 	private SpriteRenderer[]prefabsPlayersPieces;
 	public SpriteRenderer prefabTile;
 	#endregion
@@ -68,9 +68,9 @@ public class GameRows : GameSameScreenMultiplayerScored
 	private void InitAI(){
 		// Six seats are always allocated. Every seat from numPlayers on is marked AI, and a lone
 		// player gets three AI opponents (4 seats in turn order).
-		isPlayerAI = new bool[6];
+		isPlayerAI = new bool[MAX_PLAYERS];
 		numPlayersIncludingAIs = numPlayers == 1 ? 4 : numPlayers;
-		for( int p = numPlayers; p < 6; ++p ){
+		for( int p = numPlayers; p < MAX_PLAYERS; ++p ){
 			isPlayerAI[p] = true;
 		}
 	}
