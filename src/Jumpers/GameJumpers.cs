@@ -230,12 +230,12 @@ public class GameJumpers : GameSameScreenMultiplayerScored {
 	}
 
 	private void PerformJumpForPlayer(int player) {
-		var jumperGameObject = jumpers[player].GetComponent<Rigidbody2D>();
+		var jumperBody = jumpers[player].GetComponent<Rigidbody2D>();
 		// Unparenting and turning off kinematic hands the jumper back to physics, so it stops
 		// riding the platform.
-		jumperGameObject.transform.parent = null;
-		jumperGameObject.isKinematic = false;
-		jumperGameObject.velocity = new Vector2(0, ySpeedAfterJump);
+		jumperBody.transform.parent = null;
+		jumperBody.isKinematic = false;
+		jumperBody.velocity = new Vector2(0, ySpeedAfterJump);
 
 		AudioUtils.PlaySound(this.GetComponent<AudioSource>(), audioJump);
 
