@@ -71,8 +71,8 @@ public class GameCrossing2 : GameSameScreenMultiplayerScored {
 	/// </summary>
 	protected override void OnAwake() {
 		base.OnAwake();
-		if(pedestrianSpritesPool.Length < 6) {
-			Debug.LogError("pedestrianSpritesPool.Length=" + pedestrianSpritesPool.Length + "!, must be at least " + 6);
+		if(pedestrianSpritesPool.Length < MAX_PLAYERS) {
+			Debug.LogError("pedestrianSpritesPool.Length=" + pedestrianSpritesPool.Length + "!, must be at least " + MAX_PLAYERS);
 		}
 		CreateMoveButtons();
 		CreateLanes();
