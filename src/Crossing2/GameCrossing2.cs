@@ -376,7 +376,7 @@ public class GameCrossing2 : GameSameScreenMultiplayerScored {
 	bool IsXSpeedOfPrevLanePositive(int lane) {
 		// The previous lane wraps from 0 to MAX_LANES-1, so lane 0 alternates against the last
 		// lane, which sits just below it once lanes have looped.
-		int i = lane = lane - 1;
+		int i = lane - 1;
 		if(i < 0) {
 			i = MAX_LANES - 1;
 		}	
