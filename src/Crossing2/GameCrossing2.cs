@@ -376,11 +376,11 @@ public class GameCrossing2 : GameSameScreenMultiplayerScored {
 	bool IsXSpeedOfPrevLanePositive(int lane) {
 		// The previous lane wraps from 0 to MAX_LANES-1, so lane 0 alternates against the last
 		// lane, which sits just below it once lanes have looped.
-		int i = lane - 1;
-		if(i < 0) {
-			i = MAX_LANES - 1;
+		int iPrevLane = lane - 1;
+		if(iPrevLane < 0) {
+			iPrevLane = MAX_LANES - 1;
 		}	
-		return (laneXSpeed[i] >= 0);
+		return (laneXSpeed[iPrevLane] >= 0);
 	}
 
 	void LoopLanesIfNeeded() {
