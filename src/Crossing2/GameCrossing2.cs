@@ -424,14 +424,13 @@ public class GameCrossing2 : GameSameScreenMultiplayerScored {
 			int iPrevCar = (i == 0) ? (MAX_CARS_PER_LANE - 1) : (i - 1);
 			float prevXPos = carsOnLanes[lane][iPrevCar].transform.position.x;
 			if(isMovingRight && myXPos > loopCarsAtXDistFromCamera) {
-				// Despite its name, this holds an x position: the wrapped car is set a random gap
-				// behind its predecessor.
-				float yPos = prevXPos - UnityEngine.Random.Range(minXDistBtwCars, maxXDistBtwCars);
-				carsOnLanes[lane][i].transform.position = new Vector3(yPos, laneYPos[lane], 0f);
+				// The wrapped car is set a random gap behind its predecessor.
+				float newXPos = prevXPos - UnityEngine.Random.Range(minXDistBtwCars, maxXDistBtwCars);
+				carsOnLanes[lane][i].transform.position = new Vector3(newXPos, laneYPos[lane], 0f);
 			}
 			else if(!isMovingRight && myXPos < -loopCarsAtXDistFromCamera) {
-				float yPos = prevXPos + UnityEngine.Random.Range(minXDistBtwCars, maxXDistBtwCars);
-				carsOnLanes[lane][i].transform.position = new Vector3(yPos, laneYPos[lane], 0f);
+				float newXPos = prevXPos + UnityEngine.Random.Range(minXDistBtwCars, maxXDistBtwCars);
+				carsOnLanes[lane][i].transform.position = new Vector3(newXPos, laneYPos[lane], 0f);
 			}
 		}
 	}
