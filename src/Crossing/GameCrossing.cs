@@ -56,8 +56,8 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 
 		// Each pedestrian takes a different sprite, removed from a copy of the pool, so there must
 		// be at least as many sprites as players.
-		if(pedestrianSpritesPool.Length < 6){
-			Debug.LogError("pedestrianSpritesPool.Length="+pedestrianSpritesPool.Length+"!, must be at least "+6);
+		if(pedestrianSpritesPool.Length < MAX_PLAYERS){
+			Debug.LogError("pedestrianSpritesPool.Length="+pedestrianSpritesPool.Length+"!, must be at least "+MAX_PLAYERS);
 		}
 
 		CreateMoveButtons();
