@@ -72,7 +72,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 		Vector3[] moveButtonsPositions = CalculateMoveButtonsPositons();
 
 		for(int player=0;player < numPlayers;player++){
-			moveButtons[player]= (Instantiate( prefabMoveButton.gameObject, moveButtonsPositions[player], prefabMoveButton.transform.localRotation) as GameObject).GetComponent<SpriteRenderer>();
+			moveButtons[player]= Instantiate( prefabMoveButton.gameObject, moveButtonsPositions[player], prefabMoveButton.transform.localRotation).GetComponent<SpriteRenderer>();
 			moveButtons[player].color = PlayersColors.GetColorOfPlayerWithAlpha(player, prefabMoveButton.color.a);
 			moveButtons[player].transform.parent = transform;
 		}
@@ -136,7 +136,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 		// Instantiate pedestrians
 		for(int player=0;player < numPlayers;player++){
 			// Pedestrians are centred on x 0; with 3 players spaced 0.3 apart, x is -0.3, 0, 0.3.
-			float xPos = -((float)(numPlayers-1))*distanceBtwPedestrians*0.5f + distanceBtwPedestrians*player;
+			float xPos = -(numPlayers-1)*distanceBtwPedestrians*0.5f + distanceBtwPedestrians*player;
 			Vector3 pedestrianPos = new Vector3( xPos, 0.0f, 0.0f);
 
 			// Create pedestrian
@@ -301,7 +301,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 
 			for(int car=0;car<MAX_CARS_PER_LANE;car++){
 				// Create car obj
-				Collider2D carCollider = (Instantiate( prefabCar.gameObject) as GameObject).GetComponent(typeof(Collider2D)) as Collider2D;
+				Collider2D carCollider = Instantiate( prefabCar.gameObject).GetComponent(typeof(Collider2D)) as Collider2D;
 				carCollider.GetComponent<SpriteRenderer>().color = GUITheme.CurrentTheme.gameObjectPrimaryColor;
 
 				// Store reference
@@ -309,7 +309,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 			}
 
 			// Create lane border
-			SpriteRenderer laneBorder = (Instantiate( prefabLaneBorder.gameObject) as GameObject).GetComponent<SpriteRenderer>();
+			SpriteRenderer laneBorder = Instantiate( prefabLaneBorder.gameObject).GetComponent<SpriteRenderer>();
 			laneBorder.color = GUITheme.CurrentTheme.gameObjectSecondaryColor;
 
 			bordersOfLanes[lane] = laneBorder;
