@@ -353,12 +353,12 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 
 		SetRandomSpeedForLane(lane);
 			
-		// A positive speed means cars move right, yet this flag is named the other way; cars start
-		// at the right edge and are spaced leftward behind it.
-		bool goesFromTheRightToTheLeft = laneXSpeed[lane] > 0.0f;
+		// A positive speed means cars move right; cars start at the right edge and are spaced
+		// leftward behind it.
+		bool goesFromTheLeftToTheRight = laneXSpeed[lane] > 0.0f;
 
 		// First car on the lane spawns on the left or on the right of the camera view
-		float xPos = goesFromTheRightToTheLeft ? loopCarsAtXDistFromCamera : -loopCarsAtXDistFromCamera;
+		float xPos = goesFromTheLeftToTheRight ? loopCarsAtXDistFromCamera : -loopCarsAtXDistFromCamera;
 
 		// Put cars, starting from the leftest car
 		for(int car=0;car<MAX_CARS_PER_LANE;car++){
@@ -376,7 +376,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 			// Calc pos for the next car
 			float distToTheNextCar = Random.Range(minXDistBtwCars, maxXDistBtwCars); 
 
-			if(goesFromTheRightToTheLeft)
+			if(goesFromTheLeftToTheRight)
 				xPos -= distToTheNextCar;
 			else
 				xPos += distToTheNextCar;
@@ -428,7 +428,7 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 
 	void LoopCarsOnLaneIfNeeded(int lane)
 	{
-		bool goesFromTheRightToTheLeft = laneXSpeed[lane] > 0.0f;
+		bool goesFromTheLeftToTheRight = laneXSpeed[lane] > 0.0f;
 
 		// Move every car
 		for(int car=0;car<MAX_CARS_PER_LANE;car++){
@@ -438,11 +438,11 @@ public class GameCrossing : GameSameScreenMultiplayerScored {
 			int prevCar = (0 == car ? MAX_CARS_PER_LANE-1 : car-1);
 			float prevCarXPos = carsOnLanes[lane][prevCar].transform.position.x;
 
-			if(goesFromTheRightToTheLeft && selfXPos > loopCarsAtXDistFromCamera ){
+			if(goesFromTheLeftToTheRight && selfXPos > loopCarsAtXDistFromCamera ){
 				// Move next to previous car
 				float newXPos = prevCarXPos-Random.Range(minXDistBtwCars, maxXDistBtwCars);
 				carsOnLanes[lane][car].transform.position = new Vector3(newXPos, laneYPos[lane], 0.0f);
-			} else if(!goesFromTheRightToTheLeft && selfXPos < -loopCarsAtXDistFromCamera ){
+			} else if(!goesFromTheLeftToTheRight && selfXPos < -loopCarsAtXDistFromCamera ){
 				// Move next to previous car
 				float newXPos = prevCarXPos+Random.Range(minXDistBtwCars, maxXDistBtwCars);
 				carsOnLanes[lane][car].transform.position = new Vector3(newXPos, laneYPos[lane], 0.0f);
