@@ -91,7 +91,7 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 				float tileX = leftestTileX + (col)*tileSize;
 				float tileY = topestTileY - row*tileSize;
 
-				Collider2D tile = (Instantiate( prefabTile.gameObject, new Vector3( tileX, tileY, 0.0f), Quaternion.identity) as GameObject).GetComponent(typeof(Collider2D)) as Collider2D;
+				Collider2D tile = Instantiate( prefabTile.gameObject, new Vector3( tileX, tileY, 0.0f), Quaternion.identity).GetComponent(typeof(Collider2D)) as Collider2D;
 				tile.gameObject.transform.parent = bandRoot.transform;
 
 				Tile tileData = new Tile();
@@ -113,10 +113,9 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 		float exampleSlotY = examplePanel.bounds.min.y + 0.5f*tileSize*exampleShapeScale;
 
 		for(int p=0;p<numPlayers;p++){
-			SpriteRenderer exampleSlot = (Instantiate( prefabExampleSlot.gameObject,
+			SpriteRenderer exampleSlot = Instantiate( prefabExampleSlot.gameObject,
 				new Vector2( leftestExampleSlotX + tileSize*((float)p)*exampleShapeScale, exampleSlotY),
-				prefabExampleSlot.transform.localRotation)
-				as GameObject).GetComponent<SpriteRenderer>();
+				prefabExampleSlot.transform.localRotation).GetComponent<SpriteRenderer>();
 
 			exampleSlot.transform.localScale = prefabExampleSlot.transform.localScale * exampleShapeScale;
 			exampleSlot.color = PlayersColors.GetColorOfPlayer(p);
@@ -204,10 +203,9 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 			}
 
 			// instaniate example shape...
-			SpriteRenderer exampleShapeOfPlayer = (Instantiate( shapesPrefabsOfPlayers[p].gameObject,
+			SpriteRenderer exampleShapeOfPlayer = Instantiate( shapesPrefabsOfPlayers[p].gameObject,
 				examplePanelSlots[p].transform.position,
-				shapesPrefabsOfPlayers[p].transform.localRotation)
-				as GameObject).GetComponent<SpriteRenderer>();
+				shapesPrefabsOfPlayers[p].transform.localRotation).GetComponent<SpriteRenderer>();
 
 			exampleShapeOfPlayer.transform.localScale = shapesPrefabsOfPlayers[p].transform.localScale * exampleShapeScale;
 
@@ -402,7 +400,7 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 	{
 		tile.owner = GetRandomOwnerForATile();
 		tile.prefabShape = shapesPrefabs[ Random.Range(0, shapesPrefabs.Length) ];
-		tile.shape = ( Instantiate( tile.prefabShape.gameObject, tile.collider.transform.position, tile.prefabShape.transform.localRotation) as GameObject).GetComponent<SpriteRenderer>();
+		tile.shape = Instantiate( tile.prefabShape.gameObject, tile.collider.transform.position, tile.prefabShape.transform.localRotation).GetComponent<SpriteRenderer>();
 		tile.shape.transform.parent = tile.collider.transform;
 		tile.shape.color = PlayersColors.GetColorOfPlayer( tile.owner );
 	}

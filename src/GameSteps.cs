@@ -128,7 +128,7 @@ public class GameSteps : GameSameScreenMultiplayerScored
 		steppers = new Collider2D [numPlayers];
 		for (int i=0; i<numPlayers; i++) {
 			Vector3 steppersPos = new Vector3 (stepperXPos [i], 0f, 0f);
-			GameObject stepperObj = (GameObject) Instantiate (prefabStepper.gameObject, steppersPos, prefabStepper.transform.localRotation);
+			GameObject stepperObj = Instantiate (prefabStepper.gameObject, steppersPos, prefabStepper.transform.localRotation);
 			stepperObj.GetComponent<SpriteRenderer> ().color = PlayersColors.GetColorOfPlayerWithAlpha (i, prefabStepper.GetComponent<SpriteRenderer> ().color.a);
 			stepperObj.AddComponent<Stepper> ().BindToGame (this);
 			

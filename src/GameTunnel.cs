@@ -72,7 +72,7 @@ public partial class GameTunnel : GameSameScreenMultiplayerScored {
 		turnButtons = new SpriteRenderer[numPlayers];
 		Vector3[] positions = CalculateTurnButtonsPositons();
 		for (int i = 0; i < numPlayers; i++) {
-			turnButtons[i] = (Instantiate(prefabTurnButton.gameObject, positions[i], prefabTurnButton.transform.localRotation) as GameObject).GetComponent<SpriteRenderer>();
+			turnButtons[i] = Instantiate(prefabTurnButton.gameObject, positions[i], prefabTurnButton.transform.localRotation).GetComponent<SpriteRenderer>();
 			turnButtons[i].color = PlayersColors.GetColorOfPlayerWithAlpha(i, prefabTurnButton.color.a);
 			turnButtons[i].transform.parent = this.transform;
 		}
