@@ -109,12 +109,12 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 
 		// Slots are centred horizontally; for 3 players at tileSize 0.333 and scale 0.5, slot x
 		// values are -0.167, 0, 0.167.
-		float leftestExampleSlotX = -((float)(numPlayers-1))*0.5f *tileSize*exampleShapeScale;
+		float leftestExampleSlotX = -(numPlayers-1)*0.5f *tileSize*exampleShapeScale;
 		float exampleSlotY = examplePanel.bounds.min.y + 0.5f*tileSize*exampleShapeScale;
 
 		for(int p=0;p<numPlayers;p++){
 			SpriteRenderer exampleSlot = Instantiate( prefabExampleSlot.gameObject,
-				new Vector2( leftestExampleSlotX + tileSize*((float)p)*exampleShapeScale, exampleSlotY),
+				new Vector2( leftestExampleSlotX + tileSize*p*exampleShapeScale, exampleSlotY),
 				prefabExampleSlot.transform.localRotation).GetComponent<SpriteRenderer>();
 
 			exampleSlot.transform.localScale = prefabExampleSlot.transform.localScale * exampleShapeScale;
