@@ -60,8 +60,8 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 	{
 		// Six shapes are needed because PickShapesForPlayers takes a subset of six and indexes it
 		// by player number.
-		if(shapesPrefabsPool.Length < 6){
-			Debug.LogError("shapesPrefabsPool must have at least "+6+" elements!");
+		if(shapesPrefabsPool.Length < MAX_PLAYERS){
+			Debug.LogError("shapesPrefabsPool must have at least "+MAX_PLAYERS+" elements!");
 		}
 
 		base.OnAwake();
@@ -193,7 +193,7 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 	{
 		// Player shapes must be a subset of the shapes on the band, otherwise a player's shape
 		// would never appear.
-		shapesPrefabsOfPlayers = RandomnessUtils.CreateRandomShallowSubsetOfSet<SpriteRenderer>( shapesPrefabs, 6 );
+		shapesPrefabsOfPlayers = RandomnessUtils.CreateRandomShallowSubsetOfSet<SpriteRenderer>( shapesPrefabs, MAX_PLAYERS );
 
 		for(int p=0;p<numPlayers; p++){
 			// remove previous shape if exists
@@ -409,7 +409,7 @@ public class GameConveyer : GameSameScreenMultiplayerScored {
 	{
 		// Owners range over 0 to 5 regardless of player count, so some shapes carry a colour that
 		// belongs to no active player.
-		return Random.Range(0, 6);
+		return Random.Range(0, MAX_PLAYERS);
 	}
 
 	void CheckIfAnyPlayer0ShapesPassedTheDeadline()

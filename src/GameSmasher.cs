@@ -245,7 +245,7 @@ public class GameSmasher : GameSameScreenMultiplayerScored
 
 	private int GetRandomInsectOwner()
 	{
-		return Random.Range(0, 6); // Random.Range() returns an Int in range [min, max)
+		return Random.Range(0, MAX_PLAYERS); // Random.Range() returns an Int in range [min, max)
 	}
 
 	private int GetNextCycledInsectOwner()
@@ -253,7 +253,7 @@ public class GameSmasher : GameSameScreenMultiplayerScored
 		int firstCyclePlayer = nextInsectOwner;
 
 		nextInsectOwner++;
-		nextInsectOwner %= 6;
+		nextInsectOwner %= MAX_PLAYERS;
 
 		return firstCyclePlayer;
 	}

@@ -326,7 +326,7 @@ public partial class GameTunnel : GameSameScreenMultiplayerScored {
 				Coin newCoin = coins[indexOfNewCoin];
 				// With a single player, owners are drawn from six player colours so coins still
 				// differ in colour; with several players each coin belongs to one of them.
-				newCoin.owner = Random.Range(0, numPlayers == 1 ? 6 : numPlayers);
+				newCoin.owner = Random.Range(0, numPlayers == 1 ? MAX_PLAYERS : numPlayers);
 
 				newCoin.sprite.color = PlayersColors.GetColorOfPlayerWithAlpha(newCoin.owner, prefabCoin.GetComponent<SpriteRenderer>().color.a);
 				newCoin.collider.transform.position = spawnPoint;
