@@ -391,10 +391,10 @@ public partial class GameTunnel : GameSameScreenMultiplayerScored {
 	}
 
 	bool IsRunnerCollidingWithAWall(Collider2D runner) {
-		foreach (var wall in tunnelSections) {
+		foreach (var section in tunnelSections) {
 			// Relies on physics contacts, so a wall only counts once the physics step has
 			// registered the touch.
-			if(runner.IsTouching(wall.leftWall) || runner.IsTouching(wall.rightWall)) {
+			if(runner.IsTouching(section.leftWall) || runner.IsTouching(section.rightWall)) {
 				return true;
 			}
 		}
