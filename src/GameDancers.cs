@@ -73,17 +73,17 @@ public class GameDancers : GameSameScreenMultiplayerScored
         tiles = new SpriteRenderer[rows][];
         // Left edge offset so the grid is centred on x = 0; with 5 columns and 0.25 spacing the
         // first tile sits at -0.5.
-        float fieldCenterX = -distanceBtwTiles * (columns - 1) * 0.5f;
+        float leftmostTileX = -distanceBtwTiles * (columns - 1) * 0.5f;
         // Top row y; with 5 rows, spacing 0.25 and centre 0.1 the top row is at 0.6 and the bottom
         // at -0.4.
-        float fieldCenterY = fieldYCenter + distanceBtwTiles * (rows - 1) * 0.5f;
+        float topmostTileY = fieldYCenter + distanceBtwTiles * (rows - 1) * 0.5f;
         for (int y = 0; y < rows; y++)
         {
             tiles[y] = new SpriteRenderer[columns];
             for (int x = 0; x < columns; x++)
             {
-                float cx = fieldCenterX + distanceBtwTiles * x;
-                float cy = fieldCenterY - distanceBtwTiles * y;
+                float cx = leftmostTileX + distanceBtwTiles * x;
+                float cy = topmostTileY - distanceBtwTiles * y;
                 tiles[y][x] = Object.Instantiate(prefabTile.gameObject, new Vector3(cx, cy, 0.0f), Quaternion.identity).GetComponent<SpriteRenderer>();
             }
         }
