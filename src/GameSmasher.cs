@@ -250,12 +250,12 @@ public class GameSmasher : GameSameScreenMultiplayerScored
 
 	private int GetNextCycledInsectOwner()
 	{
-		int firstCyclePlayer = nextInsectOwner;
+		int owner = nextInsectOwner;
 
 		nextInsectOwner++;
 		nextInsectOwner %= MAX_PLAYERS;
 
-		return firstCyclePlayer;
+		return owner;
 	}
 	
 	private void PlaceInsectAtRandomStartPoint(Insect insect)
