@@ -12,11 +12,11 @@ public class GameMaze : GameSameScreenMultiplayerScored
         public int column;
         public SpriteRenderer floor;
         //Walls where element 0 is the right wall, 1 the top, 2 the left, 3 the bottom
-        public Wall[] walls = new Wall[4];
+        public Wall[] walls = new Wall[(int)Direction.NUM_OF];
         //Neighbor tiles where element 0 is the right, 1 top, 2 left, 3 bottom.
         //If the tile is at the maze border, then the border wall is invisible, 
         //but there is no neighbor tile in that direction.
-        public Tile[] neighborTile = new Tile[4];
+        public Tile[] neighborTile = new Tile[(int)Direction.NUM_OF];
         //= 1 for a deadend, 2 corridor tile, > 2 junction
         public int numConnectedTiles;
         public SpriteRenderer corn;
@@ -696,7 +696,7 @@ public class GameMaze : GameSameScreenMultiplayerScored
     {
         // This is counterclockwise because of the enum order. For example, LEFT (2) goes to DOWN
         // (3), and DOWN (3) wraps to RIGHT (0).
-        return (Direction)(((int)direction + 1) % 4);
+        return (Direction)(((int)direction + 1) % (int)Direction.NUM_OF);
     }
 
     /// <summary>
@@ -879,7 +879,7 @@ public class GameMaze : GameSameScreenMultiplayerScored
     private Direction GetReverseDirectionTo(Direction direction)
     {
         // For example, UP (1) gives DOWN (3), and DOWN (3) gives (5 % 4) = UP (1).
-        return (Direction)(((int)direction + 2) % 4);
+        return (Direction)(((int)direction + 2) % (int)Direction.NUM_OF);
     }
 
     /// <summary>
@@ -1137,7 +1137,7 @@ public class GameMaze : GameSameScreenMultiplayerScored
         {
             Tile visiting = heap.Dequeue();
 
-            for (int direction = 0; direction < 4; direction++)
+            for (int direction = 0; direction < (int)Direction.NUM_OF; direction++)
             {
                 Tile visitingNeighbor = visiting.neighborTile[direction];
                 //do not forget to check if the neighbor exists (may be on boundary)
@@ -1198,7 +1198,7 @@ public class GameMaze : GameSameScreenMultiplayerScored
         {
             //For each length, find the tile that is length away from seedTile
             //and is also adjacent to tile.
-            for (int dir = 0; dir < 4; dir++)
+            for (int dir = 0; dir < (int)Direction.NUM_OF; dir++)
             {
                 Tile next = tile.neighborTile[dir];
                 if (next != null

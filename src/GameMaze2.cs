@@ -5,9 +5,9 @@ public class GameMaze2 : GameSameScreenMultiplayerScored {
     private class Tile {
         public int row;
         public int column;
-        public Wall[] walls = new Wall[4];
+        public Wall[] walls = new Wall[(int)Direction.NUM_OF];
         public SpriteRenderer floor;
-        public Tile[] neighborTile = new Tile[4];
+        public Tile[] neighborTile = new Tile[(int)Direction.NUM_OF];
         public int numConnectedTiles;
         public Fish fish;
         public Tile[][] firstTileInShortestPathToTile;
@@ -312,7 +312,7 @@ public class GameMaze2 : GameSameScreenMultiplayerScored {
                 tile.numConnectedTiles = 0;
                 // Counts open sides, from 0 to 4. Border walls are never opened, so an edge tile
                 // never counts a side that leads off the grid.
-                for (int i = 0; i < 4; i++) {
+                for (int i = 0; i < (int)Direction.NUM_OF; i++) {
                     if (tile.walls[i].spr.gameObject.activeSelf == false) {
                         tile.numConnectedTiles++;
                     }
@@ -709,7 +709,7 @@ public class GameMaze2 : GameSameScreenMultiplayerScored {
         seedTile.firstTileInShortestPathToTile[seedTile.row][seedTile.column] = seedTile;
         while (tilesPriorityQueue.Count > 0) {
             Tile curTile = tilesPriorityQueue.Dequeue();
-            for (int i = 0; i < 4; i++) {
+            for (int i = 0; i < (int)Direction.NUM_OF; i++) {
                 Tile neighborTile = curTile.neighborTile[i];
                 if (neighborTile != null && curTile.walls[i].spr.gameObject.activeSelf == false) {
                     int minPathLengthToNeighbor = seedTile.pathLengthToTile[neighborTile.row][neighborTile.column];
@@ -744,7 +744,7 @@ public class GameMaze2 : GameSameScreenMultiplayerScored {
         // itself. Example: a destination 4 steps away goes back through tiles at distances 3, 2
         // and 1.
         for (int i = seedTile.pathLengthToTile[destTile.row][destTile.column]; i >= 1; i--) {
-            for (int dir = 0; dir < 4; dir++) {
+            for (int dir = 0; dir < (int)Direction.NUM_OF; dir++) {
                 Tile neighborTile = curTile.neighborTile[dir];
                 if (neighborTile != null
                     && curTile.walls[dir].spr.gameObject.activeSelf == false
