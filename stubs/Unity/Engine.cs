@@ -454,8 +454,7 @@ namespace UnityEngine
 		{
 			if (IsAssetType(type)) return BlankAsset(type, name);
 			bool placed = SceneBuilder.TryGetLayout(name, depth, out System.Text.Json.JsonElement layout);
-			bool prefab = inPrefab || name.StartsWith("prefab", StringComparison.Ordinal)
-				|| (placed && layout.TryGetProperty("prefab", out System.Text.Json.JsonElement p) && p.GetBoolean());
+			bool prefab = inPrefab || name.StartsWith("prefab", StringComparison.Ordinal);
 			GameObject g = new GameObject(name, prefab || building == null) { isPlaceholder = true, isPrefab = prefab };
 			if (building != null && !prefab) building.Add(g);
 			List<GameObject> outer = building;
