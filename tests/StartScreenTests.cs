@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using UnityEngine.UI;
 using UnityEngine.SceneManagement;
@@ -162,7 +161,7 @@ public class StartScreenTests
 		Assert.NotNull(Scene.Script<GameFastTappers>());
 
 		// Every name the button can draw is a scene of the build.
-		foreach (string name in (string[])typeof(GUIStartScreen).GetField("MINIGAME_SCENES_IN_RANDOM_SELECTION", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+		foreach (string name in Scene.Field<string[]>(screen, "MINIGAME_SCENES_IN_RANDOM_SELECTION"))
 			Assert.NotNull(SceneManager.LoadSceneAsync(name));
 		Load();
 		EngineLoop.Click("LoadRandomMinigame");
