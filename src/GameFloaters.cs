@@ -484,7 +484,7 @@ public class GameFloaters : GameSameScreenMultiplayerScored
         Vector2 pos = precedingLine.collider.transform.position;
         Vector2 centerOfPrevLine = (precedingLine.start + precedingLine.end) * 0.5f;
         Vector2 centerToPivotDist = pos - centerOfPrevLine;
-        loopedLine.start = lines[prevLine].end + centerToPivotDist;
+        loopedLine.start = precedingLine.end + centerToPivotDist;
 
         // When the start is above maxYLinePos, the angle is limited to zero or below, and below
         // minYLinePos to zero or above, which steers the chain back toward the allowed band.

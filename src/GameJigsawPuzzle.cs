@@ -179,7 +179,7 @@ public class GameJigsawPuzzle : GameSameScreenMultiplayerScored {
     {
         foreach (Connector con in tile.connectors) {
             con.spr.gameObject.SetActive (true);
-            // Owner -1 is Connector.NO_OWNER and shows the primary theme colour.
+            // NO_OWNER shows the primary theme colour.
             SetConnectorOwner (con, Connector.NO_OWNER);
         }
     }
